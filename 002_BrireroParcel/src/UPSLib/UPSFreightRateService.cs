@@ -1118,7 +1118,7 @@ namespace Brirero.Parcel.UPSLib
         protected override void Dispose(bool disposing)
         {
             // Check to see if Dispose has already been called.
-            if (!this.tr)
+            if (!this._IsDisposed)
             {
                 // If disposing equals true, dispose all managed
                 // and unmanaged resources.
@@ -1137,7 +1137,7 @@ namespace Brirero.Parcel.UPSLib
                 // Note disposing has been done.
                 base.Dispose(disposing);
                 // The flag is set after base.Dispose, so a second call does nothing.
-                this.tr = true;
+                this._IsDisposed = true;
             }
         }
     }

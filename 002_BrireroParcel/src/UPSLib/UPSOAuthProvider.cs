@@ -1448,7 +1448,7 @@ namespace Brirero.Parcel.UPSLib
         {
             // The flag makes Dispose run only once, whether it is called directly or from the
             // finalizer.
-            if (!tr)
+            if (!_IsDisposed)
             {
                 if (disposing)
                 {
@@ -1462,7 +1462,7 @@ namespace Brirero.Parcel.UPSLib
 
                 _Initialized = false;
 
-                tr = true;
+                _IsDisposed = true;
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WS = Brirero.Parcel.UPSLib.UPSWebService;
 using Brirero.DLib.LogLib;
 using Brirero.DLib.UtilityLib;
 using System.Runtime.CompilerServices;

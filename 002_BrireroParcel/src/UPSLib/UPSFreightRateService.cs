@@ -157,6 +157,30 @@ namespace Brirero.Parcel.UPSLib
             set { _CustomerContext = value.Trim(); }
         }
         /// <summary>
+        /// Gets or sets the UPS account username sent in the UPSSecurity header.
+        /// </summary>
+        public string AccountUsername
+        {
+            get { return _AccountUsername; }
+            set { _AccountUsername = value.Trim(); }
+        }
+        /// <summary>
+        /// Gets or sets the UPS account password sent in the UPSSecurity header.
+        /// </summary>
+        public string AccountPassword
+        {
+            get { return _AccountPassword; }
+            set { _AccountPassword = value.Trim(); }
+        }
+        /// <summary>
+        /// Gets or sets the UPS Access License Number sent in the UPSSecurity header.
+        /// </summary>
+        public string AccountAccessLicenseNumber
+        {
+            get { return _AccountAccessLicenseNumber; }
+            set { _AccountAccessLicenseNumber = value.Trim(); }
+        }
+        /// <summary>
         /// Gets or sets the UPS Customer Account number.
         /// </summary>
         public string CustomerAccountNumber
@@ -995,7 +1019,7 @@ namespace Brirero.Parcel.UPSLib
             // UPS Web Service Access (URL) - Test or Production
             if (_TestFlag)
             {
-                rateService.Url = UPSFreightRateService.TEST_URL;
+                rateService.Url = Utils.ApplyTestHost(UPSFreightRateService.TEST_URL);
                 _TransLog.Info(@"TEST MODE ENABLED. Using Customer Integration Environment server.");
             }
             else

@@ -1,6 +1,7 @@
 // ComHost: the shortest stand-in for the host program that drives the plug-ins.
 // It creates a COM class of Brirero.Parcel by its ProgId, sets properties, calls methods and prints the results.
-// Usage: ComHost.exe <ProgId> [Property=value ...] [Method[:arg1,arg2...] ...]
+// Usage: ComHost.exe <ProgId> [Property=value ...] [Method[:arg1,arg2...] | Property ...]
+// A bare property name prints the property's value at that point.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -13,7 +14,7 @@ internal static class Program
 	{
 		if (args.Length == 0)
 		{
-			Console.Error.WriteLine("Usage: ComHost.exe <ProgId> [Property=value ...] [Method[:arg1,arg2...] ...]");
+			Console.Error.WriteLine("Usage: ComHost.exe <ProgId> [Property=value ...] [Method[:arg1,arg2...] | Property ...]");
 			return 2;
 		}
 		Type type = typeof(IExtensionLib).Assembly.GetTypes()
@@ -36,6 +37,12 @@ internal static class Program
 					return 2;
 				}
 				prop.SetValue(lib, ConvertText(arg.Substring(eq + 1), prop.PropertyType));
+				continue;
+			}
+			PropertyInfo read = arg.IndexOf(':') < 0 ? type.GetProperty(arg, BindingFlags.Public | BindingFlags.Instance) : null;
+			if (read != null)
+			{
+				Console.WriteLine(arg + " = " + Convert.ToString(read.GetValue(lib), CultureInfo.InvariantCulture));
 				continue;
 			}
 			int colon = arg.IndexOf(':');

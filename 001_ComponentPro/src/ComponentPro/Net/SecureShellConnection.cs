@@ -185,7 +185,11 @@ namespace ComponentPro.Net
 			}
 			catch (Exception e)
 			{
+				// Disposed from another thread: the socket error that follows is reported as the close.
+				bool disposed = _error != null;
 				c_Fail(e);
+				if (disposed && !(e is SecureShellException))
+					c_ThrowIfFailed();
 				throw;
 			}
 			finally

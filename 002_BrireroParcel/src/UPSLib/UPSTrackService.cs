@@ -20,7 +20,7 @@ using Brirero.Parcel.UPSLib.Properties;
 namespace Brirero.Parcel.UPSLib
 {
     /// <summary>
-    /// COM Method: IUPSTrackService.TrackService
+    /// COM Method: IUPSTrackService.RequestTracking
     /// COM ProgID: UPSLib.UPSTrackService
     /// </summary>
     [ClassInterface(ClassInterfaceType.None)]
@@ -720,7 +720,7 @@ namespace Brirero.Parcel.UPSLib
             // takes effect on the next RequestTracking without recreating the object.
             if (this._TestFlag)
             {
-                this.trackService.Url = TEST_URL;
+                this.trackService.Url = Utils.ApplyTestHost(TEST_URL);
                 _TransLog.Info("TEST MODE ENABLED. Using Customer Integration Environment server.");
             }
             else

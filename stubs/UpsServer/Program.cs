@@ -20,6 +20,7 @@ namespace UpsServer
 		// Path (as the plug-ins' test URLs end) to the operation that answers it.
 		private static readonly Dictionary<string, Action<HttpListenerContext>> Routes = new Dictionary<string, Action<HttpListenerContext>>(StringComparer.OrdinalIgnoreCase)
 		{
+			{ "/api/webservices/Track", Track },
 		};
 
 		public static int Main(string[] args)
@@ -119,7 +120,7 @@ namespace UpsServer
 		/// <summary>A data file shipped beside the program.</summary>
 		internal static string DataFile(string name)
 		{
-			return Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), name);
+			return Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), name);
 		}
 	}
 }

@@ -21,6 +21,7 @@ namespace UpsServer
 		private static readonly Dictionary<string, Action<HttpListenerContext>> Routes = new Dictionary<string, Action<HttpListenerContext>>(StringComparer.OrdinalIgnoreCase)
 		{
 			{ "/webservices/FreightRate", FreightRate },
+			{ "/api/webservices/Track", Track },
 		};
 
 		public static int Main(string[] args)
@@ -120,7 +121,7 @@ namespace UpsServer
 		/// <summary>A data file shipped beside the program.</summary>
 		internal static string DataFile(string name)
 		{
-			return Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), name);
+			return Path.Combine(Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath), name);
 		}
 	}
 }

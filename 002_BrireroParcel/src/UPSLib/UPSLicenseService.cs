@@ -360,7 +360,7 @@ namespace Brirero.Parcel.UPSLib
             // RequestLicense and AcceptLicense sends the two steps to different servers.
             if (_TestFlag)
             {
-                this.licService.Url = @"https://wwwcie.ups.com/webservices/License";
+                this.licService.Url = Utils.ApplyTestHost(@"https://wwwcie.ups.com/webservices/License");
                 _TransactionLog = _TransactionLog + "INFO   -->    TEST MODE ENABLED. Using Customer Integration Environment server." + Environment.NewLine;
             }
             else
@@ -551,7 +551,7 @@ namespace Brirero.Parcel.UPSLib
 
             if (_TestFlag)
             {
-                this.licService.Url = @"https://wwwcie.ups.com/webservices/License";
+                this.licService.Url = Utils.ApplyTestHost(@"https://wwwcie.ups.com/webservices/License");
                 _TransactionLog = _TransactionLog + "INFO   -->    TEST MODE ENABLED. Using Customer Integration Environment server." + Environment.NewLine;
             }
             else
@@ -582,7 +582,7 @@ namespace Brirero.Parcel.UPSLib
             {
                 LicenseWebReference.UPSAPIType[] upsapitype = new LicenseWebReference.UPSAPIType[1];
                 upsapitype[0] = this.SetUPSAPITool();
-                this.LicenseAgreementRequest.UPSAPI = upsapitype;
+                this.LicenseRequest.UPSAPI = upsapitype;
             }
             LicenseWebReference.LicenseRequestClientSoftwareProfileType clientSoftwareProfile = new LicenseWebReference.LicenseRequestClientSoftwareProfileType();
             clientSoftwareProfile.SoftwareInstaller = this._SoftwareInstaller;

@@ -65,7 +65,6 @@ namespace Brirero.Parcel.UPSLib
 		private ManageAccountResponse ManageResponse;
 		private string _ResponseCode = string.Empty;
 		private string _Disclaimer = string.Empty;
-		private bool disposedValue = false;        // To detect redundant calls
 		#endregion
 
 		/// <summary>
@@ -95,7 +94,7 @@ namespace Brirero.Parcel.UPSLib
 			}
 			catch (Exception exc)
 			{
-				UPSWebServiceFunctions.HandleWSException("FreightRate", "Failed to create UPSRegistrationService: RegisterMgrAcctService creation failed.", this, exc, null);
+				UPSWebServiceFunctions.HandleWSException("Registration", "Failed to create UPSRegistrationService: RegisterMgrAcctService creation failed.", this, exc, null);
 				SetResult(ExtensionLibResultCode.Failure, "Failed to create UPSRegistrationService.");
 			}
 		}
@@ -785,7 +784,7 @@ namespace Brirero.Parcel.UPSLib
 			_TransLog.InfoFormat("{0} ({1}) [CID: {2} CV: {3}]", ProdSuite, ProdStamp, _CertProductID, _CertProductVersion);
 			if (_TestFlag)
 			{
-				regService.Url = TEST_URL;
+				regService.Url = Utils.ApplyTestHost(TEST_URL);
 				_TransLog.Info("TEST MODE ENABLED. Using Customer Integration Environment server.");
 			}
 			else
@@ -892,19 +891,13 @@ namespace Brirero.Parcel.UPSLib
 		#endregion
 
 		#region IDispose
-		public void Dispose()
-		{
-			Dispose(true);
-			GC.SuppressFinalize(this);
-		}
-
 		/// <summary>
 		/// Only the SOAP client needs disposing. The request and response references are dropped so
 		/// they can be collected, and the flag makes repeated calls do nothing.
 		/// </summary>
-		protected virtual void Dispose(bool disposing)
+		protected override void Dispose(bool disposing)
 		{
-			if (!this.disposedValue)
+			if (!_IsDisposed)
 			{
 				if (disposing)
 				{
@@ -916,7 +909,7 @@ namespace Brirero.Parcel.UPSLib
 				ManageRequest = null;
 				ManageResponse = null;
 			}
-			this.disposedValue = true;
+			_IsDisposed = true;
 		}
 		#endregion
 	}

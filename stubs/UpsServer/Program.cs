@@ -20,6 +20,8 @@ namespace UpsServer
 		// Path (as the plug-ins' test URLs end) to the operation that answers it.
 		private static readonly Dictionary<string, Action<HttpListenerContext>> Routes = new Dictionary<string, Action<HttpListenerContext>>(StringComparer.OrdinalIgnoreCase)
 		{
+			{ "/webservices/License", License },
+			{ "/webservices/Registration", Registration },
 		};
 
 		public static int Main(string[] args)

@@ -22,6 +22,8 @@ namespace UpsServer
 		{
 			{ "/webservices/FreightRate", FreightRate },
 			{ "/api/webservices/Track", Track },
+			{ "/webservices/License", License },
+			{ "/webservices/Registration", Registration },
 		};
 
 		public static int Main(string[] args)

@@ -51,12 +51,12 @@ internal enum TransferDirection
 	Download = 2,
 }
 
-internal interface IAsyncInvokeTarget
+internal interface c_C
 {
 	bool InvokeFromCurrentThreads { get; }
 }
 
-internal delegate object AsyncMethodCaller(object target, AsyncOperation asyncOp, int methodId, params object[] args);
+internal delegate object c_D(object target, AsyncOperation asyncOp, int methodId, params object[] args);
 
 internal enum SshAuthMethod
 {
@@ -197,11 +197,6 @@ internal enum PathKind
 }
 
 internal delegate void ItemCallback(object state);
-
-internal interface IClientCertificateProvider
-{
-	CertificateChain GetClientCertificate(TlsSession session, ComponentPro.Security.Certificates.DistinguishedName[] issuers);
-}
 
 internal struct Bounds
 {

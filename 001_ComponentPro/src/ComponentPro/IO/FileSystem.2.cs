@@ -554,7 +554,7 @@ namespace ComponentPro.IO {
                             else {
                                 if ((sourceItem.IsDirectory && options.Recursive)) {
                                     TransferOptions transferOptions = new TransferOptions(false, options.Recursive, OptionValue.Auto, options.SearchCondition, FileOverwriteMode.Overwrite, SymlinksResolveAction.Skip);
-                                    c_SBM(source, destinationPath, sourceItem.OriginalPath, true, (IEnumerable)null, destination, destinationDirectory.OriginalPath, transferOptions, 0, false, asyncOp);
+                                    c_SBM(source, sourceItem.OriginalPath, true, (IEnumerable)null, destination, destinationDirectory.OriginalPath, transferOptions, 0, false, asyncOp);
                                 }
                             }
                         }
@@ -577,7 +577,7 @@ namespace ComponentPro.IO {
                             // first result is read. Results other than the three cases below fall
                             // out of the switch and the loop moves on to the next item.
                             switch (comparer.Compare(sourceItem, new FileInfoBase[] { destinationItem })[0]) {
-                                case FileComparisonResult.None:
+                                case FileComparisonResult.Equal:
                                     {
                                         continue;
                                     }

@@ -228,22 +228,38 @@ internal class c_KJM
 {
 }
 
+internal enum OperationCancelState
+{
+	None,
+	Canceled,
+}
+
 /// <summary>
 /// State of one running operation on a file system: its user state, whether it was canceled,
 /// and the answer given to an overwrite confirmation for all the remaining files.
 /// </summary>
-internal class c_XVK
+internal class RemoteFileSystemOperationState
 {
 	internal readonly AsyncOperation c_M;
-	internal volatile bool c_Canceled;
+	internal volatile OperationCancelState CancelState;
 	internal FileOverwriteMode? c_AllAnswer;
 
-	internal c_XVK( AsyncOperation asyncOp )
+	internal RemoteFileSystemOperationState( AsyncOperation asyncOp )
 	{
 		c_M = asyncOp;
 	}
 
 	internal object c_UserState { get { return c_M != null ? c_M.UserSuppliedState : null; } }
+}
+
+/// <summary>
+/// The operation state under its other name.
+/// </summary>
+internal class c_XVK : RemoteFileSystemOperationState
+{
+	internal c_XVK( AsyncOperation asyncOp ) : base( asyncOp )
+	{
+	}
 }
 
 /// <summary>

@@ -113,6 +113,13 @@ namespace ComponentPro.IO
         Stop,
     }
 
+    public enum RemoteServerOs
+    {
+        Unknown,
+        Unix,
+        Windows,
+    }
+
     [Flags]
     public enum SearchConditionFileTypes
     {

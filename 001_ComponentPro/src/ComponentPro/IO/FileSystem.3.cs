@@ -20,7 +20,7 @@ namespace ComponentPro.IO
         private int c_EMM = 100;
         private bool c_ELM;
         private static int c_CLM = 1000;
-        private readonly List<c_XVK> c_states = new List<c_XVK>();
+        private readonly List<RemoteFileSystemOperationState> c_states = new List<RemoteFileSystemOperationState>();
         private int c_loops;
         #endregion
 
@@ -138,10 +138,20 @@ namespace ComponentPro.IO
                 c_states.Add(state);
         }
 
-        internal void c_CWK(c_XVK state)
+        internal void c_CWK(RemoteFileSystemOperationState state)
         {
             lock (c_states)
                 c_states.Remove(state);
+        }
+
+        internal RemoteFileSystemOperationState CreateOperationState(AsyncOperation asyncOp)
+        {
+            return c_AWK(asyncOp);
+        }
+
+        internal void RestoreOperationState(RemoteFileSystemOperationState state)
+        {
+            c_CWK(state);
         }
 
         /// <summary>
@@ -152,10 +162,10 @@ namespace ComponentPro.IO
         {
             bool found = false;
             lock (c_states)
-                foreach (c_XVK state in c_states)
+                foreach (RemoteFileSystemOperationState state in c_states)
                     if (Equals(state.c_UserState, userState))
                     {
-                        state.c_Canceled = true;
+                        state.CancelState = OperationCancelState.Canceled;
                         found = true;
                     }
             return found;
@@ -164,8 +174,8 @@ namespace ComponentPro.IO
         internal bool IsCanceling()
         {
             lock (c_states)
-                foreach (c_XVK state in c_states)
-                    if (state.c_Canceled)
+                foreach (RemoteFileSystemOperationState state in c_states)
+                    if (state.CancelState != OperationCancelState.None)
                         return true;
             return false;
         }
@@ -250,6 +260,84 @@ namespace ComponentPro.IO
             while (path.Length > 1 && FileSystemPath.IsDirectorySeparator(path[path.Length - 1], DirectorySeparators))
                 path = path.Substring(0, path.Length - 1);
             return path;
+        }
+
+        /// <summary>
+        /// Makes a path absolute against currentDirectory and, when normalize is set, resolves "." and "..".
+        /// </summary>
+        internal string GetFullPathSync(string currentDirectory, string path, bool normalize)
+        {
+            string full = FileSystemPath.c_TNM(path, DirectorySeparators) ? path : CombinePath(currentDirectory, path);
+            if (!normalize)
+                return full;
+            List<string> parts = new List<string>();
+            foreach (string part in full.Split(DirectorySeparators))
+                if (part == "..")
+                {
+                    if (parts.Count > 1 || parts.Count == 1 && !parts[0].EndsWith(":"))
+                        parts.RemoveAt(parts.Count - 1);
+                }
+                else if (part.Length != 0 && part != ".")
+                    parts.Add(part);
+            string separator = DirectorySeparators[0].ToString();
+            string result = string.Join(separator, parts.ToArray());
+            return FileSystemPath.IsDirectorySeparator(full[0], DirectorySeparators) ? separator + result : result;
+        }
+
+        /// <summary>
+        /// Checks the arguments of an upload into this file system.
+        /// </summary>
+        internal void c_GZM(FileSystem sourceFileSystem, string sourcePath, string sourcePathParamName, IEnumerable sourceFiles, string destinationPath, TransferOptions options, int threads)
+        {
+            if (sourceFileSystem == null)
+                throw new ArgumentNullException("sourceFileSystem");
+            if (sourcePath == null)
+            {
+                if (sourceFiles == null)
+                    throw new ArgumentException("No directory path or files specified to upload.");
+            }
+            else
+                sourceFileSystem.ValidatePathCanBeEmpty(sourcePath, sourcePathParamName);
+            ValidatePathCanBeEmpty(destinationPath, "remotePath");
+            c_CheckOptions(options, threads);
+        }
+
+        /// <summary>
+        /// Checks the arguments of a download from this file system.
+        /// </summary>
+        internal void c_FZM(string sourcePath, IEnumerable sourceFiles, FileSystem destinationFileSystem, string destinationPath, string destinationPathParamName, TransferOptions options, int threads)
+        {
+            if (sourcePath == null)
+            {
+                if (sourceFiles == null)
+                    throw new ArgumentException("No directory path or files specified to download.");
+            }
+            else
+                ValidatePathCanBeEmpty(sourcePath, "remotePath");
+            if (destinationFileSystem == null)
+                throw new ArgumentNullException("destinationFileSystem");
+            destinationFileSystem.ValidatePathCanBeEmpty(destinationPath, destinationPathParamName);
+            c_CheckOptions(options, threads);
+        }
+
+        private static void c_CheckOptions(TransferOptions options, int threads)
+        {
+            if (options == null)
+                throw new ArgumentNullException("options");
+            if (threads < 0)
+                throw new ArgumentOutOfRangeException("threads", CommonMessages.ArgumentOutOfRange);
+        }
+
+        /// <summary>
+        /// Checks the arguments of a download of a file range to a local file.
+        /// </summary>
+        internal void ValidateDownloadArguments(string remotePath, string localPath, long remoteOffset, long localOffset, long length)
+        {
+            ValidatePath(remotePath, "remotePath");
+            FileSystemPath.ValidateLocalPath(localPath, "localPath");
+            if (localOffset < 0)
+                throw new ArgumentOutOfRangeException("localOffset", CommonMessages.ArgumentOutOfRange);
+            c_SX.c_XX(remoteOffset, "remoteOffset", length, "length");
         }
 
         /// <summary>

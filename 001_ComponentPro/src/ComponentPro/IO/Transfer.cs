@@ -120,7 +120,7 @@ namespace ComponentPro.IO
         /// </summary>
         public bool CheckForCancellation()
         {
-            return (c_WWK != null && c_WWK.c_Canceled)
+            return (c_WWK != null && c_WWK.CancelState != OperationCancelState.None)
                 || (SourceFileSystem != null && SourceFileSystem.IsCanceling())
                 || (DestinationFileSystem != null && DestinationFileSystem.IsCanceling());
         }
@@ -270,6 +270,11 @@ namespace ComponentPro.IO
             : base(string.Format(Messages.OperationNotSupported, operationName), FileSystemExceptionStatus.NotSupported)
         {
         }
+
+        public FileSystemNotSupportedException(string operationName, string detail)
+            : base(string.Format(Messages.OperationNotSupported, operationName) + " " + detail, FileSystemExceptionStatus.NotSupported)
+        {
+        }
     }
 
     /// <summary>
@@ -336,6 +341,20 @@ namespace ComponentPro.IO
         public static void ValidateRemotePathCanBeEmpty(string path, string paramName)
         {
             ValidatePathCanBeEmpty(path, paramName, c_SYK);
+        }
+    }
+}
+
+namespace ComponentPro.IO.LongPath
+{
+    /// <summary>
+    /// Path helpers of the local disk.
+    /// </summary>
+    public static class LongPath
+    {
+        public static string Combine(string path1, string path2)
+        {
+            return Path.Combine(path1, path2);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ComponentPro;
+using ComponentPro.Diagnostics;
 using ComponentPro.IO;
 using Xunit;
 
@@ -141,6 +142,22 @@ public class FileSystemTests : IDisposable
 		Assert.True(task.IsCanceled);
 		Assert.True(completed.Cancelled);
 		Assert.True(new FileInfo(Path.Combine(dst, "big.bin")).Length < 4 << 20);
+	}
+
+	class Sink : UltimateTextWriterTraceListener
+	{
+		public readonly System.Collections.Generic.List<string> Lines = new System.Collections.Generic.List<string>();
+		public override void TraceData(object source, TraceEventType eventType, string category, string message) { lock (Lines) Lines.Add(message); }
+	}
+
+	[Fact]
+	public void TracesToListeners()
+	{
+		Sink sink = new Sink();
+		XTrace.Default.Listeners.Add(sink);
+		try { CopyTree(FileOverwriteMode.Overwrite); }
+		finally { XTrace.Default.Listeners.Remove(sink); }
+		Assert.Contains(sink.Lines, line => line.StartsWith("Copying '") && line.Contains("c.txt"));
 	}
 
 	[Fact]

@@ -20,6 +20,7 @@ namespace ComponentPro.IO
         public DiskFileSystem()
         {
             InvalidFileNameChars = Path.GetInvalidFileNameChars();
+            TraceListenerManager = ComponentPro.Diagnostics.XTrace.Default;
         }
 
         /// <summary>

@@ -249,7 +249,7 @@ internal class RemoteFileSystemOperationState
 		c_M = asyncOp;
 	}
 
-	internal object c_UserState { get { return c_M != null ? c_M.UserSuppliedState : null; } }
+	internal object UserState { get { return c_M != null ? c_M.UserSuppliedState : null; } }
 }
 
 /// <summary>

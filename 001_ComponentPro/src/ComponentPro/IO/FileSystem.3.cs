@@ -163,7 +163,7 @@ namespace ComponentPro.IO
             bool found = false;
             lock (c_states)
                 foreach (RemoteFileSystemOperationState state in c_states)
-                    if (Equals(state.c_UserState, userState))
+                    if (Equals(state.UserState, userState))
                     {
                         state.CancelState = OperationCancelState.Canceled;
                         found = true;

@@ -651,7 +651,9 @@ namespace ComponentPro.IO
         internal long CopyToSync(FileInfoBase sourceFile, string sourcePath, long sourceOffset, FileSystem destinationFileSystem, FileInfoBase destinationFile, string destinationPath,
             long destinationOffset, long length, AsyncOperation asyncOp)
         {
+            // Registered on both sides, so Cancel on either file system stops the copy.
             c_XVK state = c_AWK(asyncOp);
+            c_XVK destinationState = destinationFileSystem.c_AWK(asyncOp);
             try
             {
                 return CopyToSync(FileSystemTransferStatistics.c_BWK(asyncOp, this, sourceFile, sourcePath, null, sourceOffset, destinationFileSystem, destinationFile, destinationPath, null,
@@ -660,6 +662,7 @@ namespace ComponentPro.IO
             finally
             {
                 c_CWK(state);
+                destinationFileSystem.c_CWK(destinationState);
             }
         }
 

@@ -20,6 +20,10 @@ namespace UpsServer
 		// Path (as the plug-ins' test URLs end) to the operation that answers it.
 		private static readonly Dictionary<string, Action<HttpListenerContext>> Routes = new Dictionary<string, Action<HttpListenerContext>>(StringComparer.OrdinalIgnoreCase)
 		{
+			{ "/security/v1/oauth/authorize", OAuthAuthorize },
+			{ "/security/v1/oauth/signin", OAuthSignIn },
+			{ "/security/v1/oauth/token", OAuthToken },
+			{ "/security/v1/oauth/refresh", OAuthRefresh },
 		};
 
 		public static int Main(string[] args)

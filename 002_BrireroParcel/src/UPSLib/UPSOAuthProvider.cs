@@ -48,7 +48,7 @@ namespace Brirero.Parcel.UPSLib
 
 
         // Singletons
-        BrowserInteraction.BrowserInfo _Browser = null;
+        BrowserInteraction.BrowserInfo _Browser = default;
         WatsonWebserver.Core.WebserverSettings _Settings = null;
         WatsonWebserver.Core.WebserverBase _Server = null;
 
@@ -554,7 +554,7 @@ namespace Brirero.Parcel.UPSLib
         {
             if (_TestFlag)
             {
-                _ActiveUPSHost = TEST_URL;
+                _ActiveUPSHost = Utils.ApplyTestHost(TEST_URL);
                 if (verbose) { _TransLog.Info("TEST MODE ENABLED. Using Customer Integration Environment server."); }
             }
             else
@@ -1366,7 +1366,7 @@ namespace Brirero.Parcel.UPSLib
                             string _k = k;
                             string _v = _Server.Settings.Headers.DefaultHeaders[k];
 
-                            _k = _k.ReplaceAllOccurances(illegal_values, replacement: '_');
+                            _k = _k.ReplaceAllOccurances(illegal_values, GoodChar: '_');
 
                             Logger.Debug("Header Was: \"" + k + "\", Now: \"" + _k + "\"");
                             // Two keys that map to the same fixed name make Add throw. That

@@ -1,0 +1,4 @@
+function closeDoc() {
+	window.open('', '_self');
+	window.close();
+}

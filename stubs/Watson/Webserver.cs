@@ -293,7 +293,7 @@ namespace WatsonWebserver.Core
 	{
 		public string SerializeJson(object obj, bool pretty)
 		{
-			var options = new JsonSerializerOptions { WriteIndented = pretty, ReferenceHandler = ReferenceHandler.IgnoreCycles };
+			var options = new JsonSerializerOptions { WriteIndented = pretty, ReferenceHandler = ReferenceHandler.IgnoreCycles, Converters = { new JsonStringEnumConverter() } };
 			try
 			{
 				return JsonSerializer.Serialize(obj, obj?.GetType() ?? typeof(object), options);

@@ -94,7 +94,7 @@ namespace WatsonWebserver.Core
 				_Networks.Add(new KeyValuePair<byte[], byte[]>(address, mask));
 		}
 
-		public bool Matches(IPAddress address)
+		internal bool Matches(IPAddress address)
 		{
 			if (address.IsIPv4MappedToIPv6)
 				address = address.MapToIPv4();
@@ -143,7 +143,7 @@ namespace WatsonWebserver.Core
 
 	public class ExceptionEventArgs : EventArgs
 	{
-		public ExceptionEventArgs(Exception exception)
+		internal ExceptionEventArgs(Exception exception)
 		{
 			Exception = exception;
 		}
@@ -167,8 +167,8 @@ namespace WatsonWebserver.Core
 
 	public class Timestamp
 	{
-		public DateTime Start { get; } = DateTime.UtcNow;
-		public DateTime? End { get; internal set; }
+		internal DateTime Start { get; } = DateTime.UtcNow;
+		internal DateTime? End { get; set; }
 
 		/// <summary>Milliseconds from the start to the end, or to now while the request runs.</summary>
 		public double TotalMs => ((End ?? DateTime.UtcNow) - Start).TotalMilliseconds;
@@ -234,7 +234,7 @@ namespace WatsonWebserver.Core
 		public NameValueCollection Headers { get; } = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>True once a Send has begun; a response is sent only once.</summary>
-		public bool ResponseSent => _Sending != 0;
+		internal bool ResponseSent => _Sending != 0;
 
 		/// <summary>Sends the status and headers with no body. False when it was already sent or the client is gone.</summary>
 		public Task<bool> Send()
@@ -289,7 +289,7 @@ namespace WatsonWebserver.Core
 	}
 
 	/// <summary>JSON through System.Text.Json; an object it cannot write (an exception, say) is written as its text.</summary>
-	public class SerializationHelper : ISerializationHelper
+	internal class SerializationHelper : ISerializationHelper
 	{
 		public string SerializeJson(object obj, bool pretty)
 		{
@@ -313,10 +313,10 @@ namespace WatsonWebserver.Core
 			DefaultRoute = defaultRoute ?? throw new ArgumentNullException(nameof(defaultRoute));
 		}
 
-		public WebserverSettings Settings { get; set; }
+		public WebserverSettings Settings { get; }
 		public WebserverRoutes Routes { get; } = new WebserverRoutes();
 		public WebserverEvents Events { get; } = new WebserverEvents();
-		public ISerializationHelper Serializer { get; set; } = new SerializationHelper();
+		public ISerializationHelper Serializer { get; } = new SerializationHelper();
 
 		/// <summary>Serves every request no static route matches.</summary>
 		protected Func<HttpContextBase, Task> DefaultRoute { get; }

@@ -24,6 +24,10 @@ namespace UpsServer
 			{ "/api/webservices/Track", Track },
 			{ "/webservices/License", License },
 			{ "/webservices/Registration", Registration },
+			{ "/security/v1/oauth/authorize", OAuthAuthorize },
+			{ "/security/v1/oauth/signin", OAuthSignIn },
+			{ "/security/v1/oauth/token", OAuthToken },
+			{ "/security/v1/oauth/refresh", OAuthRefresh },
 		};
 
 		public static int Main(string[] args)

@@ -137,6 +137,13 @@ namespace ComponentPro.Net
 	/// </summary>
 	public class SecureShellPrivateKey
 	{
+		public SecureShellPrivateKey(string path, string passphrase)
+		{
+		}
+
+		public SecureShellPrivateKey(System.IO.Stream stream, string passphrase)
+		{
+		}
 	}
 
 	/// <summary>
@@ -144,6 +151,12 @@ namespace ComponentPro.Net
 	/// </summary>
 	public class SecureShellGssApiCredentials
 	{
+		public string TargetName { get; set; }
+
+		public SecureShellGssApiCredentials Clone()
+		{
+			return (SecureShellGssApiCredentials)MemberwiseClone();
+		}
 	}
 
 	public class BannerEventArgs : EventArgs

@@ -233,7 +233,7 @@ class SftpSession
 
 		try
 		{
-			TransferState ts = st.Transfer;
+			c_SYW ts = st.Transfer;
 
 			if (!ts.EndOfFile)
 			{
@@ -381,11 +381,18 @@ class SftpSession
 		return nameReply.Items;
 	}
 
-	public string RealPath(string path, AsyncOperation ao)
+	/// <summary>
+	/// Returns the server's absolute form of path, or null when the server answers with a status
+	/// (some servers cannot resolve every path; the callers then fall back on their own).
+	/// Callers pass whether the path is the starting directory; the request is the same.
+	/// </summary>
+	public string RealPath(string path, bool initial, AsyncOperation ao)
 	{
 		var requestId = GetRequestId();
 		SftpRealPathRequest request = new SftpRealPathRequest(requestId, path);
 		var reply = SendRequest(request, requestId, path, ao);
+		if (reply is SftpCheckReply)
+			return null;
 		CheckReplyType(reply, typeof(SftpNameReply));
 
 		SftpNameReply nameReply = (SftpNameReply)reply;
@@ -841,5 +848,34 @@ class SftpSession
 	}
 
 	public int ProtocolVersion => _versionReply.Version;
-	
+
+	// The Sftp files call these members under other names.
+	public int c_MMD { set => TimeoutMs = value; }
+	public Encoding c_MDD { set => EncoderEncoding = value; }
+	public int c_LCL => LastActivity;
+	public RemoteServerOs c_BND(ISocket socket, AsyncOperation ao) => Connect(socket, ao);
+	public RemoteServerOs c_BND(SftpChannel channel, RemoteServerOs os, AsyncOperation ao) => Connect(channel, os, ao);
+	public uint c_B2W() => StartPing();
+	public bool c_A2W(uint requestId) => PollReply(requestId);
+	public SftpFileInfo c_Y8H(string path, bool followLinks, bool throwIfNotFound, bool throwIfAccessDenied, SftpAttributeFlags flags, out SftpCheckReply checkReply, RemoteServerOs os, string name, AsyncOperation ao) => Stat(path, followLinks, throwIfNotFound, throwIfAccessDenied, flags, out checkReply, os, name, ao);
+	public SftpFileInfo GetInfoByPath(string path, bool followLinks, bool throwIfNotFound, bool throwIfAccessDenied, SftpAttributeFlags flags, out SftpCheckReply checkReply, RemoteServerOs os, string name, AsyncOperation ao) => Stat(path, followLinks, throwIfNotFound, throwIfAccessDenied, flags, out checkReply, os, name, ao);
+	public SftpHandle c_V1W(string path, bool throwIfError, out SftpCheckReply checkReply, AsyncOperation ao) => OpenDirectory(path, throwIfError, out checkReply, ao);
+	public void c_WHB(SftpHandle handle, bool ignoreErrors, AsyncOperation ao) => Close(handle, ignoreErrors, ao);
+	public void CloseHandle(SftpHandle handle, bool ignoreErrors, AsyncOperation ao) => Close(handle, ignoreErrors, ao);
+	public string c_Y1W(string path, bool initial, AsyncOperation ao) => RealPath(path, initial, ao);
+	public string GetCanonicalPath(string path, AsyncOperation ao) => RealPath(path, false, ao);
+	public void c_NMM(string oldPath, string newPath, bool overwrite, AsyncOperation ao) => Rename(oldPath, newPath, overwrite, ao);
+	public void RenameFile(string oldPath, string newPath, AsyncOperation ao) => Rename(oldPath, newPath, false, ao);
+	public void c_X1W(string path, AsyncOperation ao) => MakeDirectory(path, ao);
+	public void c_NE(string path, AsyncOperation ao) => Remove(path, ao);
+	public void DeleteDirectory(string path, AsyncOperation ao) => RemoveDirectory(path, ao);
+	public SftpHandle c_SP(string path, SftpOpenFlags flags, bool throwIfNotFound, AsyncOperation ao) => Open(path, flags, throwIfNotFound, ao);
+	public SftpHandle OpenFile(string path, SftpOpenFlags flags, bool throwIfNotFound, AsyncOperation ao) => Open(path, flags, throwIfNotFound, ao);
+	public void c_E2W(SftpHandle handle, long position, int count, StreamingState state, AsyncOperation ao) => StartRead(handle, position, count, state, ao);
+	public int? c_F2W(uint requestId, AsyncOperation ao) => EndRead(requestId, ao);
+	public SftpFileInfo[] c_H2W(SftpHandle handle, string pathHint, AsyncOperation ao) => List(handle, pathHint, ao);
+	public SftpFileInfo[] FetchNextBlock(SftpHandle handle, string pathHint, AsyncOperation ao) => List(handle, pathHint, ao);
+	public uint WriteFile(SftpHandle handle, long position, byte[] buffer, int offset, int count, AsyncOperation ao) => StartWrite(handle, position, buffer, offset, count, ao);
+	public void FinishWriteFile(uint requestId, AsyncOperation ao) => EndWrite(requestId, ao);
+	public void SetAttributesByPath(string path, SftpFileAttributes attributes, AsyncOperation ao) => SetStat(path, attributes, ao);
 }

@@ -635,13 +635,13 @@ namespace ComponentPro.Net
             long bytesTransferred;
             if ( ReconnectionMaxRetries == 0 )
             {
-                return c_UXM( forComparison, currentProgressFileItem, outputStream, asyncOp );
+                return c_UXM( true, currentProgressFileItem, outputStream, asyncOp );
             }
             while ( true )
             {
                 try
                 {
-                    bytesTransferred = c_UXM( forComparison, currentProgressFileItem, outputStream, asyncOp );
+                    bytesTransferred = c_UXM( true, currentProgressFileItem, outputStream, asyncOp );
                     break;
                 }
                 catch ( Exception e )

@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using ComponentPro;
 using ComponentPro.Net;
 using ComponentPro.Diagnostics;
-using ComponentPro.Globalization;
 using ComponentPro.IO;
 namespace ComponentPro.Net
 {

@@ -775,7 +775,7 @@ namespace ComponentPro.Net
                 }
             }
             SftpListItemReceivedEventArgs eventArgs = new SftpListItemReceivedEventArgs(
-                itemName, fileInfo, operationState != null ? operationState.UserState : null);
+                itemName, fileInfo, operationState != null ? operationState.c_M : null);
             OnListItemReceived(eventArgs);
             skip = eventArgs.Skip;
             // Returns false when a handler cancels, which stops the listing loop. Skip only drops

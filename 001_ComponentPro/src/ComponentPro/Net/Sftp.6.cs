@@ -112,7 +112,7 @@ namespace ComponentPro.Net
 				throw new ArgumentException("Argument cannot be empty.", nameof(userName));
 			if (keyboardInteractiveAuthenticationHandler == null)
 				throw new ArgumentNullException(nameof(keyboardInteractiveAuthenticationHandler));
-			return AsyncMethodRunner.Run((IAsyncClient)this, callback, userState, new AsyncMethodHandler(ExecuteAsyncMethod), 6,
+			return c_A.c_HA(this, callback, userState, c_P, 6,
 				new object[] { userName, password, null, keyboardInteractiveAuthenticationHandler });
 		}
 
@@ -203,7 +203,7 @@ namespace ComponentPro.Net
 				throw new ArgumentException("Argument cannot be empty.", nameof(userName));
 			if (password == null && privateKey == null)
 				throw new ArgumentException("Either private key or password must be specified.");
-			return AsyncMethodRunner.Run((IAsyncClient)this, callback, userState, new AsyncMethodHandler(ExecuteAsyncMethod), 6,
+			return c_A.c_HA(this, callback, userState, c_P, 6,
 				new object[] { userName, password, privateKey, null });
 		}
 
@@ -253,7 +253,7 @@ namespace ComponentPro.Net
 		{
 			if (privateKey == null)
 				throw new ArgumentNullException(nameof(privateKey));
-			return AsyncMethodRunner.Run((IAsyncClient)this, callback, userState, new AsyncMethodHandler(ExecuteAsyncMethod), 6,
+			return c_A.c_HA(this, callback, userState, c_P, 6,
 				new object[] { userName, null, privateKey, null });
 		}
 
@@ -420,7 +420,7 @@ namespace ComponentPro.Net
 		{
 			if (password == null)
 				throw new ArgumentNullException(nameof(password));
-			return AsyncMethodRunner.Run((IAsyncClient)this, callback, userState, new AsyncMethodHandler(ExecuteAsyncMethod), 6,
+			return c_A.c_HA(this, callback, userState, c_P, 6,
 				new object[] { userName, password, null, null });
 		}
 
@@ -480,7 +480,7 @@ namespace ComponentPro.Net
 		public Task ConnectAsync(string serverName, int serverPort, AsyncCompletedEventHandler callback, object userState = null)
 		{
 			ResolveAddress(ref serverName, serverPort);
-			return AsyncMethodRunner.Run((IAsyncClient)this, callback, userState, new AsyncMethodHandler(ExecuteAsyncMethod), 8,
+			return c_A.c_HA(this, callback, userState, c_P, 8,
 				new object[] { serverName, serverPort });
 		}
 
@@ -530,7 +530,7 @@ namespace ComponentPro.Net
 		/// <param name="userState">The object associated with this method call, which will be passed to the callback delegate when invoked.</param>
 		public Task DisconnectAsync(AsyncCompletedEventHandler callback, object userState = null)
 		{
-			return AsyncMethodRunner.Run((IAsyncClient)this, callback, userState, new AsyncMethodHandler(ExecuteAsyncMethod), 9, new object[0]);
+			return c_A.c_HA(this, callback, userState, c_P, 9, new object[0]);
 		}
 
 		/// <summary>
@@ -580,7 +580,7 @@ namespace ComponentPro.Net
 		{
 			if (connection == null)
 				throw new ArgumentNullException(nameof(connection));
-			return AsyncMethodRunner.Run((IAsyncClient)this, callback, userState, new AsyncMethodHandler(ExecuteAsyncMethod), 10,
+			return c_A.c_HA(this, callback, userState, c_P, 10,
 				new object[] { connection });
 		}
 
@@ -787,7 +787,7 @@ namespace ComponentPro.Net
         ///   Raises the CommandResponse event.
         /// </summary>
         protected virtual void OnCommandResponse(CommandResponseEventArgs e) {
-            AsyncMethodRunner.RaiseEvent<CommandResponseEventArgs>(it, (IAsyncClient)this, e);
+            c_A.c_B(it, this, e);
         }
 
 #pragma warning restore 1591
@@ -808,7 +808,7 @@ namespace ComponentPro.Net
         /// </summary>
         protected virtual void OnStateChanged(RemoteFileSystemStateChangedEventArgs e)
         {
-            AsyncMethodRunner.RaiseEvent<RemoteFileSystemStateChangedEventArgs>(iu, (IAsyncClient)this, e);
+            c_A.c_B(iu, this, e);
         }
 
 		#region Private Members

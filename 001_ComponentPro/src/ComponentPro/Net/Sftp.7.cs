@@ -18,8 +18,6 @@ namespace ComponentPro.Net
 	/// <summary>
 	/// Represents an SFTP client.
 	/// </summary>
-	[ToolboxItem(true), ToolboxBitmap(typeof(Sftp), "Sftp.bmp")]
-	[Description("Sftp provides secure file system access over an SSH channel.")]
 	public partial class Sftp : FileSystem, IRemoteFileSystem, ITraceSource, ISecureShellClient
 	{
 		#region fields
@@ -491,7 +489,7 @@ namespace ComponentPro.Net
 			if (item == null)
 			{
 				path = GetAbsolutePath(path);
-				item = new SftpFileInfo(this, path, -1, SftpFileType.RegularFile, DateTime.MinValue, DateTime.MinValue);
+				item = new SftpFileInfo(this, path, -1, SftpFileType.Regular, DateTime.MinValue, DateTime.MinValue);
 			}
 			return item;
 		}

@@ -370,6 +370,30 @@ namespace ComponentPro.Net
 		private bool _downloadInReadWriteMode;
 
 		/// <summary>
+		/// Indicates whether to leave out the OPENDIR check that stands in for SSH_FXP_STAT on
+		/// servers that refuse it.
+		/// </summary>
+		internal bool c_Z2W { get; set; }
+
+		/// <summary>
+		/// Indicates whether an upload from the start of a file leaves the remote file untruncated.
+		/// </summary>
+		[DefaultValue(false)]
+		[Description("Indicates whether an upload from the start of a file leaves the remote file untruncated.")]
+		public bool NoTruncateOnUpload { get; set; }
+
+		/// <summary>
+		/// Indicates whether to upload in 4 KB blocks, which every known server accepts.
+		/// </summary>
+		[DefaultValue(false)]
+		[Description("Indicates whether to upload in 4 KB blocks, which every known server accepts.")]
+		public bool UseSmallUploadBlocks { get; set; }
+
+		internal SshOptions c_DZW() { return GetSshOptions(); }
+
+		internal SshOptions GetSecureShellOptions() { return GetSshOptions(); }
+
+		/// <summary>
 		/// Clone this object.
 		/// </summary>
 		/// <returns>cloned object</returns>

@@ -16,4 +16,3 @@ global using SftpPacket = ComponentPro.Net.FxpLowLevelMessage;
 global using SftpCommandBuilder = ComponentPro.Net.MessageBuffer;
 global using c_KZ = LogMessageType;
 global using TraceEventID = LogMessageType;
-global using RemoteFileSystemOperationState = c_XVK;

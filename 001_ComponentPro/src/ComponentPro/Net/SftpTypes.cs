@@ -748,13 +748,6 @@ namespace ComponentPro.Net
 
 namespace ComponentPro.IO
 {
-	public enum RemoteServerOs
-	{
-		Unknown = 0,
-		Windows,
-		Unix,
-	}
-
 	public enum RemoteFileSystemState
 	{
 		None = 0,
@@ -862,4 +855,174 @@ namespace ComponentPro
 			get { return _asyncOp != null ? _asyncOp.UserSuppliedState : null; }
 		}
 	}
+}
+
+namespace ComponentPro.Net
+{
+	/// <summary>
+	/// A stream over an open remote file. Each read or write is one request to the server.
+	/// </summary>
+	internal sealed class SftpInputOutputStream : Stream
+	{
+		private const int BlockSize = 32768;
+		private readonly SftpSession _session;
+		private readonly SftpOpenFlags _flags;
+		private SftpHandle _handle;
+		private long _position;
+
+		public SftpInputOutputStream(SftpSession session, SftpHandle handle, SftpOpenFlags flags)
+		{
+			_session = session;
+			_handle = handle;
+			_flags = flags;
+		}
+
+		/// <summary>
+		/// The server appends by itself (SSH_FXF_APPEND); writes start at the end of the file.
+		/// </summary>
+		public void SwitchToFxpAppendFlag()
+		{
+			_position = Length;
+		}
+
+		public override bool CanRead { get { return (_flags & SftpOpenFlags.Read) != 0; } }
+		public override bool CanWrite { get { return (_flags & SftpOpenFlags.Write) != 0; } }
+		public override bool CanSeek { get { return true; } }
+
+		public override long Length
+		{
+			get { return _session.GetReadInfo(c_Handle, SftpAttributeFlags.Size, true, null).Length; }
+		}
+
+		public override long Position
+		{
+			get { return _position; }
+			set { Seek(value, SeekOrigin.Begin); }
+		}
+
+		private SftpHandle c_Handle
+		{
+			get
+			{
+				if (_handle == null)
+					throw new ObjectDisposedException(GetType().Name);
+				return _handle;
+			}
+		}
+
+		public override int Read(byte[] buffer, int offset, int count)
+		{
+			byte[] data = _session.Read(c_Handle, _position, Math.Min(count, BlockSize), null);
+			if (data == null)
+				return 0;
+			Buffer.BlockCopy(data, 0, buffer, offset, data.Length);
+			_position += data.Length;
+			return data.Length;
+		}
+
+		public override void Write(byte[] buffer, int offset, int count)
+		{
+			while (count > 0)
+			{
+				int n = Math.Min(count, BlockSize);
+				_session.Write(c_Handle, _position, buffer, offset, n, null);
+				_position += n;
+				offset += n;
+				count -= n;
+			}
+		}
+
+		public override long Seek(long offset, SeekOrigin origin)
+		{
+			long position = offset + (origin == SeekOrigin.Current ? _position : origin == SeekOrigin.End ? Length : 0);
+			if (position < 0)
+				throw new IOException(SftpMessages.SeekBeforeBeginning);
+			return _position = position;
+		}
+
+		public override void SetLength(long value)
+		{
+			SftpFileAttributes attributes = new SftpFileAttributes();
+			attributes.Size = value;
+			_session.SetStat(c_Handle, attributes, null);
+		}
+
+		public override void Flush()
+		{
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			SftpHandle handle = _handle;
+			_handle = null;
+			if (handle != null && disposing)
+				_session.Close(handle, true, null);
+			base.Dispose(disposing);
+		}
+	}
+
+	internal enum HashAlgorithmId
+	{
+		Sha1,
+	}
+
+	internal sealed class HashProvider
+	{
+		private readonly HashAlgorithmId _id;
+
+		public HashProvider(HashAlgorithmId id)
+		{
+			_id = id;
+		}
+
+		public HashCalculator CreateHash()
+		{
+			return new HashCalculator(System.Security.Cryptography.SHA1.Create());
+		}
+	}
+
+	internal sealed class HashCalculator
+	{
+		private readonly System.Security.Cryptography.HashAlgorithm _algorithm;
+
+		internal HashCalculator(System.Security.Cryptography.HashAlgorithm algorithm)
+		{
+			_algorithm = algorithm;
+		}
+
+		public void Update(byte[] buffer, int offset, int count)
+		{
+			_algorithm.TransformBlock(buffer, offset, count, null, 0);
+		}
+
+		public byte[] Finish()
+		{
+			_algorithm.TransformFinalBlock(new byte[0], 0, 0);
+			return _algorithm.Hash;
+		}
+	}
+}
+
+/// <summary>
+/// Component-wide helpers: c_FB gives the version shown in the connect trace line. The first
+/// commit calls c_DC when a component initializes but holds no body for it.
+/// </summary>
+internal static class c_AB
+{
+	internal static void c_DC()
+	{
+	}
+
+	internal static string c_FB(System.Type type)
+	{
+		return type.Assembly.GetName().Version.ToString();
+	}
+}
+
+/// <summary>
+/// Text encodings: c_F7 is the default for names and text sent to the server.
+/// </summary>
+internal static class c_Q6
+{
+	internal static readonly System.Text.Encoding c_F7 = new System.Text.UTF8Encoding(false);
 }

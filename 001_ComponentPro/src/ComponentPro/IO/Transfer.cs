@@ -304,8 +304,8 @@ namespace ComponentPro.IO
         /// </summary>
         internal static bool c_TNM(string path, char[] separators)
         {
-            return path.Length > 0 && IsDirectorySeparator(path[0], separators)
-                || path.Length > 1 && path[1] == ':' && char.IsLetter(path[0]);
+            return path != null && (path.Length > 0 && IsDirectorySeparator(path[0], separators)
+                || path.Length > 1 && path[1] == ':' && char.IsLetter(path[0]));
         }
 
         public static void ValidatePathCanBeEmpty(string path, string paramName, char[] invalidChars)

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using ComponentPro;
+using ComponentPro.IO;
+using ComponentPro.Net;
+using Xunit;
+
+/// <summary>
+/// Sftp against the test OpenSSH server (tests/sshd.sh). Each test works in its own folder under
+/// the test user's home, made here as root and handed to that user.
+/// </summary>
+public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
+{
+	private const string Home = "/home/" + SshServerFixture.User;
+	private readonly string _name = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+	private readonly string _local = Path.Combine(Path.GetTempPath(), "sftptests-" + Guid.NewGuid().ToString("N"));
+	private readonly Sftp _client = new Sftp();
+
+	public SftpTests(SshServerFixture server)
+	{
+		Directory.CreateDirectory(_local);
+		Directory.CreateDirectory(RemoteDir);
+		_client.Connect("127.0.0.1", 22);
+		_client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
+	}
+
+	private string RemoteDir { get { return Home + "/" + _name; } }
+
+	/// <summary>
+	/// Writes files (relative paths) into the remote folder, as the test user's own.
+	/// </summary>
+	private byte[] Put(params string[] paths)
+	{
+		byte[] data = null;
+		foreach (string path in paths)
+		{
+			string full = Path.Combine(RemoteDir, path);
+			Directory.CreateDirectory(Path.GetDirectoryName(full));
+			data = new byte[100000 + path.Length * 7919];
+			new Random(path.GetHashCode()).NextBytes(data);
+			File.WriteAllBytes(full, data);
+		}
+		Process.Start(new ProcessStartInfo("chown", "-R " + SshServerFixture.User + " " + RemoteDir) { UseShellExecute = false }).WaitForExit();
+		return data;
+	}
+
+	public void Dispose()
+	{
+		_client.Dispose();
+		Directory.Delete(_local, true);
+		Directory.Delete(RemoteDir, true);
+	}
+
+	[Fact]
+	public void ConnectsAuthenticatesAndChangesDirectory()
+	{
+		List<RemoteFileSystemState> states = new List<RemoteFileSystemState>();
+		using (Sftp client = new Sftp())
+		{
+			client.StateChanged += delegate(object sender, RemoteFileSystemStateChangedEventArgs e) { states.Add(e.NewState); };
+			client.Connect("127.0.0.1", 22);
+			client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
+			Assert.Equal(Home, client.GetCurrentDirectory());
+			client.SetCurrentDirectory(_name);
+			Assert.Equal(RemoteDir, client.GetCurrentDirectory());
+			client.Disconnect();
+		}
+		Assert.Equal(new[] { RemoteFileSystemState.Connecting, RemoteFileSystemState.Connected, RemoteFileSystemState.Ready, RemoteFileSystemState.Disconnected }, states.Take(4).ToArray());
+	}
+
+	[Fact]
+	public void ListsADirectoryWithACondition()
+	{
+		Put("a.zip", "b.zip", "c.txt", "sub/d.zip");
+		List<string> received = new List<string>();
+		_client.ListItemReceived += delegate(object sender, SftpListItemReceivedEventArgs e) { received.Add(e.File.Name); };
+		FileInfoCollection items = _client.ListDirectory(_name, SearchCondition.Create("*.zip"));
+		Assert.Equal(new[] { "a.zip", "b.zip" }, items.Cast<SftpFileInfo>().Select(i => i.Name).OrderBy(n => n));
+		Assert.Equal(RemoteDir + "/a.zip", items.Cast<SftpFileInfo>().Single(i => i.Name == "a.zip").FullName);
+		Assert.Equal(new[] { "a.zip", "b.zip" }, received.OrderBy(n => n));
+	}
+
+	[Fact]
+	public void DownloadsAndUploadsFilesByteForByte()
+	{
+		byte[] data = Put("data.bin");
+		string local = Path.Combine(_local, "data.bin");
+		Assert.Equal(data.Length, _client.DownloadFile(_name + "/data.bin", local));
+		Assert.Equal(data, File.ReadAllBytes(local));
+		Assert.Equal(data.Length, _client.UploadFile(local, _name + "/copy.bin"));
+		Assert.Equal(data, File.ReadAllBytes(RemoteDir + "/copy.bin"));
+		Assert.Equal(data.Length, _client.DownloadFileAsync(_name + "/copy.bin", local + ".2", null).Result);
+		Assert.Equal(data, File.ReadAllBytes(local + ".2"));
+		Assert.Equal(data.Length, _client.UploadFileAsync(local, _name + "/copy2.bin", null).Result);
+		Assert.Equal(data, File.ReadAllBytes(RemoteDir + "/copy2.bin"));
+	}
+
+	[Fact]
+	public void CreatesRenamesAndDeletes()
+	{
+		Put("old.txt");
+		_client.CreateDirectoryAsync(_name + "/made").Wait();
+		Assert.True(Directory.Exists(RemoteDir + "/made"));
+		_client.Rename(_name + "/old.txt", _name + "/made/new.txt");
+		Assert.False(File.Exists(RemoteDir + "/old.txt"));
+		Assert.True(File.Exists(RemoteDir + "/made/new.txt"));
+		_client.DeleteFile(_name + "/made/new.txt");
+		Assert.False(File.Exists(RemoteDir + "/made/new.txt"));
+		_client.DeleteDirectory(_name + "/made");
+		Assert.False(Directory.Exists(RemoteDir + "/made"));
+	}
+
+	[Fact]
+	public void GivesItemInfo()
+	{
+		byte[] data = Put("sub/info.bin");
+		FileInfoBase file = _client.GetItemInfo(_name + "/sub/info.bin");
+		Assert.True(file.IsFile);
+		Assert.Equal(data.Length, file.Length);
+		Assert.Equal(File.GetLastWriteTime(RemoteDir + "/sub/info.bin"), file.LastWriteTime, TimeSpan.FromSeconds(1));
+		Assert.True(_client.GetItemInfo(_name + "/sub").IsDirectory);
+		Assert.Equal(data.Length, _client.GetFileLength(_name + "/sub/info.bin"));
+		Assert.True(_client.FileExists(_name + "/sub/info.bin"));
+		Assert.False(_client.FileExists(_name + "/sub"));
+		Assert.True(_client.DirectoryExists(_name + "/sub"));
+		Assert.False(_client.DirectoryExists(_name + "/none"));
+	}
+
+	[Fact]
+	public void DownloadsADirectoryTree()
+	{
+		Put("tree/a.txt", "tree/x/b.txt", "tree/x/y/c.txt");
+		FileSystemTransferStatistics statistics = _client.DownloadAsync(_name + "/tree", _local,
+			new TransferOptions(true, true, OptionValue.Auto, null, FileOverwriteMode.Overwrite, SymlinksResolveAction.Skip)).Result;
+		Assert.Equal(3, statistics.FilesProcessed);
+		foreach (string path in new[] { "a.txt", "x/b.txt", "x/y/c.txt" })
+			Assert.Equal(File.ReadAllBytes(RemoteDir + "/tree/" + path), File.ReadAllBytes(Path.Combine(_local, "tree", path)));
+	}
+
+	[Fact]
+	public void MissingRemoteFileIsStatusTwo()
+	{
+		SftpException download = Assert.Throws<SftpException>(() => _client.DownloadFile(_name + "/missing.zip", Path.Combine(_local, "m.zip")));
+		Assert.Equal(SftpExceptionStatus.ProtocolError, download.Status);
+		Assert.Equal(2, download.Code);
+		Assert.Equal("2", download.ProtocolCode);
+		SftpException length = Assert.Throws<SftpException>(() => _client.GetFileLength(_name + "/missing.zip"));
+		Assert.Equal(2, length.Code);
+		SftpException cd = Assert.Throws<SftpException>(() => _client.SetCurrentDirectory(_name + "/missing"));
+		Assert.Equal(2, cd.Code);
+		Assert.Equal(Home, _client.GetCurrentDirectory());
+	}
+
+	[Fact]
+	public void WrongPasswordIsRefused()
+	{
+		using (Sftp client = new Sftp())
+		{
+			client.Connect("127.0.0.1", 22);
+			SftpException e = Assert.Throws<SftpException>(() => client.Authenticate(SshServerFixture.User, "wrong"));
+			Assert.IsType<SecureShellException>(e.InnerException);
+			Assert.False(client.IsAuthenticated);
+		}
+	}
+
+	[Fact]
+	public void DownloadToAMissingFolderFailsAndLeavesTheSessionUsable()
+	{
+		Put("f.bin");
+		Assert.Throws<DirectoryNotFoundException>(() => _client.DownloadFile(_name + "/f.bin", Path.Combine(_local, "none", "f.bin")));
+		Assert.True(_client.FileExists(_name + "/f.bin"));
+	}
+
+	[Fact]
+	public void UploadOverAnExistingFileFollowsTheOverwriteMode()
+	{
+		File.WriteAllText(Path.Combine(_local, "f.txt"), "new text");
+		Put("f.txt");
+		byte[] old = File.ReadAllBytes(RemoteDir + "/f.txt");
+		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.Skip));
+		Assert.Equal(old, File.ReadAllBytes(RemoteDir + "/f.txt"));
+		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.OverwriteFilesWithDifferentSizes));
+		Assert.Equal("new text", File.ReadAllText(RemoteDir + "/f.txt"));
+		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.Rename));
+		Assert.Equal(2, Directory.GetFiles(RemoteDir).Length);
+		Put("f.txt");
+		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.Overwrite));
+		Assert.Equal("new text", File.ReadAllText(RemoteDir + "/f.txt"));
+	}
+}

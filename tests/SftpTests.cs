@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using ComponentPro;
 using ComponentPro.IO;
 using ComponentPro.Net;
@@ -84,7 +85,7 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	}
 
 	[Fact]
-	public void DownloadsAndUploadsFilesByteForByte()
+	public async Task DownloadsAndUploadsFilesByteForByte()
 	{
 		byte[] data = Put("data.bin");
 		string local = Path.Combine(_local, "data.bin");
@@ -92,17 +93,17 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 		Assert.Equal(data, File.ReadAllBytes(local));
 		Assert.Equal(data.Length, _client.UploadFile(local, _name + "/copy.bin"));
 		Assert.Equal(data, File.ReadAllBytes(RemoteDir + "/copy.bin"));
-		Assert.Equal(data.Length, _client.DownloadFileAsync(_name + "/copy.bin", local + ".2", null).Result);
+		Assert.Equal(data.Length, await _client.DownloadFileAsync(_name + "/copy.bin", local + ".2", null));
 		Assert.Equal(data, File.ReadAllBytes(local + ".2"));
-		Assert.Equal(data.Length, _client.UploadFileAsync(local, _name + "/copy2.bin", null).Result);
+		Assert.Equal(data.Length, await _client.UploadFileAsync(local, _name + "/copy2.bin", null));
 		Assert.Equal(data, File.ReadAllBytes(RemoteDir + "/copy2.bin"));
 	}
 
 	[Fact]
-	public void CreatesRenamesAndDeletes()
+	public async Task CreatesRenamesAndDeletes()
 	{
 		Put("old.txt");
-		_client.CreateDirectoryAsync(_name + "/made").Wait();
+		await _client.CreateDirectoryAsync(_name + "/made");
 		Assert.True(Directory.Exists(RemoteDir + "/made"));
 		_client.Rename(_name + "/old.txt", _name + "/made/new.txt");
 		Assert.False(File.Exists(RemoteDir + "/old.txt"));
@@ -130,11 +131,11 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	}
 
 	[Fact]
-	public void DownloadsADirectoryTree()
+	public async Task DownloadsADirectoryTree()
 	{
 		Put("tree/a.txt", "tree/x/b.txt", "tree/x/y/c.txt");
-		FileSystemTransferStatistics statistics = _client.DownloadAsync(_name + "/tree", _local,
-			new TransferOptions(true, true, OptionValue.Auto, null, FileOverwriteMode.Overwrite, SymlinksResolveAction.Skip)).Result;
+		FileSystemTransferStatistics statistics = await _client.DownloadAsync(_name + "/tree", _local,
+			new TransferOptions(true, true, OptionValue.Auto, null, FileOverwriteMode.Overwrite, SymlinksResolveAction.Skip));
 		Assert.Equal(3, statistics.FilesProcessed);
 		foreach (string path in new[] { "a.txt", "x/b.txt", "x/y/c.txt" })
 			Assert.Equal(File.ReadAllBytes(RemoteDir + "/tree/" + path), File.ReadAllBytes(Path.Combine(_local, "tree", path)));
@@ -186,6 +187,13 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 		Assert.Equal("new text", File.ReadAllText(RemoteDir + "/f.txt"));
 		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.Rename));
 		Assert.Equal(2, Directory.GetFiles(RemoteDir).Length);
+		Put("f.txt");
+		File.SetLastWriteTime(RemoteDir + "/f.txt", DateTime.Now.AddDays(1));
+		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.OverwriteOlderFiles));
+		Assert.Equal(old, File.ReadAllBytes(RemoteDir + "/f.txt"));
+		File.SetLastWriteTime(RemoteDir + "/f.txt", new DateTime(2000, 1, 1));
+		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.OverwriteOlderFiles));
+		Assert.Equal("new text", File.ReadAllText(RemoteDir + "/f.txt"));
 		Put("f.txt");
 		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.Overwrite));
 		Assert.Equal("new text", File.ReadAllText(RemoteDir + "/f.txt"));

@@ -64,7 +64,7 @@ namespace ComponentPro.Net {
 		public override string ToString() {
 			return String.Format(
 				System.Globalization.CultureInfo.InvariantCulture,
-				"SSH_FXP_VERSION v{0} - {1} extension{2})",
+				"SSH_FXP_VERSION v{0} - {1} extension{2}",
 				version, extensions.Count, extensions.Count != 1 ? "s" : "");
 		}
 

@@ -11,6 +11,8 @@ using Brirero.Parcel.PelsaTro.COM;
 
 namespace Brirero.Parcel.PelsaTro
 {
+    using ProxyType = ComponentPro.Net.ProxyType; // not the global ProxyType of InternalTypes.cs
+
     [Guid("55D656BC-2519-4500-A4F9-F580EEDC7869"), ClassInterface(ClassInterfaceType.None), ProgId("PelsaTro.DownloadManifests"), ComVisible(true)]
     public class DownloadManifests : ExtensionLibBase, IDHLDownloadManifests, IExtensionLib
     {
@@ -391,8 +393,9 @@ namespace Brirero.Parcel.PelsaTro
             //Do the file transfers
 
             //Check to see if there's anything to download
-            string serverRoot = client.GetCurrentDirectory();
-            _TransLog.InfoFormat("Default Remote Path: {0}", serverRoot);
+            // RemoteDirectory, when given, replaces the account's default folder.
+            string serverRoot = string.IsNullOrEmpty(_RemoteDirectory) ? client.GetCurrentDirectory() : _RemoteDirectory;
+            _TransLog.InfoFormat("Remote Path: {0}", serverRoot);
 
             FileInfoCollection filesToDownload;
             // The setter rejects empty values, so this branch depends on the constructor default
@@ -440,7 +443,7 @@ namespace Brirero.Parcel.PelsaTro
                         {
                             fileServerPath = dirServerPathSeparator + "/" + fileInfo.Name;
                         }
-                        fileLocal = _LocalDirectory + "\\" + fileInfo.Name;
+                        fileLocal = _LocalDirectory + Path.DirectorySeparatorChar + fileInfo.Name;
                         // A remote file name is joined straight onto the local folder. This check
                         // keeps a name containing ".." or a rooted path from writing outside the
                         // folder. A rejected name is handled like any other download failure in
@@ -510,6 +513,7 @@ namespace Brirero.Parcel.PelsaTro
                             }
 
                             client.Dispose();
+                            SetErrorsAndAlerts(errList, alertList);
                             return nSuccessfulTransfers;
                         }
 
@@ -549,6 +553,7 @@ namespace Brirero.Parcel.PelsaTro
                             }
 
                             client.Dispose();
+                            SetErrorsAndAlerts(errList, alertList);
                             return nSuccessfulTransfers;
                         }
 
@@ -580,6 +585,7 @@ namespace Brirero.Parcel.PelsaTro
             //Disconnect SFTP connection
             client.Disconnect();
             client.Dispose();
+            SetErrorsAndAlerts(errList, alertList);
             return nSuccessfulTransfers;
         }
 

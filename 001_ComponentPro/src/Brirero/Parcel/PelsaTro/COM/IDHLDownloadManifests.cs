@@ -168,13 +168,13 @@ namespace Brirero.Parcel.PelsaTro.COM
 
         string
             /// <summary>
-            /// List of Success Downloaded Files. Delimited by linebreaks.
+            /// List of Success Downloaded Files. Delimited by "|".
             /// </summary>
             DownloadedFileList { get; }
 
         string
             /// <summary>
-            /// List of Error Downloaded Files. Delimited by linebreaks.
+            /// List of Error Downloaded Files. Delimited by "|".
             /// </summary>
             ErrorFileList { get; }
 

@@ -20,11 +20,6 @@ namespace Brirero.Parcel.UPSLib.LicenseWebReference
 	{
 		public UPSSecurity UPSSecurityValue { get; set; }
 
-		public LicenseService()
-		{
-			Url = "https://onlinetools.ups.com/webservices/License";
-		}
-
 		[SoapHeader("UPSSecurityValue")]
 		[SoapDocumentMethod("http://onlinetools.ups.com/webservices/LicenseBinding/v1.0", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Bare)]
 		[return: XmlElement("AccessLicenseAgreementResponse", Namespace = Ns.License)]

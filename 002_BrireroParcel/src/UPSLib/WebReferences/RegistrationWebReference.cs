@@ -20,11 +20,6 @@ namespace Brirero.Parcel.UPSLib.RegistrationWebReference
 	{
 		public UPSSecurity UPSSecurityValue { get; set; }
 
-		public RegisterMgrAcctService()
-		{
-			Url = "https://onlinetools.ups.com/webservices/Registration";
-		}
-
 		[SoapHeader("UPSSecurityValue")]
 		[SoapDocumentMethod("http://onlinetools.ups.com/webservices/RegistrationBinding/v1.0", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Bare)]
 		[return: XmlElement("RegisterResponse", Namespace = Ns.Registration)]
@@ -83,7 +78,6 @@ namespace Brirero.Parcel.UPSLib.RegistrationWebReference
 		public CodeDescriptionType ResponseStatus { get; set; }
 		[XmlElement("Alert")]
 		public CodeDescriptionType[] Alert { get; set; }
-		public TransactionReferenceType TransactionReference { get; set; }
 	}
 
 	[XmlType(Namespace = Ns.Common)]

@@ -18,27 +18,19 @@ namespace UpsServer
 	public static partial class Server
 	{
 		private static readonly XNamespace FreightNs = "http://www.ups.com/XMLSchema/XOLTWS/FreightRate/v1.0";
-		private static readonly XNamespace FreightCommonNs = "http://www.ups.com/XMLSchema/XOLTWS/Common/v1.0";
-		private static readonly XNamespace FreightErrorNs = "http://www.ups.com/XMLSchema/XOLTWS/Error/v1.1";
 
 		private static void FreightRate(HttpListenerContext context)
 		{
 			XElement request = ReadSoap(context);
 			if (request.Text("Username") == "" || request.Text("Password") == "" || request.Text("AccessLicenseNumber") == "")
 			{
-				ReplyFault(context, "An exception has been raised as a result of client data.",
-					new XElement(FreightErrorNs + "Errors", new XAttribute(XNamespace.Xmlns + "err", FreightErrorNs),
-						new XElement(FreightErrorNs + "ErrorDetail",
-							new XElement(FreightErrorNs + "Severity", "Authentication"),
-							new XElement(FreightErrorNs + "PrimaryErrorCode",
-								new XElement(FreightErrorNs + "Code", "250002"),
-								new XElement(FreightErrorNs + "Description", "Invalid Authentication Information.")))));
+				ReplyFault(context, "250002", "Invalid Authentication Information.", "/UPSSecurity", "");
 				return;
 			}
 
 			var answer = new XElement(FreightNs + "FreightRateResponse",
-				new XElement(FreightCommonNs + "Response",
-					new XElement(FreightCommonNs + "ResponseStatus", new XElement(FreightCommonNs + "Code", "1"), new XElement(FreightCommonNs + "Description", "Success"))));
+				new XElement(CommonNs + "Response",
+					new XElement(CommonNs + "ResponseStatus", new XElement(CommonNs + "Code", "1"), new XElement(CommonNs + "Description", "Success"))));
 			decimal gross = 0;
 			int number = 0;
 			foreach (XElement commodity in request.Descendants().Where(e => e.Name.LocalName == "Commodity"))
@@ -48,8 +40,8 @@ namespace UpsServer
 					& decimal.TryParse(commodity.Text("FreightClass"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal freightClass);
 				if (!rated || weight <= 0 || freightClass <= 0)
 				{
-					answer.Element(FreightCommonNs + "Response").Add(new XElement(FreightCommonNs + "Alert",
-						new XElement(FreightCommonNs + "Code", "9360001"), new XElement(FreightCommonNs + "Description", "Commodity " + number + " cannot be rated.")));
+					answer.Element(CommonNs + "Response").Add(new XElement(CommonNs + "Alert",
+						new XElement(CommonNs + "Code", "9360001"), new XElement(CommonNs + "Description", "Commodity " + number + " cannot be rated.")));
 					ReplySoap(context, answer);
 					return;
 				}

@@ -27,7 +27,7 @@ namespace UpsServer
 
 		private sealed class Grant
 		{
-			public string ClientId, RedirectUri, State, Token;
+			public string RedirectUri, State, Token;
 			public long IssuedAt;
 			public int Count;
 		}
@@ -50,7 +50,7 @@ namespace UpsServer
 			{
 				string session = NewKey();
 				lock (SignIns)
-					SignIns[session] = new Grant { ClientId = query["client_id"], RedirectUri = query["redirect_uri"], State = query["state"] ?? "" };
+					SignIns[session] = new Grant { RedirectUri = query["redirect_uri"], State = query["state"] ?? "" };
 				Redirect(context, context.Request.Url.GetLeftPart(UriPartial.Authority) + "/security/v1/oauth/signin?session=" + session);
 			}
 		}
@@ -118,9 +118,7 @@ namespace UpsServer
 			long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 			long refreshLeft = RefreshTokenSeconds - (now - grant.IssuedAt) / 1000;
 			Reply(context, 200, "application/json", Json(
-				"token_type", "Bearer",
 				"issued_at", now.ToString(),
-				"client_id", grant.ClientId,
 				"access_token", NewKey() + NewKey(),
 				"expires_in", AccessTokenSeconds.ToString(),
 				"status", "approved",

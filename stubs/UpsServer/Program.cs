@@ -16,6 +16,8 @@ namespace UpsServer
 	public static partial class Server
 	{
 		private static readonly XNamespace SoapEnv = "http://schemas.xmlsoap.org/soap/envelope/";
+		private static readonly XNamespace CommonNs = "http://www.ups.com/XMLSchema/XOLTWS/Common/v1.0";
+		private static readonly XNamespace ErrorNs = "http://www.ups.com/XMLSchema/XOLTWS/Error/v1.1";
 
 		// Path (as the plug-ins' test URLs end) to the operation that answers it.
 		private static readonly Dictionary<string, Action<HttpListenerContext>> Routes = new Dictionary<string, Action<HttpListenerContext>>(StringComparer.OrdinalIgnoreCase)
@@ -97,21 +99,25 @@ namespace UpsServer
 		}
 
 		/// <summary>Answers a SOAP envelope with this body element.</summary>
-		internal static void ReplySoap(HttpListenerContext context, XElement body)
+		internal static void ReplySoap(HttpListenerContext context, XElement body, int status = 200)
 		{
 			var envelope = new XElement(SoapEnv + "Envelope", new XAttribute(XNamespace.Xmlns + "soapenv", SoapEnv), new XElement(SoapEnv + "Body", body));
-			Reply(context, 200, "text/xml; charset=utf-8", envelope.ToString(SaveOptions.DisableFormatting));
+			Reply(context, status, "text/xml; charset=utf-8", envelope.ToString(SaveOptions.DisableFormatting));
 		}
 
-		/// <summary>Answers a SOAP fault (HTTP 500) whose detail holds the given element.</summary>
-		internal static void ReplyFault(HttpListenerContext context, string faultString, XElement detail)
+		/// <summary>Answers a SOAP fault (HTTP 500) whose detail is a UPS error: one hard error with its code,
+		/// description and the location (element and value) it concerns.</summary>
+		internal static void ReplyFault(HttpListenerContext context, string code, string description, string xpath, string value)
 		{
-			var fault = new XElement(SoapEnv + "Fault",
+			ReplySoap(context, new XElement(SoapEnv + "Fault",
 				new XElement("faultcode", "soapenv:Client"),
-				new XElement("faultstring", faultString),
-				new XElement("detail", detail));
-			var envelope = new XElement(SoapEnv + "Envelope", new XAttribute(XNamespace.Xmlns + "soapenv", SoapEnv), new XElement(SoapEnv + "Body", fault));
-			Reply(context, 500, "text/xml; charset=utf-8", envelope.ToString(SaveOptions.DisableFormatting));
+				new XElement("faultstring", "An exception has been raised as a result of client data."),
+				new XElement("detail",
+					new XElement(ErrorNs + "Errors", new XAttribute(XNamespace.Xmlns + "err", ErrorNs),
+						new XElement(ErrorNs + "ErrorDetail",
+							new XElement(ErrorNs + "Severity", "Hard"),
+							new XElement(ErrorNs + "PrimaryErrorCode", new XElement(ErrorNs + "Code", code), new XElement(ErrorNs + "Description", description)),
+							new XElement(ErrorNs + "Location", new XElement(ErrorNs + "XPathOfElement", xpath), new XElement(ErrorNs + "OriginalValue", value)))))), 500);
 		}
 
 		internal static void Reply(HttpListenerContext context, int status, string contentType, string text)

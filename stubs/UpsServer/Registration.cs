@@ -7,7 +7,7 @@
 // - ProcessManageAccount answers for the account registered under the UsernameToken's user name; none is a fault (250004).
 // - Account status, from the shipper account number: a number ending in "9" is "020" (suspended); any other is "010"
 //   (linked) on ProcessRegister and "040" (active) on ProcessManageAccount.
-// - The answer echoes the CustomerContext, and its Disclaimer names the user, the account number and name, the customer
+// - The answer's Disclaimer names the user, the account number and name, the customer
 //   and company names, and where notices go (the e-mail address, or none when NotificationCode is "00").
 using System.Collections.Concurrent;
 using System.Linq;
@@ -19,7 +19,6 @@ namespace UpsServer
 	public static partial class Server
 	{
 		private static readonly XNamespace RegistrationNs = "http://www.ups.com/XMLSchema/XOLTWS/Registration/v1.0";
-		private static readonly XNamespace CommonNs = "http://www.ups.com/XMLSchema/XOLTWS/Common/v1.0";
 		private static readonly ConcurrentDictionary<string, XElement> Accounts = new ConcurrentDictionary<string, XElement>();
 
 		private static void Registration(HttpListenerContext context)
@@ -29,8 +28,7 @@ namespace UpsServer
 			string user = token.Text("Username");
 			if (user.Length == 0 || token.Text("Password").Length == 0)
 			{
-				ReplyFault(context, "An exception has been raised as a result of client data.",
-					UpsError("250002", "Invalid Authentication Information: user name and password are required.", "/UPSSecurity/UsernameToken", user));
+				ReplyFault(context, "250002", "Invalid Authentication Information: user name and password are required.", "/UPSSecurity/UsernameToken", user);
 				return;
 			}
 
@@ -41,8 +39,7 @@ namespace UpsServer
 				string missing = new[] { "Username", "Password", "AccountNumber" }.FirstOrDefault(name => request.Text(name).Length == 0);
 				if (missing != null)
 				{
-					ReplyFault(context, "An exception has been raised as a result of client data.",
-						UpsError("250001", "Missing required element: " + missing + ".", "/RegisterRequest//" + missing, ""));
+					ReplyFault(context, "250001", "Missing required element: " + missing + ".", "/RegisterRequest//" + missing, "");
 					return;
 				}
 				user = request.Text("Username");
@@ -50,8 +47,7 @@ namespace UpsServer
 			}
 			else if (!Accounts.TryGetValue(user, out request))
 			{
-				ReplyFault(context, "An exception has been raised as a result of client data.",
-					UpsError("250004", "No account is registered for user " + user + ".", "/UPSSecurity/UsernameToken/Username", user));
+				ReplyFault(context, "250004", "No account is registered for user " + user + ".", "/UPSSecurity/UsernameToken/Username", user);
 				return;
 			}
 
@@ -66,8 +62,7 @@ namespace UpsServer
 			ReplySoap(context, new XElement(RegistrationNs + (register ? "RegisterResponse" : "ManageAccountResponse"),
 				new XAttribute(XNamespace.Xmlns + "reg", RegistrationNs), new XAttribute(XNamespace.Xmlns + "common", CommonNs),
 				new XElement(CommonNs + "Response",
-					new XElement(CommonNs + "ResponseStatus", new XElement(CommonNs + "Code", "1"), new XElement(CommonNs + "Description", "Success")),
-					new XElement(CommonNs + "TransactionReference", new XElement(CommonNs + "CustomerContext", envelope.Text("CustomerContext")))),
+					new XElement(CommonNs + "ResponseStatus", new XElement(CommonNs + "Code", "1"), new XElement(CommonNs + "Description", "Success"))),
 				new XElement(RegistrationNs + "ShipperAccountStatus", new XElement(RegistrationNs + "Code", status[0]), new XElement(RegistrationNs + "Description", status[1])),
 				new XElement(RegistrationNs + "Disclaimer", disclaimer)));
 		}

@@ -15,8 +15,6 @@ namespace UpsServer
 	public static partial class Server
 	{
 		private static readonly XNamespace Trk = "http://www.ups.com/XMLSchema/XOLTWS/Track/v2.0";
-		private static readonly XNamespace Common = "http://www.ups.com/XMLSchema/XOLTWS/Common/v1.0";
-		private static readonly XNamespace Err = "http://www.ups.com/XMLSchema/XOLTWS/Error/v1.1";
 
 		private static void Track(HttpListenerContext context)
 		{
@@ -27,18 +25,12 @@ namespace UpsServer
 				SameNumber(s.Attribute("Id"), number) || s.Elements("Package").Any(p => SameNumber(p.Attribute("TrackingNumber"), number)));
 			if (shipment == null)
 			{
-				ReplyFault(context, "An exception has been raised as a result of client data.",
-					new XElement(Err + "Errors", new XAttribute(XNamespace.Xmlns + "err", Err),
-						new XElement(Err + "ErrorDetail",
-							new XElement(Err + "Severity", "Hard"),
-							new XElement(Err + "PrimaryErrorCode", new XElement(Err + "Code", "151044"), new XElement(Err + "Description", "No tracking information available")),
-							new XElement(Err + "Location", new XElement(Err + "XPathOfElement", "/TrackRequest/InquiryNumber"), new XElement(Err + "OriginalValue", number)))));
+				ReplyFault(context, "151044", "No tracking information available", "/TrackRequest/InquiryNumber", number);
 				return;
 			}
 			ReplySoap(context, new XElement(Trk + "TrackResponse",
-				new XElement(Common + "Response",
-					new XElement(Common + "ResponseStatus", new XElement(Common + "Code", "1"), new XElement(Common + "Description", "Success")),
-					new XElement(Common + "TransactionReference", new XElement(Common + "CustomerContext", request.Text("CustomerContext")))),
+				new XElement(CommonNs + "Response",
+					new XElement(CommonNs + "ResponseStatus", new XElement(CommonNs + "Code", "1"), new XElement(CommonNs + "Description", "Success"))),
 				new XElement(Trk + "Shipment",
 					new XElement(Trk + "InquiryNumber", new XElement(Trk + "Code", "01"), new XElement(Trk + "Description", "ShipmentIdentificationNumber"), new XElement(Trk + "Value", (string)shipment.Attribute("Id"))),
 					new XElement(Trk + "ShipperNumber", (string)shipment.Attribute("ShipperNumber")),

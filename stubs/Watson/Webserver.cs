@@ -283,13 +283,8 @@ namespace WatsonWebserver.Core
 		}
 	}
 
-	public interface ISerializationHelper
-	{
-		string SerializeJson(object obj, bool pretty);
-	}
-
 	/// <summary>JSON through System.Text.Json; an object it cannot write (an exception, say) is written as its text.</summary>
-	internal class SerializationHelper : ISerializationHelper
+	public class SerializationHelper
 	{
 		public string SerializeJson(object obj, bool pretty)
 		{
@@ -316,7 +311,7 @@ namespace WatsonWebserver.Core
 		public WebserverSettings Settings { get; }
 		public WebserverRoutes Routes { get; } = new WebserverRoutes();
 		public WebserverEvents Events { get; } = new WebserverEvents();
-		public ISerializationHelper Serializer { get; } = new SerializationHelper();
+		public SerializationHelper Serializer { get; } = new SerializationHelper();
 
 		/// <summary>Serves every request no static route matches.</summary>
 		protected Func<HttpContextBase, Task> DefaultRoute { get; }

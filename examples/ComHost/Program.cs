@@ -68,8 +68,6 @@ internal static class Program
 
 	private static object ConvertText(string text, Type type)
 	{
-		if (type.IsEnum)
-			return Enum.Parse(type, text, true);
 		return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
 	}
 

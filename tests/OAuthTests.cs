@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -85,10 +84,7 @@ public class OAuthTests
 	[Fact]
 	public void AuthorizeErrorJsonIsReported()
 	{
-		var probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
+		int port = UpsServerFixture.FreePort();
 		var ups = new HttpListener();
 		ups.Prefixes.Add("http://127.0.0.1:" + port + "/");
 		ups.Start();

@@ -10,12 +10,19 @@ public sealed class UpsServerFixture : IDisposable
 
 	public UpsServerFixture()
 	{
+		int port = FreePort();
+		listener = UpsServer.Server.Start(port);
+		Environment.SetEnvironmentVariable("UPS_TEST_HOST", "http://127.0.0.1:" + port);
+	}
+
+	/// <summary>A TCP port on 127.0.0.1 that nothing listens on.</summary>
+	internal static int FreePort()
+	{
 		var probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
-		listener = UpsServer.Server.Start(port);
-		Environment.SetEnvironmentVariable("UPS_TEST_HOST", "http://127.0.0.1:" + port);
+		return port;
 	}
 
 	public void Dispose()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text;
 
 namespace ComponentPro.Diagnostics
@@ -81,30 +80,10 @@ namespace ComponentPro.Diagnostics
     }
 
     /// <summary>
-    /// Trace listener that writes each line of the library to a text writer (a file or a stream).
+    /// Trace listener that receives each line of the library; derived listeners send it where they like.
     /// </summary>
-    public class UltimateTextWriterTraceListener : System.Diagnostics.TextWriterTraceListener
+    public abstract class UltimateTextWriterTraceListener : System.Diagnostics.TextWriterTraceListener
     {
-        public UltimateTextWriterTraceListener()
-        {
-        }
-
-        public UltimateTextWriterTraceListener(TextWriter writer) : base(writer)
-        {
-        }
-
-        public UltimateTextWriterTraceListener(string fileName) : base(fileName)
-        {
-        }
-
-        /// <summary>
-        /// Writes one trace line; derived listeners override this to send it elsewhere.
-        /// </summary>
-        public virtual void TraceData(object source, TraceEventType eventType, string category, string message)
-        {
-            WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2} [{3}] {4}", DateTime.Now, eventType,
-                source == null ? "" : source.GetType().Name, category, message));
-            Flush();
-        }
+        public abstract void TraceData(object source, TraceEventType eventType, string category, string message);
     }
 }

@@ -267,8 +267,6 @@ internal class c_XVK : RemoteFileSystemOperationState
 /// </summary>
 internal class c_XXK
 {
-	internal FileSystem c_Source;
-	internal FileSystem c_Destination;
 }
 
 internal class FileServicesStatistics : c_XXK

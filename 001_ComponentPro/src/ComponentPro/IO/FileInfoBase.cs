@@ -104,7 +104,6 @@ namespace ComponentPro.IO
     public enum SymlinksResolveAction
     {
         Skip,
-        Resolve,
     }
 
     public enum SearchAction
@@ -125,7 +124,6 @@ namespace ComponentPro.IO
     {
         Files = 1,
         Directories = 2,
-        All = 3,
     }
 
     /// <summary>

@@ -49,15 +49,6 @@ namespace ComponentPro.IO
             remove { cl -= value; }
         }
 
-        /// <summary>
-        /// Occurs when a transfer loop starts or finishes.
-        /// </summary>
-        public event EventHandler<TransferThreadStateChangedEventArgs> TransferThreadStateChanged
-        {
-            add { cm += value; }
-            remove { cm -= value; }
-        }
-
         protected internal virtual void OnTransferConfirm(TransferConfirmEventArgs e)
         {
             EventHandler<TransferConfirmEventArgs> h = ck;
@@ -379,7 +370,6 @@ namespace ComponentPro.IO
             clone.TraceListenerManager = TraceListenerManager;
             clone.ck = ck;
             clone.cl = cl;
-            clone.cm = cm;
         }
         #endregion
 
@@ -757,8 +747,6 @@ namespace ComponentPro.IO
         {
             FileSystemTransferStatistics statistics = new FileSystemTransferStatistics();
             FileServicesStatistics loop = new FileServicesStatistics();
-            loop.c_Source = source;
-            loop.c_Destination = destination;
             c_XVK sourceState = source.c_AWK(asyncOp);
             c_XVK destinationState = destination.c_AWK(asyncOp);
             source.EnsureFileSystem(destination, null, null);
@@ -766,7 +754,6 @@ namespace ComponentPro.IO
             source.c_AddLoop(1);
             if (destination != source)
                 destination.c_AddLoop(1);
-            c_ThreadState(source, true, asyncOp);
             try
             {
                 if (string.IsNullOrEmpty(destinationPath))
@@ -809,7 +796,6 @@ namespace ComponentPro.IO
                 source.FinishTransfer(loop, statistics, asyncOp);
                 if (destination != source)
                     destination.FinishTransfer(loop, statistics, asyncOp);
-                c_ThreadState(source, false, asyncOp);
             }
             return statistics;
         }
@@ -818,13 +804,6 @@ namespace ComponentPro.IO
             string destinationPath, TransferOptions options, int threads, bool waitForThreads, AsyncOperation asyncOp)
         {
             return ParseOpenDirectorySync(source, sourcePath, includeBaseDirectory, files, destination, destinationPath, options, threads, waitForThreads, asyncOp);
-        }
-
-        private static void c_ThreadState(FileSystem fileSystem, bool started, AsyncOperation asyncOp)
-        {
-            EventHandler<TransferThreadStateChangedEventArgs> h = fileSystem.cm;
-            if (h != null)
-                fileSystem.c_Raise(asyncOp, delegate { h(fileSystem, new TransferThreadStateChangedEventArgs(started)); });
         }
 
         /// <summary>
@@ -1228,48 +1207,6 @@ namespace ComponentPro.IO
             bool includeBaseDirectory = c_K2K(ref sourcePath);
             return c_A.c_HA<FileSystemTransferStatistics>(this, callback, userState, c_P, 0,
                 this, sourcePath, includeBaseDirectory, null, destinationFileSystem, destinationDirectoryPath, options);
-        }
-        #endregion
-
-        #region Entries of the other dispatcher cases
-        /// <summary>
-        /// Deletes a tree or a list of items asynchronously (see Delete).
-        /// </summary>
-        public Task<FileSystemTransferStatistics> DeleteAsync(string baseDirectoryPath, bool includeBaseDirectory, IEnumerable filesToDelete, bool deleteEmptyDirectory,
-            MultiFileOperationOptions options, ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> callback = null, object userState = null)
-        {
-            ValidateDeleteArguments(baseDirectoryPath, filesToDelete, options);
-            return c_A.c_HA<FileSystemTransferStatistics>(this, callback, userState, c_P, (int)AsyncOperationId.MultiFileOperationAsync,
-                baseDirectoryPath, includeBaseDirectory, filesToDelete, deleteEmptyDirectory, options);
-        }
-
-        /// <summary>
-        /// Deletes an empty directory asynchronously.
-        /// </summary>
-        public Task DeleteDirectoryAsync(string path, AsyncCompletedEventHandler callback = null, object userState = null)
-        {
-            ValidatePath(path, "path");
-            return c_A.c_HA(this, callback, userState, c_P, (int)AsyncOperationId.DeleteDirectoryAsync, path);
-        }
-
-        /// <summary>
-        /// Searches a directory for files and/or directories matching the condition, handing each to fileFound
-        /// until it returns Stop; the task's result holds the items found.
-        /// </summary>
-        public Task<FileInfoCollection> SearchFileAsync(string path, bool recursive, SearchConditionFileTypes types, SearchCondition searchCondition, FileFoundDelegate fileFound,
-            ExtendedAsyncCompletedEventHandler<FileInfoCollection> callback = null, object userState = null)
-        {
-            ValidatePathCanBeEmpty(path, "path");
-            return c_A.c_HA<FileInfoCollection>(this, callback, userState, c_P, (int)AsyncOperationId.SearchFileAsync, path, recursive, types, searchCondition, fileFound);
-        }
-
-        /// <summary>
-        /// Sums the lengths of the files under a directory that match the condition.
-        /// </summary>
-        public Task<long> CalculateTotalSizeAsync(string path, bool recursive, SearchCondition searchCondition, ExtendedAsyncCompletedEventHandler<long> callback = null, object userState = null)
-        {
-            ValidatePathCanBeEmpty(path, "path");
-            return c_A.c_HA<long>(this, callback, userState, c_P, (int)AsyncOperationId.CalculateTotalSizeAsync, path, recursive, searchCondition);
         }
         #endregion
 

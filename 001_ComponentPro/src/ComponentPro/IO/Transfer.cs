@@ -44,7 +44,6 @@ namespace ComponentPro.IO
             ProgressFileItem item = new ProgressFileItem(sourceFile, destinationFile, false);
             item.SourceFileSystem = sourceFileSystem ?? (sourceFile != null ? sourceFile.FileSystem : null);
             item.SourcePath = sourcePath ?? (sourceFile != null ? sourceFile.FullName : null);
-            item.SourceStream = sourceStream;
             item.SourceOffset = sourceOffset;
             item.DestinationFileSystem = destinationFileSystem ?? (destinationFile != null ? destinationFile.FileSystem : null);
             item.DestinationPath = destinationPath ?? (destinationFile != null ? destinationFile.FullName : null);
@@ -83,7 +82,6 @@ namespace ComponentPro.IO
         public FileSystem DestinationFileSystem { get; internal set; }
         public string SourcePath { get; internal set; }
         public string DestinationPath { get; internal set; }
-        internal Stream SourceStream { get; set; }
         internal Stream DestinationStream { get; set; }
         public long SourceOffset { get; set; }
         public long DestinationOffset { get; set; }
@@ -134,7 +132,6 @@ namespace ComponentPro.IO
         ItemSkipped,
         Download,
         Upload,
-        DeletingFile,
         FileDeleted,
     }
 
@@ -214,16 +211,10 @@ namespace ComponentPro.IO
     }
 
     /// <summary>
-    /// Data of the TransferThreadStateChanged event: a transfer loop started or finished.
+    /// Data of a transfer loop's start or end (the type of FileSystem's event field cm).
     /// </summary>
     public class TransferThreadStateChangedEventArgs : EventArgs
     {
-        public TransferThreadStateChangedEventArgs(bool started)
-        {
-            Started = started;
-        }
-
-        public bool Started { get; private set; }
     }
 
     /// <summary>

@@ -279,14 +279,13 @@ internal class FileServicesStatistics : c_XXK
 internal struct c_P2K
 {
 	internal readonly string c_Path;
-	internal readonly bool c_Throw;
 	internal readonly AsyncOperation c_M;
 	internal readonly FileSystem c_FS;
 	internal readonly ProgressFileItem c_Item;
 
 	internal c_P2K( string path, bool throwOnError, AsyncOperation asyncOp, FileSystem fileSystem, ProgressFileItem item )
 	{
-		c_Path = path; c_Throw = throwOnError; c_M = asyncOp; c_FS = fileSystem; c_Item = item;
+		c_Path = path; c_M = asyncOp; c_FS = fileSystem; c_Item = item;
 	}
 }
 
@@ -300,13 +299,12 @@ internal struct c_P3K
 	}
 
 	internal readonly string c_Path;
-	internal readonly bool c_Throw;
 	internal readonly AsyncOperation c_M;
 	internal readonly FileSystem c_FS;
 	internal readonly ProgressFileItem c_Item;
 
 	internal c_P3K( string path, bool throwOnError, AsyncOperation asyncOp, FileSystem fileSystem, ProgressFileItem item, c_Q3K options )
 	{
-		c_Path = path; c_Throw = throwOnError; c_M = asyncOp; c_FS = fileSystem; c_Item = item;
+		c_Path = path; c_M = asyncOp; c_FS = fileSystem; c_Item = item;
 	}
 }

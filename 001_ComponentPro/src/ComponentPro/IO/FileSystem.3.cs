@@ -1015,18 +1015,10 @@ namespace ComponentPro.IO
         internal static void c_W3K(c_P2K op)
         {
             op.c_FS.c_ThrowIfCanceled(op.c_Item != null ? op.c_Item.SourceFileInfo : null);
-            try
-            {
-                op.c_FS.DeleteFileSync(op.c_Path, op.c_Item, op.c_M);
-                op.c_FS.c_Trace(TraceEventType.Information, "Deleted '{0}'.", op.c_Path);
-                if (op.c_Item != null)
-                    FileSystemProgressEventArgs.RaiseEvent(new FileSystemProgressEventArgs(op.c_M, TransferState.FileDeleted, op.c_Item));
-            }
-            catch (Exception)
-            {
-                if (op.c_Throw)
-                    throw;
-            }
+            op.c_FS.DeleteFileSync(op.c_Path, op.c_Item, op.c_M);
+            op.c_FS.c_Trace(TraceEventType.Information, "Deleted '{0}'.", op.c_Path);
+            if (op.c_Item != null)
+                FileSystemProgressEventArgs.RaiseEvent(new FileSystemProgressEventArgs(op.c_M, TransferState.FileDeleted, op.c_Item));
         }
 
         /// <summary>
@@ -1034,16 +1026,8 @@ namespace ComponentPro.IO
         /// </summary>
         internal static void c_W3K(c_P3K op)
         {
-            try
-            {
-                if (!op.c_FS.DirectoryExistsSync(op.c_Path, op.c_M))
-                    op.c_FS.CreateDirectorySync(op.c_Path, op.c_Item, op.c_M);
-            }
-            catch (Exception)
-            {
-                if (op.c_Throw)
-                    throw;
-            }
+            if (!op.c_FS.DirectoryExistsSync(op.c_Path, op.c_M))
+                op.c_FS.CreateDirectorySync(op.c_Path, op.c_Item, op.c_M);
         }
         #endregion
 

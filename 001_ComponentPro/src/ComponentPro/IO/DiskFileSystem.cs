@@ -10,7 +10,7 @@ namespace ComponentPro.IO
     /// which starts as the process's.
     /// </summary>
     [System.ComponentModel.ToolboxItem(false)]
-    public class DiskFileSystem : FileSystem
+    public class DiskFileSystem : FileSystem, IDiskCompatibleFileSystem
     {
         private static readonly DiskFileSystem c_default = new DiskFileSystem();
         private static readonly char[] c_separators = Path.DirectorySeparatorChar == Path.AltDirectorySeparatorChar
@@ -261,6 +261,33 @@ namespace ComponentPro.IO
             clone.currentDirectory = currentDirectory;
             return clone;
         }
+
+        #region IDiskCompatibleFileSystem
+        public void SetAttributes(FileInfoBase info, FileAttributes attributes)
+        {
+            SetAttributesSync(info, attributes, null);
+        }
+
+        public void SetAttributes(string file, FileAttributes attributes)
+        {
+            SetAttributesSync(file, attributes, null);
+        }
+
+        public void SetAttributesSync(string file, FileAttributes attributes, AsyncOperation asyncOp)
+        {
+            string full = c_Full(file);
+            if (!File.Exists(full) && !Directory.Exists(full))
+                throw c_NotFound(file);
+            File.SetAttributes(full, attributes);
+        }
+
+        public void SetAttributesSync(FileInfoBase file, FileAttributes attributes, AsyncOperation asyncOp)
+        {
+            if (file == null)
+                throw new ArgumentNullException("file");
+            SetAttributesSync(file.FullName, attributes, asyncOp);
+        }
+        #endregion
     }
 
     /// <summary>

@@ -1194,6 +1194,48 @@ namespace ComponentPro.IO
         }
         #endregion
 
+        #region Entries of the other dispatcher cases
+        /// <summary>
+        /// Deletes a tree or a list of items asynchronously (see Delete).
+        /// </summary>
+        public Task<FileSystemTransferStatistics> DeleteAsync(string baseDirectoryPath, bool includeBaseDirectory, IEnumerable filesToDelete, bool deleteEmptyDirectory,
+            MultiFileOperationOptions options, ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> callback = null, object userState = null)
+        {
+            ValidateDeleteArguments(baseDirectoryPath, filesToDelete, options);
+            return c_A.c_HA<FileSystemTransferStatistics>(this, callback, userState, c_P, (int)AsyncOperationId.MultiFileOperationAsync,
+                baseDirectoryPath, includeBaseDirectory, filesToDelete, deleteEmptyDirectory, options);
+        }
+
+        /// <summary>
+        /// Deletes an empty directory asynchronously.
+        /// </summary>
+        public Task DeleteDirectoryAsync(string path, AsyncCompletedEventHandler callback = null, object userState = null)
+        {
+            ValidatePath(path, "path");
+            return c_A.c_HA(this, callback, userState, c_P, (int)AsyncOperationId.DeleteDirectoryAsync, path);
+        }
+
+        /// <summary>
+        /// Searches a directory for files and/or directories matching the condition, handing each to fileFound
+        /// until it returns Stop; the task's result holds the items found.
+        /// </summary>
+        public Task<FileInfoCollection> SearchFileAsync(string path, bool recursive, SearchConditionFileTypes types, SearchCondition searchCondition, FileFoundDelegate fileFound,
+            ExtendedAsyncCompletedEventHandler<FileInfoCollection> callback = null, object userState = null)
+        {
+            ValidatePathCanBeEmpty(path, "path");
+            return c_A.c_HA<FileInfoCollection>(this, callback, userState, c_P, (int)AsyncOperationId.SearchFileAsync, path, recursive, types, searchCondition, fileFound);
+        }
+
+        /// <summary>
+        /// Sums the lengths of the files under a directory that match the condition.
+        /// </summary>
+        public Task<long> CalculateTotalSizeAsync(string path, bool recursive, SearchCondition searchCondition, ExtendedAsyncCompletedEventHandler<long> callback = null, object userState = null)
+        {
+            ValidatePathCanBeEmpty(path, "path");
+            return c_A.c_HA<long>(this, callback, userState, c_P, (int)AsyncOperationId.CalculateTotalSizeAsync, path, recursive, searchCondition);
+        }
+        #endregion
+
         #region Checksums
         /// <summary>
         /// Hash of length bytes (-1: to the end) of a stream from its current position, in lower-case hex.

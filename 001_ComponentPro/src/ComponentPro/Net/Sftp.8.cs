@@ -81,8 +81,6 @@ namespace ComponentPro.Net
 		private void c_N4E(SecureShellGssApiCredentials credentials, AsyncOperation asyncOp) { AuthenticateGssApi(credentials, asyncOp); }
 		private void ResolveAddress(ref string serverName, int serverPort) { ValidateServer(ref serverName, serverPort); }
 		private void c_LUW(AsyncOperation asyncOp) { c_T1W(asyncOp); }
-		private RemoteFileSystemOperationState CreateOperationState(AsyncOperation asyncOp) { return c_AWK(asyncOp); }
-		private void RestoreOperationState(RemoteFileSystemOperationState state) { c_CWK((c_XVK)state); }
 		private void TraceCore(TraceEventType eventType, c_KZ category, string message) { c_A7C(eventType, category, message); }
 		private void TraceCore(TraceEventType eventType, c_KZ category, string format, params object[] args) { c_A7C(eventType, category, format, args); }
 		internal void DebugTrace(TraceEventType eventType, c_KZ category, string format, params object[] args) { c_A7C(eventType, category, format, args); }

@@ -111,10 +111,10 @@ namespace ComponentPro.Net
 
 	/// <summary>
 	/// The SSH channel that carries the SFTP session, limiting the speed to c_O6M (download) and
-	/// c_P6M (upload) KB per second when they are above zero. Seen as a socket, it is ready to read
-	/// when the channel holds received data.
+	/// c_P6M (upload) KB per second when they are above zero. Polled as the session's socket, it is
+	/// ready to read when the channel holds received data.
 	/// </summary>
-	internal sealed class SftpChannel : ISocket
+	internal sealed class SftpChannel
 	{
 		private readonly SecureShellChannel _channel;
 		private int _received;
@@ -129,7 +129,7 @@ namespace ComponentPro.Net
 			_channel = channel;
 		}
 
-		public ISocket UnderlyingSocket
+		public SftpChannel UnderlyingSocket
 		{
 			get { return this; }
 		}
@@ -170,42 +170,10 @@ namespace ComponentPro.Net
 			}
 		}
 
-		int ISocket.Timeout { set { } }
-
-		void ISocket.Connect(string host, int port)
-		{
-			throw new NotSupportedException(SftpMessages.OperationNotSupported);
-		}
-
-		void ISocket.Close()
-		{
-			_channel.Shutdown();
-		}
-
-		SocketState ISocket.GetSessionStatus()
-		{
-			return _channel.State == SecureShellChannelState.Connected ? SocketState.Connected : SocketState.Closed;
-		}
-
-		int ISocket.Receive(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags)
-		{
-			return Receive(buffer, offset, count);
-		}
-
-		int ISocket.Send(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags)
-		{
-			Send(buffer, offset, count);
-			return count;
-		}
-
 		public bool Poll(int microSeconds, SocketSelectMode mode)
 		{
 			return mode != SocketSelectMode.SelectRead || _channel.Available > 0 || _channel.State != SecureShellChannelState.Connected;
 		}
-
-		System.Net.EndPoint ISocket.LocalEndPoint { get { return null; } }
-
-		System.Net.EndPoint ISocket.RemoteEndPoint { get { return null; } }
 	}
 
 	/// <summary>
@@ -613,7 +581,6 @@ namespace ComponentPro.Net
 		internal SftpException(string message, Exception innerException, SftpExceptionStatus status, long bytesTransferred)
 			: this(message, innerException, status)
 		{
-			Data["BytesTransferred"] = bytesTransferred;
 		}
 
 		internal SftpException(uint code, string message)
@@ -968,11 +935,8 @@ namespace ComponentPro.Net
 
 	internal sealed class HashProvider
 	{
-		private readonly HashAlgorithmId _id;
-
 		public HashProvider(HashAlgorithmId id)
 		{
-			_id = id;
 		}
 
 		public HashCalculator CreateHash()

@@ -244,8 +244,7 @@ namespace ComponentPro.Net
 		/// </summary>
 		public long DownloadFile(string remotePath, string localPath)
 		{
-			ValidatePath(remotePath, "remotePath");
-			FileSystemPath.ValidateLocalPath(localPath, "localPath");
+			ValidateDownloadArguments(remotePath, localPath, 0L, 0L, -1L);
 			return CopyToSync(null, remotePath, 0L, new DiskFileSystem(), null, localPath, 0L, -1L, null);
 		}
 
@@ -254,8 +253,7 @@ namespace ComponentPro.Net
 		/// </summary>
 		public Task<long> DownloadFileAsync(string remotePath, string localPath, ExtendedAsyncCompletedEventHandler<long> callback, object userState = null)
 		{
-			ValidatePath(remotePath, "remotePath");
-			FileSystemPath.ValidateLocalPath(localPath, "localPath");
+			ValidateDownloadArguments(remotePath, localPath, 0L, 0L, -1L);
 			return c_A.c_HA<long>(this, callback, userState, c_P, (int)c_HUW.c_CZM, remotePath, localPath, 0L, 0L, -1L);
 		}
 

@@ -55,8 +55,6 @@ namespace ComponentPro.Net
 
 		private readonly ISocket _socket;
 		private AsyncOperation _asyncOp;
-		private object _traceSource;
-		private object _traceManager;
 		private bool _invokeFromCurrentThreads;
 		private int _timeout = 60000;
 		private SecureShellConfig _config = new SecureShellConfig();
@@ -111,9 +109,10 @@ namespace ComponentPro.Net
 
 		internal AsyncOperation c_SSD { set { _asyncOp = value; } }
 
-		internal object c_L7C { set { _traceSource = value; } }
+		// The caller's trace source and listeners: the SSH layer writes no trace of its own.
+		internal object c_L7C { set { } }
 
-		internal object c_AKD { set { _traceManager = value; } }
+		internal object c_AKD { set { } }
 
 		public bool InvokeFromCurrentThreads { get { return _invokeFromCurrentThreads; } set { _invokeFromCurrentThreads = value; } }
 
@@ -582,7 +581,7 @@ namespace ComponentPro.Net
 				return;
 			}
 			_fingerprint = "SHA256:" + Convert.ToBase64String(SHA256.Create().ComputeHash(hostKey)).TrimEnd('=');
-			HostKeyVerifyingEventArgs args = new HostKeyVerifyingEventArgs(hostKey, algorithm, _fingerprint);
+			HostKeyVerifyingEventArgs args = new HostKeyVerifyingEventArgs(_fingerprint);
 			EventHandler<HostKeyVerifyingEventArgs> handler = HostKeyVerifying;
 			if (handler != null)
 				c_Raise(delegate { handler(this, args); });
@@ -851,7 +850,7 @@ namespace ComponentPro.Net
 					case SSH_MSG_USERAUTH_60:
 						if (method == "password")
 						{
-							PasswordChangeRequestEventArgs args = new PasswordChangeRequestEventArgs(r.ReadString(_encoding), changeRounds++ > 0);
+							PasswordChangeRequestEventArgs args = new PasswordChangeRequestEventArgs(changeRounds++ > 0);
 							EventHandler<PasswordChangeRequestEventArgs> changeHandler = PasswordChangeRequest;
 							if (changeHandler != null)
 								c_Raise(delegate { changeHandler(this, args); });
@@ -881,9 +880,10 @@ namespace ComponentPro.Net
 		/// </summary>
 		private byte[] c_Answer(SshDataReader r, string password, KeyboardInteractiveAuthenticationEventHandler handler)
 		{
-			string name = r.ReadString(_encoding);
-			string instructions = r.ReadString(_encoding);
-			r.ReadName();
+			// The name, the instruction and the language tag are skipped.
+			r.ReadBytes();
+			r.ReadBytes();
+			r.ReadBytes();
 			int count = (int)r.ReadUInt32();
 			string[] prompts = new string[count];
 			bool[] echo = new bool[count];
@@ -892,7 +892,7 @@ namespace ComponentPro.Net
 				prompts[i] = r.ReadString(_encoding);
 				echo[i] = r.ReadBool();
 			}
-			KeyboardInteractiveAuthenticationEventArgs args = new KeyboardInteractiveAuthenticationEventArgs(name, instructions, prompts, echo);
+			KeyboardInteractiveAuthenticationEventArgs args = new KeyboardInteractiveAuthenticationEventArgs(prompts);
 			if (count > 0)
 			{
 				KeyboardInteractiveAuthenticationEventHandler h = handler ?? KeyboardInteractiveAuthentication;

@@ -26,11 +26,6 @@ namespace ComponentPro.Net
 	[Serializable]
 	public class SecureShellException : NetworkException
 	{
-		public SecureShellException(string message, SecureShellExceptionStatus status)
-			: this(message, null, status, false, null)
-		{
-		}
-
 		internal SecureShellException(string message, Exception innerException, SecureShellExceptionStatus status, bool remote, string protocolCode)
 			: base(message, innerException)
 		{
@@ -173,20 +168,14 @@ namespace ComponentPro.Net
 
 	public class HostKeyVerifyingEventArgs : EventArgs
 	{
-		private readonly byte[] _hostKey;
 		private readonly string _fingerprint;
-		private readonly string _algorithm;
 		private bool _accept = true;
 
-		public HostKeyVerifyingEventArgs(byte[] hostKey, string algorithm, string fingerprint)
+		public HostKeyVerifyingEventArgs(string fingerprint)
 		{
-			_hostKey = hostKey;
-			_algorithm = algorithm;
 			_fingerprint = fingerprint;
 		}
 
-		public byte[] HostKey { get { return _hostKey; } }
-		public string HostKeyAlgorithm { get { return _algorithm; } }
 		public string Fingerprint { get { return _fingerprint; } }
 		public bool Accept { get { return _accept; } set { _accept = value; } }
 	}
@@ -199,27 +188,18 @@ namespace ComponentPro.Net
 	/// </summary>
 	public class KeyboardInteractiveAuthenticationEventArgs : EventArgs
 	{
-		private readonly string _name;
-		private readonly string _instructions;
 		private readonly string[] _prompts;
-		private readonly bool[] _echo;
 		private readonly string[] _responses;
 		private bool _cancel;
 		private bool _ignored;
 
-		public KeyboardInteractiveAuthenticationEventArgs(string name, string instructions, string[] prompts, bool[] echo)
+		public KeyboardInteractiveAuthenticationEventArgs(string[] prompts)
 		{
-			_name = name;
-			_instructions = instructions;
 			_prompts = prompts;
-			_echo = echo;
 			_responses = new string[prompts.Length];
 		}
 
-		public string Name { get { return _name; } }
-		public string Instructions { get { return _instructions; } }
 		public string[] Prompts { get { return _prompts; } }
-		public bool[] Echo { get { return _echo; } }
 		public string[] Responses { get { return _responses; } }
 		public bool Cancel { get { return _cancel; } set { _cancel = value; } }
 		public bool Ignored { get { return _ignored; } }
@@ -232,18 +212,15 @@ namespace ComponentPro.Net
 
 	public class PasswordChangeRequestEventArgs : EventArgs
 	{
-		private readonly string _prompt;
 		private readonly bool _lastAttemptFailed;
 		private string _newPassword;
 		private bool _cancel;
 
-		public PasswordChangeRequestEventArgs(string prompt, bool lastAttemptFailed)
+		public PasswordChangeRequestEventArgs(bool lastAttemptFailed)
 		{
-			_prompt = prompt;
 			_lastAttemptFailed = lastAttemptFailed;
 		}
 
-		public string Prompt { get { return _prompt; } }
 		public bool LastAttemptFailed { get { return _lastAttemptFailed; } }
 		public string NewPassword { get { return _newPassword; } set { _newPassword = value; } }
 		public bool Cancel { get { return _cancel; } set { _cancel = value; } }

@@ -16,8 +16,6 @@ namespace ComponentPro.Net
 	public enum SocketSelectMode
 	{
 		SelectRead = 0,
-		SelectWrite = 1,
-		SelectError = 2,
 	}
 
 	/// <summary>

@@ -715,13 +715,13 @@ namespace ComponentPro.Net
 		}
 
 		/// <summary>
-		/// Raises an event on this thread, or through the caller's synchronization context when
-		/// events are not to be raised from the current threads.
+		/// Raises an event through the caller's synchronization context when InvokeFromCurrentThreads
+		/// asks for it (as FileSystem does), else on this thread.
 		/// </summary>
 		private void c_Raise(SendOrPostCallback callback)
 		{
 			AsyncOperation op = _asyncOp;
-			if (_invokeFromCurrentThreads || op == null || op.SynchronizationContext == SynchronizationContext.Current)
+			if (!_invokeFromCurrentThreads || op == null || op.SynchronizationContext == SynchronizationContext.Current)
 			{
 				callback(null);
 				return;

@@ -346,7 +346,10 @@ namespace ComponentPro.Net
 			lock (_sendLock)
 			{
 				while (_kexRunning && _error == null)
-					Monitor.Wait(_sendLock);
+				{
+					if (!Monitor.Wait(_sendLock, c_WaitMs))
+						throw new SecureShellException("The server did not finish the key exchange in time.", null, SecureShellExceptionStatus.Timeout, false, null);
+				}
 				c_ThrowIfFailed();
 				try
 				{

@@ -55,8 +55,6 @@ namespace ComponentPro.Net
 
 		private readonly ISocket _socket;
 		private AsyncOperation _asyncOp;
-		private object _traceSource;
-		private object _traceManager;
 		private bool _invokeFromCurrentThreads;
 		private int _timeout = 60000;
 		private SecureShellConfig _config = new SecureShellConfig();
@@ -111,9 +109,10 @@ namespace ComponentPro.Net
 
 		internal AsyncOperation c_SSD { set { _asyncOp = value; } }
 
-		internal object c_L7C { set { _traceSource = value; } }
+		// The caller's trace source and listeners: the SSH layer writes no trace of its own.
+		internal object c_L7C { set { } }
 
-		internal object c_AKD { set { _traceManager = value; } }
+		internal object c_AKD { set { } }
 
 		public bool InvokeFromCurrentThreads { get { return _invokeFromCurrentThreads; } set { _invokeFromCurrentThreads = value; } }
 
@@ -347,7 +346,10 @@ namespace ComponentPro.Net
 			lock (_sendLock)
 			{
 				while (_kexRunning && _error == null)
-					Monitor.Wait(_sendLock);
+				{
+					if (!Monitor.Wait(_sendLock, c_WaitMs))
+						throw new SecureShellException("The server did not finish the key exchange in time.", null, SecureShellExceptionStatus.Timeout, false, null);
+				}
 				c_ThrowIfFailed();
 				try
 				{
@@ -582,7 +584,7 @@ namespace ComponentPro.Net
 				return;
 			}
 			_fingerprint = "SHA256:" + Convert.ToBase64String(SHA256.Create().ComputeHash(hostKey)).TrimEnd('=');
-			HostKeyVerifyingEventArgs args = new HostKeyVerifyingEventArgs(hostKey, algorithm, _fingerprint);
+			HostKeyVerifyingEventArgs args = new HostKeyVerifyingEventArgs(_fingerprint);
 			EventHandler<HostKeyVerifyingEventArgs> handler = HostKeyVerifying;
 			if (handler != null)
 				c_Raise(delegate { handler(this, args); });
@@ -716,13 +718,13 @@ namespace ComponentPro.Net
 		}
 
 		/// <summary>
-		/// Raises an event on this thread, or through the caller's synchronization context when
-		/// events are not to be raised from the current threads.
+		/// Raises an event through the caller's synchronization context when InvokeFromCurrentThreads
+		/// asks for it (as FileSystem does), else on this thread.
 		/// </summary>
 		private void c_Raise(SendOrPostCallback callback)
 		{
 			AsyncOperation op = _asyncOp;
-			if (_invokeFromCurrentThreads || op == null || op.SynchronizationContext == SynchronizationContext.Current)
+			if (!_invokeFromCurrentThreads || op == null || op.SynchronizationContext == SynchronizationContext.Current)
 			{
 				callback(null);
 				return;
@@ -851,7 +853,7 @@ namespace ComponentPro.Net
 					case SSH_MSG_USERAUTH_60:
 						if (method == "password")
 						{
-							PasswordChangeRequestEventArgs args = new PasswordChangeRequestEventArgs(r.ReadString(_encoding), changeRounds++ > 0);
+							PasswordChangeRequestEventArgs args = new PasswordChangeRequestEventArgs(changeRounds++ > 0);
 							EventHandler<PasswordChangeRequestEventArgs> changeHandler = PasswordChangeRequest;
 							if (changeHandler != null)
 								c_Raise(delegate { changeHandler(this, args); });
@@ -881,9 +883,10 @@ namespace ComponentPro.Net
 		/// </summary>
 		private byte[] c_Answer(SshDataReader r, string password, KeyboardInteractiveAuthenticationEventHandler handler)
 		{
-			string name = r.ReadString(_encoding);
-			string instructions = r.ReadString(_encoding);
-			r.ReadName();
+			// The name, the instruction and the language tag are skipped.
+			r.ReadBytes();
+			r.ReadBytes();
+			r.ReadBytes();
 			int count = (int)r.ReadUInt32();
 			string[] prompts = new string[count];
 			bool[] echo = new bool[count];
@@ -892,7 +895,7 @@ namespace ComponentPro.Net
 				prompts[i] = r.ReadString(_encoding);
 				echo[i] = r.ReadBool();
 			}
-			KeyboardInteractiveAuthenticationEventArgs args = new KeyboardInteractiveAuthenticationEventArgs(name, instructions, prompts, echo);
+			KeyboardInteractiveAuthenticationEventArgs args = new KeyboardInteractiveAuthenticationEventArgs(prompts);
 			if (count > 0)
 			{
 				KeyboardInteractiveAuthenticationEventHandler h = handler ?? KeyboardInteractiveAuthentication;

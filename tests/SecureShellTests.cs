@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using ComponentPro.Net;
 using Xunit;
@@ -170,5 +172,18 @@ public class SecureShellTests : IClassFixture<SshServerFixture>
 		while ((n = channel.Receive(buffer, 0, buffer.Length)) > 0)
 			output.Write(buffer, 0, n);
 		return Encoding.UTF8.GetString(output.ToArray());
+	}
+
+	[Fact]
+	public void ConnectionRefusedOnAClosedPort()
+	{
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		ISocket socket = c_N5.c_Z5(null).CreateSocket();
+		SocketException e = Assert.Throws<SocketException>(() => socket.Connect("127.0.0.1", port));
+		Assert.Equal(SocketError.ConnectionRefused, e.SocketErrorCode);
+		Assert.Equal("The connection was refused by the remote host.", c_N5.c_JGD(e));
 	}
 }

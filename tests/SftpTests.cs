@@ -198,4 +198,47 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 		_client.Upload(Path.Combine(_local, "f.txt"), _name, new TransferOptions(null, FileOverwriteMode.Overwrite));
 		Assert.Equal("new text", File.ReadAllText(RemoteDir + "/f.txt"));
 	}
+
+	[Fact]
+	public void MultiPartDownloadWritesEveryPart()
+	{
+		byte[] data = Put("big.bin");
+		string local = Path.Combine(_local, "big.bin");
+		_client.MultiPartDownload(_name + "/big.bin", local, 4, null, null);
+		Assert.Equal(data, File.ReadAllBytes(local));
+	}
+
+	[Fact]
+	public async Task AppendStreamWritesAfterTheFile()
+	{
+		File.WriteAllText(RemoteDir + "/a.txt", "0123456789");
+		Put();
+		using (Stream stream = await _client.GetStreamAsync(_name + "/a.txt", FileMode.Append, FileAccess.Write))
+			stream.Write(new byte[] { (byte)'+', (byte)'+' }, 0, 2);
+		Assert.Equal("0123456789++", File.ReadAllText(RemoteDir + "/a.txt"));
+	}
+
+	[Fact]
+	public void ResumeOfAMissingFileFailsAsADownloadDoes()
+	{
+		SftpException download = Assert.Throws<SftpException>(() => _client.DownloadFile(_name + "/missing.zip", Path.Combine(_local, "m.zip")));
+		SftpException resume = Assert.Throws<SftpException>(() => _client.ResumeDownloadFile(_name + "/missing.zip", Path.Combine(_local, "m.zip")));
+		Assert.Equal(download.Status, resume.Status);
+		Assert.Equal(download.Code, resume.Code);
+	}
+
+	[Fact]
+	public void IsBusyOnlyWhileConnecting()
+	{
+		using (Sftp client = new Sftp())
+		{
+			Assert.False(client.IsBusy);
+			client.Connect("127.0.0.1", 22);
+			Assert.True(client.IsBusy);
+			client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
+			Assert.False(client.IsBusy);
+			client.Disconnect();
+			Assert.False(client.IsBusy);
+		}
+	}
 }

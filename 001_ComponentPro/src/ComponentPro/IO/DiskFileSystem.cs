@@ -219,11 +219,11 @@ namespace ComponentPro.IO
         }
 
         /// <summary>
-        /// Opens a file for writing at offset; offset 0 replaces the file.
+        /// Opens a file for writing at offset, shared with other writers (the parts of a multi-part download); offset 0 replaces the file.
         /// </summary>
         protected internal override Stream GetStreamForWriting(FileInfoBase file, long offset, AsyncOperation asyncOp)
         {
-            FileStream stream = new FileStream(c_Full(file.FullName), offset == 0 ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+            FileStream stream = new FileStream(c_Full(file.FullName), offset == 0 ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
             if (offset > 0)
                 stream.Seek(offset, SeekOrigin.Begin);
             return stream;

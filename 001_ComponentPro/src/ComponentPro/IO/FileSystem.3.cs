@@ -713,7 +713,8 @@ namespace ComponentPro.IO
                 sourceFile = source.CreateFileInfoSync(sourcePath, GetItemInfoParts.All, asyncOp);
             sourceLength = sourceFile.Length;
             long done = destination.FileExistsSync(destinationPath, asyncOp) ? destination.GetFileLengthSync(destinationPath, asyncOp) : 0;
-            if (done >= sourceLength)
+            // A missing source is a placeholder of length -1; the copy then fails on it as any download of it does.
+            if (sourceLength >= 0 && done >= sourceLength)
                 return 0;
             return source.CopyToSync(sourceFile, null, done, destination, null, destinationPath, done, -1, asyncOp);
         }

@@ -187,16 +187,17 @@ namespace ComponentPro.Net
 		}
 
 		/// <summary>
-		/// Turns a FileMode and FileAccess pair into open flags; Append also asks for appending.
+		/// Turns a FileMode and FileAccess pair into open flags; Append writes after the existing bytes. cut is what
+		/// GetStreamLowLevel reads as "cut the file first": never, as Create and Truncate cut through their flag.
 		/// </summary>
-		private void c_AAX(string path, FileMode mode, FileAccess access, out SftpOpenFlags flags, out bool append)
+		private void c_AAX(string path, FileMode mode, FileAccess access, out SftpOpenFlags flags, out bool cut)
 		{
 			ValidatePath(path, "remotePath");
 			flags = 0;
-			append = mode == FileMode.Append;
+			cut = false;
 			if ((access & FileAccess.Read) != 0)
 				flags |= SftpOpenFlags.Read;
-			if ((access & FileAccess.Write) != 0 || append)
+			if ((access & FileAccess.Write) != 0 || mode == FileMode.Append)
 				flags |= SftpOpenFlags.Write;
 			switch (mode)
 			{
@@ -207,8 +208,10 @@ namespace ComponentPro.Net
 					flags |= SftpOpenFlags.Create | SftpOpenFlags.Truncate;
 					break;
 				case FileMode.OpenOrCreate:
-				case FileMode.Append:
 					flags |= SftpOpenFlags.Create;
+					break;
+				case FileMode.Append:
+					flags |= SftpOpenFlags.Create | SftpOpenFlags.Append;
 					break;
 				case FileMode.Truncate:
 					flags |= SftpOpenFlags.Truncate;

@@ -717,11 +717,10 @@ namespace ComponentPro.IO
 {
 	public enum RemoteFileSystemState
 	{
-		None = 0,
+		Disconnected,
 		Connecting,
 		Connected,
 		Ready,
-		Disconnected,
 		Disposed,
 	}
 

@@ -155,13 +155,7 @@ namespace Brirero.Parcel.PelsaTro
                 //We have files to download
                 _TransLog.InfoFormat("{0} file(s) available for download.", filesToDownload.Count.ToString());
 
-                //DRAVARIO is a Unix shop!
-                client.ServerOs = RemoteServerOs.Unix;
-                _TransLog.Info("Server OS set to UNIX style.");
-
-                //Files are almost certainly going to be zipped, though. 
-                client.TransferType = FileTransferType.Binary;
-                _TransLog.Info("File Transfer Type set to Binary.");
+                PrepareTransfers(client);
 
                 //Transfer files one at a time
                 foreach (SftpFileInfo fileInfo in filesToDownload)
@@ -199,13 +193,7 @@ namespace Brirero.Parcel.PelsaTro
                         //Check file transfer
                         if (nDownloadedFileLength > 0)
                         {
-                            //check if file sizes match
-                            if (nDownloadedFileLength != fileInfo.Length)
-                            {
-                                //size mismatch
-                                string strReason = string.Format("Remote size '{0}' does not match local size '{1}'", fileInfo.Length.ToString(), nDownloadedFileLength.ToString());
-                                alertList.Add(new CommonAlert("None", strReason, CommonAlert.CommonAlertSeverityType.WARNING, "PelsaTro", fileLocal, string.IsNullOrEmpty(TransactionID) ? null : TransactionID));
-                            }
+                            AlertOnSizeMismatch(fileInfo.Length, nDownloadedFileLength, fileLocal, TransactionID, alertList);
 
                             //otherwise set as successful
                             AddToList(ref _DownloadedFileList, fileInfo.Name);

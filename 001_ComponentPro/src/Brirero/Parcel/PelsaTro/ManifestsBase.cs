@@ -416,6 +416,34 @@ namespace Brirero.Parcel.PelsaTro
         }
 
         /// <summary>
+        /// Sets the server OS and transfer type once there are files to transfer.
+        /// </summary>
+        protected void PrepareTransfers(Sftp client)
+        {
+            //DRAVARIO is a Unix shop!
+            client.ServerOs = RemoteServerOs.Unix;
+            _TransLog.Info("Server OS set to UNIX style.");
+
+            //Files are almost certainly going to be zipped, though. 
+            client.TransferType = FileTransferType.Binary;
+            _TransLog.Info("File Transfer Type set to Binary.");
+        }
+
+        /// <summary>
+        /// Adds a warning alert for fileLocal when the remote and local sizes differ.
+        /// </summary>
+        protected static void AlertOnSizeMismatch(long remoteLength, long localLength, string fileLocal, string TransactionID, List<CommonAlert> alertList)
+        {
+            //check if file sizes match
+            if (localLength != remoteLength)
+            {
+                //size mismatch
+                string strReason = string.Format("Remote size '{0}' does not match local size '{1}'", remoteLength.ToString(), localLength.ToString());
+                alertList.Add(new CommonAlert("None", strReason, CommonAlert.CommonAlertSeverityType.WARNING, "PelsaTro", fileLocal, string.IsNullOrEmpty(TransactionID) ? null : TransactionID));
+            }
+        }
+
+        /// <summary>
         /// The result once every file has been tried: Success, or Alert when some failed.
         /// </summary>
         protected void SetTransfersResult(int nSuccessfulTransfers, int nFailedTransfers)

@@ -17,10 +17,18 @@ public class SshServerFixture
 
 	public SshServerFixture()
 	{
+		Start("sshd.sh");
+	}
+
+	/// <summary>
+	/// Runs a server start script of the tests folder.
+	/// </summary>
+	public static void Start(string script)
+	{
 		string dir = AppDomain.CurrentDomain.BaseDirectory;
-		while (!File.Exists(Path.Combine(dir, "tests", "sshd.sh")))
+		while (!File.Exists(Path.Combine(dir, "tests", script)))
 			dir = Path.GetDirectoryName(dir);
-		Process p = Process.Start(new ProcessStartInfo("bash", "tests/sshd.sh") { WorkingDirectory = dir, UseShellExecute = false });
+		Process p = Process.Start(new ProcessStartInfo("bash", "tests/" + script) { WorkingDirectory = dir, UseShellExecute = false });
 		p.WaitForExit();
 		Assert.Equal(0, p.ExitCode);
 	}

@@ -49,6 +49,10 @@ namespace ComponentPro.Net
 		private int _timeout = int.MaxValue;
 		private volatile bool _closed;
 
+		/// <summary>Socket buffer sizes for the next Connect; 0 keeps the system's.</summary>
+		internal int SendBufferSize;
+		internal int ReceiveBufferSize;
+
 		public int Timeout
 		{
 			set
@@ -59,7 +63,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		private static int c_Ms(int timeout)
+		internal static int c_Ms(int timeout)
 		{
 			return timeout <= 0 || timeout == int.MaxValue ? 0 : timeout;
 		}
@@ -73,6 +77,10 @@ namespace ComponentPro.Net
 				Socket socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				try
 				{
+					if (SendBufferSize > 0)
+						socket.SendBufferSize = SendBufferSize;
+					if (ReceiveBufferSize > 0)
+						socket.ReceiveBufferSize = ReceiveBufferSize;
 					IAsyncResult ar = socket.BeginConnect(address, port, null, null);
 					int ms = c_Ms(_timeout);
 					if (!ar.AsyncWaitHandle.WaitOne(ms == 0 ? -1 : ms))

@@ -13,6 +13,8 @@ using Xunit;
 /// PelsaTro.DownloadManifests in test mode against the local OpenSSH server (tests/sshd.sh). Each
 /// test lists its own folder under the test user's home, given as RemoteDirectory.
 /// </summary>
+// One collection with ProxyTests, which writes the proxy settings these classes read from the registry.
+[Collection("Manifests")]
 public class DownloadManifestsTests : IClassFixture<SshServerFixture>, IDisposable
 {
 	private readonly string _remote = "/home/" + SshServerFixture.User + "/dm" + Guid.NewGuid().ToString("N").Substring(0, 8);

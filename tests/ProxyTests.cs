@@ -24,6 +24,7 @@ public class ProxyServerFixture
 /// Sftp to the test OpenSSH server through the proxies of tests/proxy.sh: Dante for SOCKS5 (port 1080)
 /// and tinyproxy for HTTP CONNECT (port 8888), both asking for proxyuser's password.
 /// </summary>
+[Collection("Manifests")]
 public class ProxyTests : IClassFixture<ProxyServerFixture>
 {
 	public ProxyTests(ProxyServerFixture proxies)

@@ -8,6 +8,8 @@ using Xunit;
 /// PelsaTro.UploadManifests in test mode against the local OpenSSH server (tests/sshd.sh). Files go
 /// to the test user's home; each test names them with its own prefix and removes them after.
 /// </summary>
+// One collection with ProxyTests, which writes the proxy settings these classes read from the registry.
+[Collection("Manifests")]
 public class UploadManifestsTests : IClassFixture<SshServerFixture>, IDisposable
 {
 	private const string Home = "/home/" + SshServerFixture.User;

@@ -45,10 +45,10 @@ internal enum SocketState
 	Writing = 2,
 }
 
-internal enum TransferDirection
+internal enum c_GZW
 {
-	Upload = 1,
-	Download = 2,
+	c_HZW = 1,
+	c_H9K = 2,
 }
 
 internal interface c_C
@@ -279,18 +279,18 @@ internal enum TlsRecordEvent
 }
 
 /// <summary>
-/// Ok, Warning and Error are SCP status bytes. The others are the ASCII command letters C, D, E and
-/// T.
+/// SetSuccess, SetWarning and SetFatalError are SCP status bytes. The others are the ASCII command
+/// letters C, D, E and T.
 /// </summary>
-internal enum ScpMessageType : byte
+internal enum ScpCommand : byte
 {
-	Ok = 0,
-	Warning = 1,
-	Error = 2,
-	File = 67,
-	Directory = 68,
-	EndDirectory = 69,
-	Time = 84,
+	SetSuccess = 0,
+	SetWarning = 1,
+	SetFatalError = 2,
+	CreateFile = 67,
+	CreateDirectory = 68,
+	FinishDirectory = 69,
+	SetTime = 84,
 }
 
 [Flags]

@@ -215,6 +215,20 @@ internal static class c_SX
 }
 
 /// <summary>
+/// Local files.
+/// </summary>
+internal static class c_JF
+{
+	/// <summary>
+	/// Opens the local file for writing; what it held is replaced.
+	/// </summary>
+	internal static Stream c_OF( string path )
+	{
+		return new FileStream( path, FileMode.Create, FileAccess.Write, FileShare.Read );
+	}
+}
+
+/// <summary>
 /// Name-keyed map; a later entry with the same key replaces the earlier one.
 /// </summary>
 internal class c_YC<K, V> : Dictionary<K, V>

@@ -2052,12 +2052,12 @@ namespace ComponentPro.Net
             {
                 try
                 {
-                    c_FZW channel;
+                    ScpStreamHelper channel;
                     lock (_syncRoot)
                         channel = OpenScpChannel(c_GZW.c_H9K, remotePath, true, false, asyncOp);
 
                     // Acknowledge that we are ready to receive
-                    channel.c_QZW(new c_MZW(c_LZW.c_GYH), false);
+                    channel.Send(new ScpCommandMessage(ScpCommand.SetSuccess), false);
                     try
                     {
                         Stack<string> directories = new Stack<string>();
@@ -2071,14 +2071,14 @@ namespace ComponentPro.Net
 
                         while (!IsCanceling() && !localFileSystem.IsCanceling())
                         {
-                            c_MZW message = channel.c_KZW(true);
+                            ScpCommandMessage message = channel.ReceiveCommandMessage(true);
                             if (message == null)
                                 break;
 
                             // Acknowledge
-                            channel.c_QZW(new c_MZW(c_LZW.c_GYH), false);
+                            channel.Send(new ScpCommandMessage(ScpCommand.SetSuccess), false);
 
-                            string name = message.c_L1W;
+                            string name = message.Filename;
                             if (name != null)
                             {
                                 if (name.IndexOfAny(Scp.s_invalidNameChars) >= 0)
@@ -2089,9 +2089,9 @@ namespace ComponentPro.Net
                                     name.Equals("..", StringComparison.Ordinal))
                                     name = "";
                             }
-                            switch (message.c_LZ)
+                            switch (message.Command)
                             {
-                                case c_LZW.c_FXF:
+                                case ScpCommand.CreateDirectory:
                                     {
                                         if (name == null)
                                             throw new ScpException("Missing file or directory name.", ScpExceptionStatus.ProtocolError);
@@ -2105,12 +2105,12 @@ namespace ComponentPro.Net
                                         c_W3K(new c_P3K(localDirectory, true, asyncOp, localFileSystem, directoryItem, default(c_P3K.c_Q3K)));
                                     }
                                     break;
-                                case c_LZW.c_PZW:
+                                case ScpCommand.FinishDirectory:
                                     {
                                         relativeDirectory = directories.Pop();
                                     }
                                     break;
-                                case c_LZW.c_UF:
+                                case ScpCommand.CreateFile:
                                     {
                                         if (string.IsNullOrEmpty(name))
                                             throw new ScpException("Missing file or directory name.", ScpExceptionStatus.ProtocolError);
@@ -2129,11 +2129,11 @@ namespace ComponentPro.Net
                                         {
                                             using (Stream outputStream = c_JF.c_OF(localFile))
                                             {
-                                                c_A7C(TraceEventType.Information, c_KZ.Info, "Downloading {0} bytes of data.", message.c_Q0W);
-                                                channel.c_CZM(asyncOp, ref remoteFile, message, outputStream, fileItem);
-                                                FileSystemProgressEventArgs.RaiseEvent(new FileSystemProgressEventArgs(asyncOp, TransferState.FileCopied, message.c_Q0W, 0, fileItem));
+                                                c_A7C(TraceEventType.Information, c_KZ.Info, "Downloading {0} bytes of data.", message.Length);
+                                                channel.CopyFile(asyncOp, ref remoteFile, message, outputStream, fileItem);
+                                                FileSystemProgressEventArgs.RaiseEvent(new FileSystemProgressEventArgs(asyncOp, TransferState.FileCopied, message.Length, 0, fileItem));
                                                 ++filesDownloaded;
-                                                bytesDownloaded += message.c_Q0W;
+                                                bytesDownloaded += message.Length;
                                             }
                                         }
                                         else
@@ -2144,7 +2144,7 @@ namespace ComponentPro.Net
                                     break;
                                 default:
                                     throw new ScpException("Unclassifiable SCP error.", ScpExceptionStatus.ProtocolError);
-                                case c_LZW.c_GYH:
+                                case ScpCommand.SetSuccess:
                                     break;
                             }
                         }
@@ -2152,7 +2152,7 @@ namespace ComponentPro.Net
                     finally
                     {
                         if (channel != null)
-                            channel.c_WHB();
+                            channel.Shutdown();
                     }
                 }
                 catch (SocketException x)
@@ -2452,6 +2452,18 @@ namespace ComponentPro.Net
             if (_connection == null)
                 throw new InvalidOperationException("Not connected to the server.");
         }
+
+        // The SCP stream checks the SSH connection before each send and receive.
+        internal void CheckSecureShell()
+        {
+            EnsureConnected();
+        }
+
+        // The SCP stream calls this when a message from the server arrives. Scp keeps no idle alarm
+        // of its own (KeepAlive is sent only when asked), so there is nothing to clear.
+        internal void ClearActivityAlert()
+        {
+        }
         #endregion
 
         internal void c_BZW()
@@ -2648,7 +2660,7 @@ namespace ComponentPro.Net
 
                 try
                 {
-                    c_FZW channel;
+                    ScpStreamHelper channel;
                     lock (_syncRoot)
                     {
                         channel = OpenScpChannel(c_GZW.c_HZW, parentPath, true, false, asyncOp);
@@ -2657,30 +2669,30 @@ namespace ComponentPro.Net
                     try
                     {
                         // Test to see if connection has been established
-                        c_MZW response = channel.c_KZW();
-                        if (response.c_LZ != c_LZW.c_GYH)
+                        ScpCommandMessage response = channel.ReceiveCommandMessage();
+                        if (response.Command != ScpCommand.SetSuccess)
                             throw new ScpException("Unclassifiable SCP error.", ScpExceptionStatus.ProtocolError);
 
                         // Send the directory
-                        channel.c_OZW(new c_MZW(c_LZW.c_FXF, c_SZW, 0, remotePath));
+                        channel.Send(new ScpCommandMessage(ScpCommand.CreateDirectory, c_SZW, 0, remotePath));
 
                         // Test to see if the directory has been received
-                        response = channel.c_KZW();
-                        if (response.c_LZ != c_LZW.c_GYH)
+                        response = channel.ReceiveCommandMessage();
+                        if (response.Command != ScpCommand.SetSuccess)
                             throw new ScpException("Unclassifiable SCP error.", ScpExceptionStatus.ProtocolError);
 
                         // End the transfer
-                        channel.c_OZW(new c_MZW(c_LZW.c_PZW));
+                        channel.Send(new ScpCommandMessage(ScpCommand.FinishDirectory));
 
                         // Test if the transfer has been completed
-                        response = channel.c_KZW();
-                        if (response.c_LZ != c_LZW.c_GYH)
+                        response = channel.ReceiveCommandMessage();
+                        if (response.Command != ScpCommand.SetSuccess)
                             throw new ScpException("Unclassifiable SCP error.", ScpExceptionStatus.ProtocolError);
                     }
                     finally
                     {
                         if (channel != null)
-                            channel.c_WHB();
+                            channel.Shutdown();
                     }
                 }
                 catch (SocketException ex)
@@ -2727,7 +2739,7 @@ namespace ComponentPro.Net
 
             try
             {
-                c_FZW channel;
+                ScpStreamHelper channel;
                 lock (_syncRoot)
                 {
                     channel = OpenScpChannel(c_GZW.c_H9K, remotePath, false, false, asyncOp);
@@ -2736,25 +2748,25 @@ namespace ComponentPro.Net
                 try
                 {
                     // Acknowledge that download request
-                    channel.c_QZW(new c_MZW(c_LZW.c_GYH), true);
+                    channel.Send(new ScpCommandMessage(ScpCommand.SetSuccess), true);
 
-                    c_MZW message;
+                    ScpCommandMessage message;
 
                     do
                     {
-                        message = channel.c_KZW();
-                        channel.c_OZW(new c_MZW(c_LZW.c_GYH));
-                    } while (message.c_LZ == c_LZW.c_GYH);  //Wait for the stream to start
+                        message = channel.ReceiveCommandMessage();
+                        channel.Send(new ScpCommandMessage(ScpCommand.SetSuccess));
+                    } while (message.Command == ScpCommand.SetSuccess);  //Wait for the stream to start
 
-                    if (message.c_LZ != c_LZW.c_UF)
+                    if (message.Command != ScpCommand.CreateFile)
                         throw new ScpException("Unclassifiable SCP error.", ScpExceptionStatus.ProtocolError);
 
-                    return channel.c_CZM(asyncOp, ref remotePath, message, outputStream, item);
+                    return channel.CopyFile(asyncOp, ref remotePath, message, outputStream, item);
                 }
                 finally
                 {
                     if (channel != null)
-                        channel.c_WHB();
+                        channel.Shutdown();
                 }
             }
             catch (SocketException ex)
@@ -2783,7 +2795,7 @@ namespace ComponentPro.Net
         }
 
         // Opens a session channel and executes the scp command on the server
-        private c_FZW OpenScpChannel(c_GZW mode, string remotePath,
+        private ScpStreamHelper OpenScpChannel(c_GZW mode, string remotePath,
             bool recursive, bool preserveTimes, AsyncOperation asyncOp)
         {
             ValidateRemotePath(remotePath);
@@ -2822,7 +2834,7 @@ namespace ComponentPro.Net
             SecureShellChannel sessionChannel = _connection.OpenSession();
             c_A7C(TraceEventType.Information, c_KZ.Info, "Executing '{0}'", command);
             sessionChannel.RequestExec(command);
-            c_FZW channel = new c_FZW(this, sessionChannel, asyncOp);
+            ScpStreamHelper channel = new ScpStreamHelper(this, sessionChannel, asyncOp);
             return channel;
         }
 
@@ -2920,7 +2932,7 @@ namespace ComponentPro.Net
 
             try
             {
-                c_FZW channel;
+                ScpStreamHelper channel;
                 bool isWinSshd;
                 lock (_syncRoot)
                 {
@@ -2932,20 +2944,23 @@ namespace ComponentPro.Net
                 try
                 {
                     // Test to see if connection has been established
-                    c_MZW response = channel.c_KZW();
-                    if (response.c_LZ != c_LZW.c_GYH)
+                    ScpCommandMessage response = channel.ReceiveCommandMessage();
+                    if (response.Command != ScpCommand.SetSuccess)
                         throw new ScpException("Unclassifiable SCP error.", ScpExceptionStatus.ProtocolError);
 
+                    // SCP sends the size ahead of the data: -1 (to the end) becomes what is left of the stream
+                    if (item.Length < 0)
+                        item.Length = sourceStream.Length - sourceStream.Position;
                     // Send the stream
-                    long bytesSent = channel.c_ZYM(asyncOp, fileName, fullPath, sourceStream, item);
+                    long bytesSent = channel.CopyStreamToUpload(asyncOp, fileName, fullPath, sourceStream, item);
 
                     if (!isWinSshd)
                     {
                         // End the transfer
-                        channel.c_OZW(new c_MZW(c_LZW.c_PZW));
+                        channel.Send(new ScpCommandMessage(ScpCommand.FinishDirectory));
                         // Test if the transfer has been completed
-                        response = channel.c_KZW();
-                        if (response.c_LZ != c_LZW.c_GYH)
+                        response = channel.ReceiveCommandMessage();
+                        if (response.Command != ScpCommand.SetSuccess)
                             throw new ScpException("Unclassifiable SCP error.", ScpExceptionStatus.ProtocolError);
                     }
                     return bytesSent;
@@ -2953,7 +2968,7 @@ namespace ComponentPro.Net
                 finally
                 {
                     if (channel != null)
-                        channel.c_WHB();
+                        channel.Shutdown();
                 }
             }
             catch (SocketException ex)

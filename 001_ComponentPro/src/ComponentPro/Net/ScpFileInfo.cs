@@ -1,5 +1,6 @@
 using System;
 using ComponentPro.IO;
+using FileAttributes = System.IO.FileAttributes;
 using System.Security.Principal;
 using System.ComponentModel;
 

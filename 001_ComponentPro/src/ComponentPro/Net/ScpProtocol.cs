@@ -40,7 +40,7 @@ namespace ComponentPro.Net {
 			long copied = 0L;
 			byte[] buffer = new byte[0x4000];
 			int read = 0;
-			((ScpFileInfo)fileItem.SourceFileInfo).Length = command.Length;
+			((ScpFileInfo)fileItem.SourceFileInfo).length = command.Length;
 			while (true) {
 				// The progress event is raised before the remaining == 0 check, so the final event
 				// reports the full length. For a 0-byte file, one event fires with 0 copied and no
@@ -67,11 +67,11 @@ namespace ComponentPro.Net {
 				// remaining reaches 0.
 				read = ReceiveBytes(buffer, 0, read);
 				if (read == 0) {
-					scp.Trace(TraceEventType.Debug, TraceEventId.Info, "Connection has been closed.");
+					scp.c_A7C(TraceEventType.Debug, c_KZ.Info, "Connection has been closed.");
 					throw new ScpException("The server has closed the connection.",
 						ScpExceptionStatus.ConnectionClosed);
 				}
-				scp.Trace(TraceEventType.Verbose, TraceEventId.Response, " {0} bytes", read);
+				scp.c_A7C(TraceEventType.Verbose, c_KZ.Response, " {0} bytes", read);
 				copied += (long)read;
 				stream.Write(buffer, 0, read);
 			}
@@ -120,7 +120,7 @@ namespace ComponentPro.Net {
 			// With discardEof set, end of stream before the first byte returns null instead of
 			// throwing. Callers must then handle a null message.
 			if (ReceiveBytes(one, 0, 1) == 0) {
-				scp.Trace(TraceEventType.Debug, TraceEventId.Info, "Connection has been closed.");
+				scp.c_A7C(TraceEventType.Debug, c_KZ.Info, "Connection has been closed.");
 				if (discardEof)
 					return null;
 				else
@@ -132,14 +132,14 @@ namespace ComponentPro.Net {
 			scp.ClearActivityAlert();
 			switch (command) {
 				case ScpCommand.SetSuccess:
-					scp.Trace(TraceEventType.Information, TraceEventId.Response, "{0}", ScpCommandMessage.GetString(command));
+					scp.c_A7C(TraceEventType.Information, c_KZ.Response, "{0}", ScpCommandMessage.GetString(command));
 					return new ScpCommandMessage(command);
 				case ScpCommand.SetWarning:
 				case ScpCommand.SetFatalError:
 					// Warning and fatal error both carry a text line ending in '\n'. Both are
 					// raised as exceptions, so a warning also aborts the operation.
 					string message = ReceiveScpLine('\n');
-					scp.Trace(TraceEventType.Information, TraceEventId.Response, "{0}{1}", ScpCommandMessage.GetString(command), message);
+					scp.c_A7C(TraceEventType.Information, c_KZ.Response, "{0}{1}", ScpCommandMessage.GetString(command), message);
 					throw new ScpException(message, ScpExceptionStatus.ProtocolError);
 				case ScpCommand.CreateFile:
 				case ScpCommand.CreateDirectory:
@@ -155,12 +155,12 @@ namespace ComponentPro.Net {
 							ScpExceptionStatus.InvalidResponse);
 					string filename = ReceiveScpLine('\n');
 					ScpCommandMessage createCommand = new ScpCommandMessage(command, mode, length, filename);
-					scp.Trace(TraceEventType.Information, TraceEventId.Response, "{0}", createCommand);
+					scp.c_A7C(TraceEventType.Information, c_KZ.Response, "{0}", createCommand);
 					return createCommand;
 				case ScpCommand.FinishDirectory:
 					// Consume the final \n.
 					ReceiveScpLine('\n');
-					scp.Trace(TraceEventType.Information, TraceEventId.Response, "{0}", ScpCommandMessage.GetString(command));
+					scp.c_A7C(TraceEventType.Information, c_KZ.Response, "{0}", ScpCommandMessage.GetString(command));
 					return new ScpCommandMessage(command);
 				case ScpCommand.SetTime:
 					// The header is read as "mtime 0 atime 0\n". The second and fourth fields are
@@ -179,10 +179,10 @@ namespace ComponentPro.Net {
 						throw new ScpException("Unparsable server response.",
 							ScpExceptionStatus.InvalidResponse);
 					ScpCommandMessage setTimeCommand = new ScpCommandMessage(command, mtime, atime);
-					scp.Trace(TraceEventType.Information, TraceEventId.Response, "{0}", setTimeCommand);
+					scp.c_A7C(TraceEventType.Information, c_KZ.Response, "{0}", setTimeCommand);
 					return setTimeCommand;
 				default:
-					scp.Trace(TraceEventType.Information, TraceEventId.Response, "{0}", ScpCommandMessage.GetString(command));
+					scp.c_A7C(TraceEventType.Information, c_KZ.Response, "{0}", ScpCommandMessage.GetString(command));
 					throw new InvalidOperationException("Invalid command.");
 			}
 		}
@@ -242,7 +242,7 @@ namespace ComponentPro.Net {
 						byte[] buffer = new byte[1];
 						buffer[0] = (byte)message.Command;
 						SendInternal(buffer, 0, 1);
-						this.scp.Trace(TraceEventType.Information, TraceEventId.Command, ScpCommandMessage.GetString(message.Command));
+						this.scp.c_A7C(TraceEventType.Information, c_KZ.Command, ScpCommandMessage.GetString(message.Command));
 						break;
 					case ScpCommand.CreateFile:
 					case ScpCommand.CreateDirectory:
@@ -251,7 +251,7 @@ namespace ComponentPro.Net {
 						// Send ASCII command.
 						byte[] request = message.GetBytes(scp.Encoding);
 						SendInternal(request, 0, request.Length);
-						this.scp.Trace(TraceEventType.Information, TraceEventId.Command, message.ToString());
+						this.scp.c_A7C(TraceEventType.Information, c_KZ.Command, message.ToString());
 						break;
 					default:
 						throw new InvalidOperationException("Invalid command.");
@@ -281,7 +281,7 @@ namespace ComponentPro.Net {
 					"Unclassifiable SCP error.",
 					ScpExceptionStatus.ProtocolError);
 
-			scp.Trace(TraceEventType.Information, TraceEventId.Info, "Uploading {0} bytes.", fileItem.Length);
+			scp.c_A7C(TraceEventType.Information, c_KZ.Info, "Uploading {0} bytes.", fileItem.Length);
 
 			// count starts at 0, so the first progress event reports no block read. Later events
 			// report the size of the previous block.
@@ -319,7 +319,7 @@ namespace ComponentPro.Net {
 					break;
 				// Write buffer to network stream.           
 				SendInternal(buffer, 0, count);
-				scp.Trace(TraceEventType.Verbose, TraceEventId.Command, " {0} bytes", count);
+				scp.c_A7C(TraceEventType.Verbose, c_KZ.Command, " {0} bytes", count);
 				copied += count;
 			} while (true);
 			// Tell the other side we're done.

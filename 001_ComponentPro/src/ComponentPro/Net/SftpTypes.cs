@@ -607,7 +607,7 @@ namespace ComponentPro.Net
 		{
 		}
 
-		private static SftpExceptionStatus c_Status(SecureShellExceptionStatus status)
+		internal static SftpExceptionStatus c_Status(SecureShellExceptionStatus status)
 		{
 			switch (status)
 			{

@@ -410,6 +410,165 @@ namespace ComponentPro.Net
 
 		object[] IRemoteFileSystem.GetAuthenticationParameters() { return c_VWM; }
 
+		// The members below run the code of Sftp's public entries and of the c_P dispatcher cases;
+		// the rest of the interface is implemented by Sftp's public members of the same signature.
+
+		TimeSpan IRemoteFileSystem.GetServerTimeDifference() { return c_C5M(null); }
+
+		Stream IRemoteFileSystem.GetDownloadStream(string remotePath)
+		{
+			ValidatePath(remotePath, "remotePath");
+			return c_BWM(remotePath, SeekOrigin.Begin, 0L, null);
+		}
+
+		Stream IRemoteFileSystem.GetUploadStream(string remotePath)
+		{
+			ValidatePath(remotePath, "remotePath");
+			return c_H5M(remotePath, SeekOrigin.Begin, 0L, null);
+		}
+
+		long IRemoteFileSystem.UploadFile(Stream sourceStream, string remotePath) { return ((IRemoteFileSystem)this).UploadFile(sourceStream, remotePath, 0L, -1L); }
+
+		long IRemoteFileSystem.UploadFile(Stream sourceStream, string remotePath, long remoteOffset, long length)
+		{
+			ValidatePath(remotePath, "remotePath");
+			return FileSystem.c_RJM(sourceStream, 0, this, null, remotePath, remoteOffset, length, null);
+		}
+
+		long IRemoteFileSystem.UploadFile(string localPath, string remotePath, long localOffset, long remoteOffset, long length)
+		{
+			FileSystemPath.ValidateLocalPath(localPath, "localPath");
+			ValidatePath(remotePath, "remotePath");
+			return new DiskFileSystem().CopyToSync(null, localPath, localOffset, this, null, remotePath, remoteOffset, length, null);
+		}
+
+		long IRemoteFileSystem.DownloadFile(string remotePath, Stream outputStream) { return ((IRemoteFileSystem)this).DownloadFile(remotePath, outputStream, 0L); }
+
+		long IRemoteFileSystem.DownloadFile(string remotePath, Stream outputStream, long remoteOffset)
+		{
+			ValidatePath(remotePath, "remotePath");
+			return CopyToSync(null, remotePath, outputStream, remoteOffset, -1L, null);
+		}
+
+		long IRemoteFileSystem.DownloadFile(string remotePath, string localPath, long remoteOffset, long localOffset)
+		{
+			ValidateDownloadArguments(remotePath, localPath, remoteOffset, localOffset, -1L);
+			return CopyToSync(null, remotePath, remoteOffset, new DiskFileSystem(), null, localPath, localOffset, -1L, null);
+		}
+
+		Task<long> IRemoteFileSystem.UploadFileAsync(string localPath, string remotePath, long localOffset, long remoteOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState)
+		{
+			FileSystemPath.ValidateLocalPath(localPath, "localPath");
+			ValidatePath(remotePath, "remotePath");
+			return c_A.c_HA<long>(this, callback, userState, c_P, (int)c_HUW.c_ZYM, remotePath, localPath, remoteOffset, localOffset, length);
+		}
+
+		Task<long> IRemoteFileSystem.UploadFileAsync(string localPath, string remotePath, long localOffset, long remoteOffset, long length, object userState)
+		{
+			return ((IRemoteFileSystem)this).UploadFileAsync(localPath, remotePath, localOffset, remoteOffset, length, null, userState);
+		}
+
+		Task<long> IRemoteFileSystem.UploadFileAsync(Stream sourceStream, string remotePath, long remoteOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState)
+		{
+			ValidatePath(remotePath, "remotePath");
+			return c_A.c_HA<long>(this, callback, userState, c_P, (int)c_HUW.c_AZM, remotePath, sourceStream, remoteOffset, length);
+		}
+
+		Task<long> IRemoteFileSystem.UploadFileAsync(Stream sourceStream, string remotePath, long remoteOffset, long length, object userState)
+		{
+			return ((IRemoteFileSystem)this).UploadFileAsync(sourceStream, remotePath, remoteOffset, length, null, userState);
+		}
+
+		Task<long> IRemoteFileSystem.DownloadFileAsync(string remotePath, string localPath, long remoteOffset, long localOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState)
+		{
+			ValidateDownloadArguments(remotePath, localPath, remoteOffset, localOffset, length);
+			return c_A.c_HA<long>(this, callback, userState, c_P, (int)c_HUW.c_CZM, remotePath, localPath, remoteOffset, localOffset, length);
+		}
+
+		Task<long> IRemoteFileSystem.DownloadFileAsync(string remotePath, string localPath, long remoteOffset, long localOffset, long length, object userState)
+		{
+			return ((IRemoteFileSystem)this).DownloadFileAsync(remotePath, localPath, remoteOffset, localOffset, length, null, userState);
+		}
+
+		Task<long> IRemoteFileSystem.DownloadFileAsync(string remotePath, Stream outputStream, long remoteOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState)
+		{
+			ValidatePath(remotePath, "remotePath");
+			return c_A.c_HA<long>(this, callback, userState, c_P, (int)c_HUW.c_DZM, remotePath, outputStream, remoteOffset, length);
+		}
+
+		Task<long> IRemoteFileSystem.DownloadFileAsync(string remotePath, Stream outputStream, long remoteOffset, long length, object userState)
+		{
+			return ((IRemoteFileSystem)this).DownloadFileAsync(remotePath, outputStream, remoteOffset, length, null, userState);
+		}
+
+		// Download runs the transfer engine synchronously, with the arguments the DownloadAsync
+		// overloads of the same shape pass to it.
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, bool includeBaseDirectory, IEnumerable remoteFilesToTransfer, FileSystem destinationFileSystem, string destinationDirectoryPath, TransferOptions options,
+			int threads, bool waitForThreads)
+		{
+			c_FZM(remoteDirectoryPath, remoteFilesToTransfer, destinationFileSystem, destinationDirectoryPath, "destinationDirectoryPath", options, threads);
+			return c_SBM(this, remoteDirectoryPath, includeBaseDirectory, remoteFilesToTransfer, destinationFileSystem, destinationDirectoryPath, options, threads, waitForThreads, null);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, bool includeBaseDirectory, IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options,
+			int threads, bool waitForThreads)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, includeBaseDirectory, remoteFilesToTransfer, new DiskFileSystem(), localDirectoryPath, options, threads, waitForThreads);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, string localDirectoryPath, TransferOptions options, int threads, bool waitForThreads)
+		{
+			bool includeBaseDirectory = c_K2K(ref remoteDirectoryPath);
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, includeBaseDirectory, null, localDirectoryPath, options, threads, waitForThreads);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, string localDirectoryPath, int threads, bool waitForThreads)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, localDirectoryPath, new TransferOptions(null, FileOverwriteMode.Overwrite), threads, waitForThreads);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options, int threads, bool waitForThreads)
+		{
+			return ((IRemoteFileSystem)this).Download((string)null, false, remoteFilesToTransfer, localDirectoryPath, options, threads, waitForThreads);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, string localDirectoryPath, TransferOptions options)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, localDirectoryPath, options, 0, false);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, string localDirectoryPath, SearchCondition searchCondition)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, localDirectoryPath, new TransferOptions(searchCondition, FileOverwriteMode.Overwrite), 0, false);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, string localDirectoryPath, bool recursive, FileOverwriteMode fileExistsAction, SymlinksResolveAction symlinksResolveAction)
+		{
+			TransferOptions options = new TransferOptions(true, recursive, OptionValue.Auto, null, fileExistsAction, symlinksResolveAction);
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, localDirectoryPath, options, 0, false);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, string localDirectoryPath)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, localDirectoryPath, 0, false);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteFilesToTransfer, localDirectoryPath, options, 0, false);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, bool includeBaseDirectory, IEnumerable remoteFilesToTransfer,
+			FileSystem destinationFileSystem, string destinationDirectoryPath, TransferOptions options)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, includeBaseDirectory, remoteFilesToTransfer, destinationFileSystem, destinationDirectoryPath, options, 0, false);
+		}
+
+		FileSystemTransferStatistics IRemoteFileSystem.Download(string remoteDirectoryPath, bool includeBaseDirectory, IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options)
+		{
+			return ((IRemoteFileSystem)this).Download(remoteDirectoryPath, includeBaseDirectory, remoteFilesToTransfer, localDirectoryPath, options, 0, false);
+		}
+
 		#endregion
 
 		#region FileSystem Members

@@ -244,8 +244,7 @@ namespace ComponentPro.Net
 		/// </summary>
 		public long DownloadFile(string remotePath, string localPath)
 		{
-			ValidateDownloadArguments(remotePath, localPath, 0L, 0L, -1L);
-			return CopyToSync(null, remotePath, 0L, new DiskFileSystem(), null, localPath, 0L, -1L, null);
+			return ((IRemoteFileSystem)this).DownloadFile(remotePath, localPath, 0L, 0L);
 		}
 
 		/// <summary>
@@ -253,8 +252,7 @@ namespace ComponentPro.Net
 		/// </summary>
 		public Task<long> DownloadFileAsync(string remotePath, string localPath, ExtendedAsyncCompletedEventHandler<long> callback, object userState = null)
 		{
-			ValidateDownloadArguments(remotePath, localPath, 0L, 0L, -1L);
-			return c_A.c_HA<long>(this, callback, userState, c_P, (int)c_HUW.c_CZM, remotePath, localPath, 0L, 0L, -1L);
+			return ((IRemoteFileSystem)this).DownloadFileAsync(remotePath, localPath, 0L, 0L, -1L, callback, userState);
 		}
 
 		/// <summary>
@@ -262,9 +260,7 @@ namespace ComponentPro.Net
 		/// </summary>
 		public long UploadFile(string localPath, string remotePath)
 		{
-			FileSystemPath.ValidateLocalPath(localPath, "localPath");
-			ValidatePath(remotePath, "remotePath");
-			return new DiskFileSystem().CopyToSync(null, localPath, 0L, this, null, remotePath, 0L, -1L, null);
+			return ((IRemoteFileSystem)this).UploadFile(localPath, remotePath, 0L, 0L, -1L);
 		}
 
 		/// <summary>
@@ -272,9 +268,7 @@ namespace ComponentPro.Net
 		/// </summary>
 		public Task<long> UploadFileAsync(string localPath, string remotePath, ExtendedAsyncCompletedEventHandler<long> callback, object userState = null)
 		{
-			FileSystemPath.ValidateLocalPath(localPath, "localPath");
-			ValidatePath(remotePath, "remotePath");
-			return c_A.c_HA<long>(this, callback, userState, c_P, (int)c_HUW.c_ZYM, remotePath, localPath, 0L, 0L, -1L);
+			return ((IRemoteFileSystem)this).UploadFileAsync(localPath, remotePath, 0L, 0L, -1L, callback, userState);
 		}
 
 		#endregion

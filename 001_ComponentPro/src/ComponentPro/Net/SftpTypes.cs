@@ -742,7 +742,7 @@ namespace ComponentPro.IO
 	}
 
 	/// <summary>
-	/// The calls a remote file system replays to reconnect after a lost connection.
+	/// A remote file system: the transfers its clients share, and the calls it replays to reconnect after a lost connection.
 	/// </summary>
 	public interface IRemoteFileSystem
 	{
@@ -750,6 +750,70 @@ namespace ComponentPro.IO
 		void Authenticate(params object[] parameters);
 		object[] GetConnectionParameters();
 		object[] GetAuthenticationParameters();
+
+		SearchCondition[] AsciiFileSearchConditions { get; set; }
+		FileTransferType TransferType { get; set; }
+		int MaxDownloadSpeed { get; set; }
+		int MaxUploadSpeed { get; set; }
+		event ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> DownloadCompleted;
+		TimeSpan GetServerTimeDifference();
+		Stream GetDownloadStream(string remotePath);
+		Stream GetUploadStream(string remotePath);
+
+		long UploadFile(Stream sourceStream, string remotePath);
+		long UploadFile(Stream sourceStream, string remotePath, long remoteOffset, long length);
+		long UploadFile(string localPath, string remotePath, long localOffset, long remoteOffset, long length);
+		long DownloadFile(string remotePath, Stream outputStream);
+		long DownloadFile(string remotePath, Stream outputStream, long remoteOffset);
+		long DownloadFile(string remotePath, string localPath, long remoteOffset, long localOffset);
+		long DownloadFile(string remotePath, string localPath);
+		long ResumeUploadFile(Stream sourceStream, string remotePath);
+		long ResumeUploadFile(string localPath, string remotePath);
+		long ResumeDownloadFile(string remotePath, string localPath);
+		long ResumeDownloadFile(string remotePath, string localPath, out long remoteSize);
+
+		System.Threading.Tasks.Task<long> UploadFileAsync(string localPath, string remotePath, long localOffset, long remoteOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState);
+		System.Threading.Tasks.Task<long> UploadFileAsync(string localPath, string remotePath, long localOffset, long remoteOffset, long length, object userState);
+		System.Threading.Tasks.Task<long> UploadFileAsync(Stream sourceStream, string remotePath, long remoteOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState);
+		System.Threading.Tasks.Task<long> UploadFileAsync(Stream sourceStream, string remotePath, long remoteOffset, long length, object userState);
+		System.Threading.Tasks.Task<long> DownloadFileAsync(string remotePath, string localPath, long remoteOffset, long localOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState);
+		System.Threading.Tasks.Task<long> DownloadFileAsync(string remotePath, string localPath, long remoteOffset, long localOffset, long length, object userState);
+		System.Threading.Tasks.Task<long> DownloadFileAsync(string remotePath, Stream outputStream, long remoteOffset, long length, ExtendedAsyncCompletedEventHandler<long> callback, object userState);
+		System.Threading.Tasks.Task<long> DownloadFileAsync(string remotePath, Stream outputStream, long remoteOffset, long length, object userState);
+
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFilesToTransfer, FileSystem destinationFileSystem, string destinationDirectoryPath, TransferOptions options,
+			int threads, bool waitForThreads);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, string localDirectoryPath, int threads, bool waitForThreads);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options,
+			int threads, bool waitForThreads);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, string localDirectoryPath, TransferOptions options, int threads, bool waitForThreads);
+		FileSystemTransferStatistics Download(System.Collections.IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options, int threads, bool waitForThreads);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, string localDirectoryPath, TransferOptions options);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, string localDirectoryPath, SearchCondition searchCondition);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, string localDirectoryPath, bool recursive, FileOverwriteMode fileExistsAction, SymlinksResolveAction symlinksResolveAction);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, string localDirectoryPath);
+		FileSystemTransferStatistics Download(System.Collections.IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFilesToTransfer,
+			FileSystem destinationFileSystem, string destinationDirectoryPath, TransferOptions options);
+		FileSystemTransferStatistics Download(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options);
+
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remotePath, string localDirectoryPath, TransferOptions transferOptions, ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> callback, object state);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remotePath, string localDirectoryPath, TransferOptions transferOptions, object state);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFiles, string localDirectoryPath, TransferOptions transferOptions, ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> callback, object state);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFiles, string localDirectoryPath, TransferOptions transferOptions, object state);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remoteDirectoryPath, string localDirectoryPath, SearchCondition searchCondition, ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> callback, object userState);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remoteDirectoryPath, string localDirectoryPath, SearchCondition searchCondition, object userState);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFiles, FileSystem sys, string localDirectoryPath, TransferOptions transferOptions, ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> callback, object state);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(string remoteDirectoryPath, bool includeBaseDirectory, System.Collections.IEnumerable remoteFiles, FileSystem sys, string localDirectoryPath, TransferOptions transferOptions, object state);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(System.Collections.IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options, ExtendedAsyncCompletedEventHandler<FileSystemTransferStatistics> callback, object userState);
+		System.Threading.Tasks.Task<FileSystemTransferStatistics> DownloadAsync(System.Collections.IEnumerable remoteFilesToTransfer, string localDirectoryPath, TransferOptions options, object userState);
+
+		ComponentPro.Net.MultiPartDownloadResult MultiPartDownload(string remotePath, string localPath, int parts, ComponentPro.Net.MultiPartDownloadErrorEventHandler errorHandler,
+			ComponentPro.Net.MultiPartDownloadCompletedEventHandler downloadCompletedEventHandler);
+		ComponentPro.Net.MultiPartDownloadResult MultiPartDownload(string remotePath, string localPath, long remoteOffset, long localOffset, long length, int parts,
+			ComponentPro.Net.MultiPartDownloadErrorEventHandler errorHandler, ComponentPro.Net.MultiPartDownloadCompletedEventHandler downloadCompletedEventHandler);
+		ComponentPro.Net.MultiPartDownloadResult MultiPartDownload(string remotePath, string localPath, long remoteOffset, long localOffset, long length, int parts,
+			bool waitForCompletion, ComponentPro.Net.MultiPartDownloadErrorEventHandler errorHandler, ComponentPro.Net.MultiPartDownloadCompletedEventHandler downloadCompletedEventHandler);
 	}
 
 	/// <summary>

@@ -2119,7 +2119,7 @@ namespace ComponentPro.Net
                                         string remoteFile = LongPath.Combine(remotePath, relativeFile).Replace(Path.DirectorySeparatorChar, '/').Replace(Path.AltDirectorySeparatorChar, '/');
                                         FileInfoBase fileInfo = CreateFileInfoSync(remoteFile, GetItemInfoParts.All, asyncOp);
                                         ProgressFileItem fileItem = new ProgressFileItem(fileInfo, null, false);
-                                        fileItem.DestinationFileInfo = localFileSystem.CreateFileInfo(localFile);
+                                        fileItem.DestinationFileInfo = localFileSystem.CreateFileInfo(localFile, true);
                                         fileItem.c_WWK = overwriteChecker;
                                         statistics.FileList.Add(fileItem);
 

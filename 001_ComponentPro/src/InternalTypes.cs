@@ -45,6 +45,9 @@ internal enum SocketState
 	Writing = 2,
 }
 
+/// <summary>
+/// The way an SCP exec copies: c_HZW runs scp -t (to the server), c_H9K runs scp -f (from it).
+/// </summary>
 internal enum c_GZW
 {
 	c_HZW = 1,

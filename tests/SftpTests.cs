@@ -142,6 +142,20 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	}
 
 	[Fact]
+	public void DoesItsJobsThroughIRemoteFileSystem()
+	{
+		IRemoteFileSystem remote = _client;
+		byte[] data = Put("tree/a.bin", "tree/x/b.bin");
+		Assert.Equal(data.Length, remote.UploadFile(new MemoryStream(data), _name + "/up.bin"));
+		Assert.Equal(data, File.ReadAllBytes(RemoteDir + "/up.bin"));
+		MemoryStream output = new MemoryStream();
+		Assert.Equal(data.Length - 10, remote.DownloadFile(_name + "/up.bin", output, 10));
+		Assert.Equal(data.Skip(10), output.ToArray());
+		Assert.Equal(2, remote.Download(_name + "/tree", _local).FilesProcessed);
+		Assert.Equal(data, File.ReadAllBytes(Path.Combine(_local, "tree", "x", "b.bin")));
+	}
+
+	[Fact]
 	public void MissingRemoteFileIsStatusTwo()
 	{
 		SftpException download = Assert.Throws<SftpException>(() => _client.DownloadFile(_name + "/missing.zip", Path.Combine(_local, "m.zip")));

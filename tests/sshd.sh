@@ -23,6 +23,8 @@ UsePAM yes
 PasswordAuthentication yes
 KbdInteractiveAuthentication yes
 PubkeyAuthentication yes
+GSSAPIAuthentication yes
+GSSAPIStrictAcceptorCheck no
 PermitRootLogin no
 LogLevel DEBUG
 RekeyLimit 1M

@@ -17,10 +17,18 @@ public class SshServerFixture
 
 	public SshServerFixture()
 	{
+		Start("tests/sshd.sh");
+	}
+
+	/// <summary>
+	/// Runs a start script of tests/ from the repository root.
+	/// </summary>
+	protected static void Start(string script)
+	{
 		string dir = AppDomain.CurrentDomain.BaseDirectory;
-		while (!File.Exists(Path.Combine(dir, "tests", "sshd.sh")))
+		while (!File.Exists(Path.Combine(dir, script)))
 			dir = Path.GetDirectoryName(dir);
-		Process p = Process.Start(new ProcessStartInfo("bash", "tests/sshd.sh") { WorkingDirectory = dir, UseShellExecute = false });
+		Process p = Process.Start(new ProcessStartInfo("bash", script) { WorkingDirectory = dir, UseShellExecute = false });
 		p.WaitForExit();
 		Assert.Equal(0, p.ExitCode);
 	}

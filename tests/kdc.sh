@@ -25,6 +25,7 @@ cat > /etc/krb5.conf <<CONF
 [realms]
 	$realm = {
 		kdc = 127.0.0.1
+		primary_kdc = 127.0.0.1
 	}
 
 [domain_realm]
@@ -40,6 +41,7 @@ cat > "$dir/kdc.conf" <<CONF
 		database_name = $dir/principal
 		key_stash_file = $dir/stash
 		acl_file = $dir/kadm5.acl
+		default_principal_flags = +preauth
 	}
 
 [logging]

@@ -14,7 +14,7 @@ namespace ComponentPro.Net
 {
 	/// <summary>
 	/// An SSH-2 client connection over an ISocket: the transport (RFC 4253) with Diffie-Hellman key
-	/// exchange, RSA host keys, AES-CTR and HMAC, user authentication (RFC 4252, 4256) and the
+	/// exchange, RSA host keys, AES-CTR and HMAC, user authentication (RFC 4252, 4256, 4462) and the
 	/// channels of the connection protocol (RFC 4254). After Negotiate a reader thread takes every
 	/// incoming packet: channel messages go to their channel, authentication replies to a queue,
 	/// and a KEXINIT from the server starts a key re-exchange.
@@ -809,7 +809,9 @@ namespace ComponentPro.Net
 		/// <summary>
 		/// Authenticates with a password and keyboard-interactive, as the server allows. Password
 		/// prompts of keyboard-interactive are answered with the password unless a handler answers.
-		/// Public-key and GSSAPI authentication have their own issues and are not tried here.
+		/// With GSSAPI credentials "gssapi-with-mic" comes first; with no user name given, the user is
+		/// that of the credentials, else the user part of the ticket's principal.
+		/// Public-key authentication has its own issue and is not tried here.
 		/// </summary>
 		public void Authenticate(string userName, string password, SecureShellPrivateKey privateKey, SecureShellGssApiCredentials credentials,
 			bool flag, KeyboardInteractiveAuthenticationEventHandler handler, AsyncOperation asyncOp)
@@ -818,6 +820,9 @@ namespace ComponentPro.Net
 			if (asyncOp != null)
 				_asyncOp = asyncOp;
 			bool triedPassword = false, triedKeyboard = false;
+			bool triedGssApi = false;
+			if (credentials != null && string.IsNullOrEmpty(userName))
+				userName = c_GssApiUserName(credentials);
 			string method = "none";
 			int changeRounds = 0;
 			c_SendPacket(c_AuthRequest(userName, method).ToArray());
@@ -832,7 +837,13 @@ namespace ComponentPro.Net
 
 					case SSH_MSG_USERAUTH_FAILURE:
 						string methods = r.ReadName();
-						if (password != null && !triedPassword && c_Allows(methods, "password"))
+						if (credentials != null && !triedGssApi && c_Allows(methods, "gssapi-with-mic"))
+						{
+							triedGssApi = true;
+							method = "gssapi-with-mic";
+							c_GssApi(userName, credentials);
+						}
+						else if (password != null && !triedPassword && c_Allows(methods, "password"))
 						{
 							triedPassword = true;
 							method = "password";
@@ -990,6 +1001,93 @@ namespace ComponentPro.Net
 		{
 			c_Fail(new SecureShellException("The connection has been closed.", null, SecureShellExceptionStatus.ConnectionClosed, false, null));
 		}
+
+		#region GSSAPI authentication
+
+		private const byte SSH_MSG_USERAUTH_GSSAPI_TOKEN = 61;
+		private const byte SSH_MSG_USERAUTH_GSSAPI_ERROR = 64;
+		private const byte SSH_MSG_USERAUTH_GSSAPI_ERRTOK = 65;
+		private const byte SSH_MSG_USERAUTH_GSSAPI_MIC = 66;
+
+		/// <summary>
+		/// The user of GSSAPI credentials: their UserName, else the user part of the principal whose
+		/// ticket is in the current ticket cache.
+		/// </summary>
+		private static string c_GssApiUserName(SecureShellGssApiCredentials credentials)
+		{
+			if (!string.IsNullOrEmpty(credentials.UserName))
+				return credentials.UserName;
+			using (GssApi gss = new GssApi(null, credentials.Password))
+			{
+				string principal = gss.Principal;
+				int at = principal.LastIndexOf('@');
+				return at < 0 ? principal : principal.Substring(0, at);
+			}
+		}
+
+		/// <summary>
+		/// "gssapi-with-mic" (RFC 4462 section 3): offers the Kerberos 5 mechanism, exchanges context
+		/// tokens until the context is established, then sends the MIC over the session id and the
+		/// request (section 3.5). The server's final SUCCESS or FAILURE is left to Authenticate; a
+		/// FAILURE before it, or an error of the local GSS-API library, ends in an exception.
+		/// </summary>
+		private void c_GssApi(string userName, SecureShellGssApiCredentials credentials)
+		{
+			using (GssApi gss = new GssApi(credentials.UserName, credentials.Password))
+			{
+				// The first token is made before the request, so that a ticket the KDC refuses is reported
+				// before the server waits for a token.
+				byte[] token = gss.InitContext(credentials.TargetName, new byte[0]);
+				c_SendPacket(c_AuthRequest(userName, "gssapi-with-mic").WriteUInt32(1).WriteBytes(GssApi.c_Krb5Oid).ToArray());
+				SecureShellException error = null;
+				for (;;)
+				{
+					byte[] m = c_WaitAuthReply(userName);
+					SshDataReader r = new SshDataReader(m, 1);
+					switch (m[0])
+					{
+						case SSH_MSG_USERAUTH_60: // SSH_MSG_USERAUTH_GSSAPI_RESPONSE: the server takes Kerberos 5
+							break;
+						case SSH_MSG_USERAUTH_GSSAPI_TOKEN:
+							token = gss.InitContext(credentials.TargetName, r.ReadBytes());
+							break;
+						case SSH_MSG_USERAUTH_GSSAPI_ERRTOK:
+							// The library reads the server's error from its token; the server's FAILURE follows.
+							try
+							{
+								gss.InitContext(credentials.TargetName, r.ReadBytes());
+							}
+							catch (SecureShellException e)
+							{
+								error = e;
+							}
+							continue;
+						case SSH_MSG_USERAUTH_GSSAPI_ERROR:
+							r.ReadUInt32();
+							r.ReadUInt32();
+							error = new SecureShellException("GSSAPI authentication failed: " + r.ReadString(_encoding), null,
+								SecureShellExceptionStatus.AuthenticationFailed, true, "14");
+							continue;
+						case SSH_MSG_USERAUTH_FAILURE:
+							throw error ?? new SecureShellException("GSSAPI authentication failed. The server allows: " + r.ReadName(), null,
+								SecureShellExceptionStatus.AuthenticationFailed, true, "14");
+						default:
+							throw new SecureShellException("Unexpected message " + m[0] + " from the server.", null,
+								SecureShellExceptionStatus.ProtocolError, false, "2");
+					}
+					if (token.Length > 0)
+						c_SendPacket(new SshDataWriter(SSH_MSG_USERAUTH_GSSAPI_TOKEN).WriteBytes(token).ToArray());
+					token = new byte[0];
+					if (gss.IsComplete)
+						break;
+				}
+				byte[] signed = c_AuthRequest(userName, "gssapi-with-mic").ToArray();
+				byte[] mic = gss.GetMic(new SshDataWriter().WriteBytes(_sessionId).WriteRaw(signed).ToArray());
+				c_SendPacket(new SshDataWriter(SSH_MSG_USERAUTH_GSSAPI_MIC).WriteBytes(mic).ToArray());
+			}
+		}
+
+		#endregion
 	}
 
 	/// <summary>

@@ -142,11 +142,25 @@ namespace ComponentPro.Net
 	}
 
 	/// <summary>
-	/// GSSAPI authentication has its own issue; Authenticate takes the credentials but does not use them yet.
+	/// What "gssapi-with-mic" authentication (Kerberos 5) uses: the server's host service, and the user
+	/// and password to acquire credentials with; without a password the current ticket cache is used.
 	/// </summary>
 	public class SecureShellGssApiCredentials
 	{
+		/// <summary>
+		/// The server's host name: the service is "host@TargetName".
+		/// </summary>
 		public string TargetName { get; set; }
+
+		/// <summary>
+		/// The user; when null, the user part of the ticket's principal.
+		/// </summary>
+		public string UserName { get; set; }
+
+		/// <summary>
+		/// The user's Kerberos password; when null, the ticket in the current ticket cache is used.
+		/// </summary>
+		public string Password { get; set; }
 
 		public SecureShellGssApiCredentials Clone()
 		{

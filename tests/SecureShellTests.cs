@@ -17,10 +17,15 @@ public class SshServerFixture
 
 	public SshServerFixture()
 	{
+		RunScript("sshd.sh");
+	}
+
+	protected static void RunScript(string name)
+	{
 		string dir = AppDomain.CurrentDomain.BaseDirectory;
-		while (!File.Exists(Path.Combine(dir, "tests", "sshd.sh")))
+		while (!File.Exists(Path.Combine(dir, "tests", name)))
 			dir = Path.GetDirectoryName(dir);
-		Process p = Process.Start(new ProcessStartInfo("bash", "tests/sshd.sh") { WorkingDirectory = dir, UseShellExecute = false });
+		Process p = Process.Start(new ProcessStartInfo("bash", "tests/" + name) { WorkingDirectory = dir, UseShellExecute = false });
 		p.WaitForExit();
 		Assert.Equal(0, p.ExitCode);
 	}

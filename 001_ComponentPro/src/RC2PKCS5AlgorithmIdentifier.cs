@@ -5,6 +5,10 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
+using Asn1Type = c_WGA;
+using Asn1BerDecodingBuffer = c_XGA;
+using Asn1BerEncodingBuffer = c_BHA;
+using Asn1Helper = c_MEA;
 
 /// <summary>
 /// ASN.1 value holding PBES2-style parameters: a key derivation AlgorithmIdentifier followed by an
@@ -27,12 +31,12 @@ internal class RC2PKCS5AlgorithmIdentifier : Asn1Type
         this.encryptionScheme = encryptionScheme;
     }
 
-    void Asn1Type.DecodeValue(Asn1BerDecodingBuffer berBuffer, bool explicitTagging, int nUnusedBit)
+    void Asn1Type.c_YGA(Asn1BerDecodingBuffer berBuffer, bool explicitTagging, int nUnusedBit)
     {
-        Asn1Helper.DecodeSequence(Asn1BerDecodingBuffer.SequenceTag, berBuffer, explicitTagging);
+        Asn1Helper.c_ARA(Asn1BerDecodingBuffer.c_ZQA, berBuffer, explicitTagging);
     }
 
-    Asn1Type Asn1Type.CreateChild(Asn1BerDecodingBuffer berBuffer, bool explicitTagging, int index)
+    Asn1Type Asn1Type.c_ZGA(Asn1BerDecodingBuffer berBuffer, bool explicitTagging, int index)
     {
         // The child index follows element order in the encoded sequence, so index 0 must stay the
         // key derivation and index 1 the encryption scheme; any further elements get no child
@@ -54,7 +58,7 @@ internal class RC2PKCS5AlgorithmIdentifier : Asn1Type
     /// Runs after decoding, so input whose sequence lacks either of the two elements is rejected
     /// rather than left half-filled.
     /// </summary>
-    void Asn1Type.ValidateChildren()
+    void Asn1Type.c_H0()
     {
         if (this.keyDerivationAlgorithm == null)
         {
@@ -66,18 +70,18 @@ internal class RC2PKCS5AlgorithmIdentifier : Asn1Type
         }
     }
 
-    void Asn1Type.DecodePrimitive(byte[] data, int offset, int length)
+    void Asn1Type.c_AHA(byte[] data, int offset, int length)
     {
     }
 
-    void Asn1Type.EncodeValue(Asn1BerEncodingBuffer berBuffer)
+    void Asn1Type.c_FHA(Asn1BerEncodingBuffer berBuffer)
     {
         // Element order must match the order used when decoding children, or a value written here
         // would read back with the two settings swapped.
         Asn1Type[] identifierArray = new Asn1Type[2];
         identifierArray[0] = this.keyDerivationAlgorithm;
         identifierArray[1] = this.encryptionScheme;
-        berBuffer.EncodeCollection(identifierArray);
+        berBuffer.c_CRA(identifierArray);
     }
 
     public AlgorithmIdentifier KeyEncryptionAlgorithm

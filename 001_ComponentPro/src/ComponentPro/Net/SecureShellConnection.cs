@@ -552,8 +552,8 @@ namespace ComponentPro.Net
 			if (r.ReadName() != "ssh-rsa")
 				throw new SecureShellException("The server sent a host key of another type than RSA.", null, SecureShellExceptionStatus.ProtocolError, false, "3");
 			RSAParameters parameters = new RSAParameters();
-			parameters.Exponent = c_Unsigned(r.ReadBytes());
-			parameters.Modulus = c_Unsigned(r.ReadBytes());
+			parameters.Exponent = c_AEA.c_BFA(r.ReadBytes());
+			parameters.Modulus = c_AEA.c_BFA(r.ReadBytes());
 			r = new SshDataReader(signatureBlob, 0);
 			string signatureAlg = r.ReadName();
 			byte[] signature = r.ReadBytes();
@@ -595,16 +595,6 @@ namespace ComponentPro.Net
 				throw new SecureShellException("The server's host key was rejected.", null, SecureShellExceptionStatus.HostKeyRejected, false, "9");
 			}
 			_hostKey = hostKey;
-		}
-
-		private static byte[] c_Unsigned(byte[] value)
-		{
-			int skip = 0;
-			while (skip < value.Length - 1 && value[skip] == 0)
-				skip++;
-			byte[] result = new byte[value.Length - skip];
-			Buffer.BlockCopy(value, skip, result, 0, result.Length);
-			return result;
 		}
 
 		#endregion
@@ -807,9 +797,10 @@ namespace ComponentPro.Net
 		}
 
 		/// <summary>
-		/// Authenticates with a password and keyboard-interactive, as the server allows. Password
-		/// prompts of keyboard-interactive are answered with the password unless a handler answers.
-		/// Public-key and GSSAPI authentication have their own issues and are not tried here.
+		/// Authenticates with a private key, a password and keyboard-interactive, as the server allows.
+		/// The key is tried before the password unless Options has TryPasswordFirst. Password prompts
+		/// of keyboard-interactive are answered with the password unless a handler answers.
+		/// GSSAPI authentication has its own issue and is not tried here.
 		/// </summary>
 		public void Authenticate(string userName, string password, SecureShellPrivateKey privateKey, SecureShellGssApiCredentials credentials,
 			bool flag, KeyboardInteractiveAuthenticationEventHandler handler, AsyncOperation asyncOp)
@@ -818,6 +809,7 @@ namespace ComponentPro.Net
 			if (asyncOp != null)
 				_asyncOp = asyncOp;
 			bool triedPassword = false, triedKeyboard = false;
+			int keyTries = 0;
 			string method = "none";
 			int changeRounds = 0;
 			c_SendPacket(c_AuthRequest(userName, method).ToArray());
@@ -832,7 +824,13 @@ namespace ComponentPro.Net
 
 					case SSH_MSG_USERAUTH_FAILURE:
 						string methods = r.ReadName();
-						if (password != null && !triedPassword && c_Allows(methods, "password"))
+						if (privateKey != null && keyTries < 2 && c_Allows(methods, "publickey") && (triedPassword || password == null
+							|| (_options & SshOptions.TryPasswordFirst) == 0 || !c_Allows(methods, "password")))
+						{
+							method = "publickey";
+							c_SendPacket(c_PublicKeyRequest(userName, privateKey, keyTries++ == 0 ? "rsa-sha2-512" : "rsa-sha2-256"));
+						}
+						else if (password != null && !triedPassword && c_Allows(methods, "password"))
 						{
 							triedPassword = true;
 							method = "password";
@@ -912,6 +910,21 @@ namespace ComponentPro.Net
 			foreach (string response in args.Responses)
 				w.WriteString(response, _encoding);
 			return w.ToArray();
+		}
+
+		/// <summary>
+		/// A signed "publickey" request (RFC 4252 section 7): the signature covers the session id and
+		/// the request, made with rsa-sha2-512 or rsa-sha2-256 (RFC 8332). The server that takes only
+		/// one of them fails the other, and the loop then tries the second. Leading zero bytes of the
+		/// signature are dropped unless Options has EnableSignaturePadding.
+		/// </summary>
+		private byte[] c_PublicKeyRequest(string userName, SecureShellPrivateKey privateKey, string algorithm)
+		{
+			SshDataWriter request = c_AuthRequest(userName, "publickey").WriteBool(true).WriteName(algorithm).WriteBytes(privateKey.c_PublicBlob());
+			byte[] signature = privateKey.c_Sign(new SshDataWriter().WriteBytes(_sessionId).WriteRaw(request.ToArray()).ToArray(), algorithm == "rsa-sha2-512");
+			if ((_options & SshOptions.EnableSignaturePadding) == 0)
+				signature = c_AEA.c_BFA(signature);
+			return request.WriteBytes(new SshDataWriter().WriteName(algorithm).WriteBytes(signature).ToArray()).ToArray();
 		}
 
 		/// <summary>

@@ -308,7 +308,7 @@ namespace ComponentPro.Net
 				throw new ArgumentException("Argument cannot be empty.", nameof(userName));
 			if (password == null && privateKeyFilePath == null)
 				throw new ArgumentException("Either private key or password must be specified.");
-			return AuthenticateAsync(userName, password, new SecureShellPrivateKey(privateKeyFilePath, passphrase), callback, userState);
+			return AuthenticateAsync(userName, password, (privateKeyFilePath != null) ? new SecureShellPrivateKey(privateKeyFilePath, passphrase) : null, callback, userState);
 		}
 
 		/// <summary>
@@ -372,7 +372,7 @@ namespace ComponentPro.Net
 				throw new ArgumentException("Argument cannot be empty.", nameof(userName));
 			if (password == null && privateKeyStream == null)
 				throw new ArgumentException("Either private key or password must be specified.");
-			return AuthenticateAsync(userName, password, new SecureShellPrivateKey(privateKeyStream, passphrase), callback, userState);
+			return AuthenticateAsync(userName, password, (privateKeyStream != null) ? new SecureShellPrivateKey(privateKeyStream, passphrase) : null, callback, userState);
 		}
 
 		/// <summary>

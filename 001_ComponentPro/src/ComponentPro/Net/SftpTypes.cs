@@ -984,9 +984,11 @@ internal static class c_AB
 }
 
 /// <summary>
-/// Text encodings: c_F7 is the default for names and text sent to the server.
+/// Text encodings: c_F7 is the default for names and text sent to the server; c_E7 reads the
+/// ASCII names inside SSH key data.
 /// </summary>
 internal static class c_Q6
 {
 	internal static readonly System.Text.Encoding c_F7 = new System.Text.UTF8Encoding(false);
+	internal static readonly System.Text.Encoding c_E7 = System.Text.Encoding.ASCII;
 }

@@ -32,7 +32,8 @@ public class PrivateKeyTests : IClassFixture<PrivateKeyFixture>
 
 	[Theory]
 	[InlineData("putty3.ppk", "")]
-	[InlineData("putty2.ppk", "secret-ppk")]
+	[InlineData("putty3-pass.ppk", "secret-ppk")]
+	[InlineData("putty2-pass.ppk", "secret-ppk")]
 	[InlineData("pem", "")]
 	[InlineData("pem-pass", "secret-pem")]
 	[InlineData("pkcs8-pass", "secret-p8")]
@@ -50,7 +51,7 @@ public class PrivateKeyTests : IClassFixture<PrivateKeyFixture>
 	[Theory]
 	[InlineData("pem-pass", "wrong", SecureShellExceptionStatus.AuthenticationFailed)]
 	[InlineData("pkcs8-pass", "wrong", SecureShellExceptionStatus.AuthenticationFailed)]
-	[InlineData("putty2.ppk", "wrong", SecureShellExceptionStatus.AuthenticationFailed)]
+	[InlineData("putty3-pass.ppk", "wrong", SecureShellExceptionStatus.AuthenticationFailed)]
 	[InlineData("pem.pub", "", SecureShellExceptionStatus.OperationFailed)]
 	public void AWrongPassphraseOrAnUnknownFormatThrowsTheLibrarysError(string file, string passphrase, SecureShellExceptionStatus status)
 	{

@@ -6,6 +6,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using ComponentPro.Security.Cryptography.Pkcs;
+using Konscious.Security.Cryptography;
 
 namespace ComponentPro.Net
 {
@@ -134,8 +135,8 @@ namespace ComponentPro.Net
 	}
 
 	/// <summary>
-	/// An RSA private key for public-key authentication, read from a PuTTY key file (version 2, or
-	/// version 3 without a passphrase), a PEM "RSA PRIVATE KEY" (PKCS #1, plain or encrypted as its
+	/// An RSA private key for public-key authentication, read from a PuTTY key file (version 2 or
+	/// 3), a PEM "RSA PRIVATE KEY" (PKCS #1, plain or encrypted as its
 	/// DEK-Info header says) or a PEM "PRIVATE KEY" / "ENCRYPTED PRIVATE KEY" (PKCS #8, PBES2 with
 	/// PBKDF2). A wrong passphrase or a file of another kind throws a SecureShellException.
 	/// </summary>
@@ -184,7 +185,7 @@ namespace ComponentPro.Net
 					c_ReadPem(lines, passphrase ?? "");
 				_publicKey = new c_XFA(_key.c_YFA());
 			}
-			catch (Exception e) when (e is CryptographicException || e is FormatException)
+			catch (Exception e) when (e is CryptographicException || e is FormatException || e is KeyNotFoundException || e is ArgumentOutOfRangeException)
 			{
 				throw c_Error("The private key cannot be read: " + e.Message, e);
 			}
@@ -203,9 +204,8 @@ namespace ComponentPro.Net
 
 		/// <summary>
 		/// A PuTTY key file: headers, then the public and the private blob in base64, each after its
-		/// line count, and a MAC over the headers and both blobs. Version 2 derives the AES-256-CBC key
-		/// from SHA-1 of the passphrase; version 3 derives it with Argon2, so only its unencrypted
-		/// files are read.
+		/// line count, and a MAC over the headers and both blobs; an encrypted private blob is in
+		/// AES-256-CBC.
 		/// </summary>
 		private void c_ReadPutty(string[] lines, string passphrase)
 		{
@@ -234,26 +234,42 @@ namespace ComponentPro.Net
 				|| !headers.TryGetValue("Comment", out comment) || !headers.TryGetValue("Private-MAC", out mac))
 				throw c_Error("The PuTTY key file is of an unknown version or incomplete.", null);
 			bool encrypted = encryption != "none";
-			if (encrypted && version != "2")
-				throw c_Error("A PuTTY key file of version 3 with a passphrase is not supported; save the key with puttygen --ppk-param version=2.", null);
+			// Cipher key, IV and (version 3) MAC key. Version 2 takes the key from SHA-1 of the
+			// passphrase and a zero IV; version 3 takes all three from Argon2. Unencrypted version 3
+			// files have an empty MAC key, which HMAC treats as the zeros left here.
+			byte[] keys = new byte[80];
 			if (encrypted)
-				privateBlob = c_Decrypt(privateBlob, "AES-256-CBC", delegate
-				{
-					byte[] secret = Encoding.UTF8.GetBytes(passphrase);
-					SHA1 sha1 = SHA1.Create();
-					byte[] key = new byte[40];
+			{
+				byte[] secret = Encoding.UTF8.GetBytes(passphrase);
+				if (version == "2")
 					for (int n = 0; n < 2; n++)
-						Buffer.BlockCopy(sha1.ComputeHash(new SshDataWriter().WriteUInt32((uint)n).WriteRaw(secret).ToArray()), 0, key, 20 * n, 20);
-					return key;
-				}, new byte[16], PaddingMode.None);
+						Buffer.BlockCopy(SHA1.Create().ComputeHash(new SshDataWriter().WriteUInt32((uint)n).WriteRaw(secret).ToArray()), 0, keys, 20 * n, 20 - 8 * n);
+				else
+					keys = c_Argon2(headers, secret).GetBytes(80);
+				privateBlob = c_Decrypt(privateBlob, "AES-256-CBC", delegate { return keys; }, c_Slice(keys, 32, 16), PaddingMode.None);
+			}
 			HMAC hmac = version == "2"
 				? (HMAC)new HMACSHA1(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("putty-private-key-file-mac-key" + (encrypted ? passphrase : ""))))
-				: new HMACSHA256(new byte[0]);
+				: new HMACSHA256(c_Slice(keys, 48, 32));
 			byte[] data = new SshDataWriter().WriteName(headers[lines[0].Substring(0, 21)]).WriteName(encryption).WriteString(comment, Encoding.UTF8)
 				.WriteBytes(publicBlob).WriteBytes(privateBlob).ToArray();
 			if (BitConverter.ToString(hmac.ComputeHash(data)).Replace("-", "") != mac.ToUpperInvariant())
 				throw encrypted ? c_WrongPassphrase(null) : c_Error("The PuTTY key file is damaged.", null);
 			_key = new c_Q7B(new BinaryReader(new MemoryStream(publicBlob)), new BinaryReader(new MemoryStream(privateBlob)));
+		}
+
+		/// <summary>
+		/// The Argon2 of a version 3 PuTTY key file, as its Key-Derivation and Argon2-* headers say.
+		/// </summary>
+		private static Argon2 c_Argon2(Dictionary<string, string> headers, byte[] secret)
+		{
+			string kdf = headers["Key-Derivation"];
+			Argon2 argon2 = kdf == "Argon2i" ? new Argon2i(secret) : kdf == "Argon2d" ? (Argon2)new Argon2d(secret) : new Argon2id(secret);
+			argon2.Salt = c_Hex(headers["Argon2-Salt"]);
+			argon2.MemorySize = int.Parse(headers["Argon2-Memory"], CultureInfo.InvariantCulture);
+			argon2.Iterations = int.Parse(headers["Argon2-Passes"], CultureInfo.InvariantCulture);
+			argon2.DegreeOfParallelism = int.Parse(headers["Argon2-Parallelism"], CultureInfo.InvariantCulture);
+			return argon2;
 		}
 
 		/// <summary>
@@ -360,17 +376,17 @@ namespace ComponentPro.Net
 				int size = index < 6 ? 16 + 4 * index : 24;
 				algorithm.Mode = CipherMode.CBC;
 				algorithm.Padding = padding;
-				algorithm.Key = c_Truncate(key(size), size);
+				algorithm.Key = c_Slice(key(size), 0, size);
 				algorithm.IV = iv;
 				using (ICryptoTransform decryptor = algorithm.CreateDecryptor())
 					return decryptor.TransformFinalBlock(data, 0, data.Length);
 			}
 		}
 
-		private static byte[] c_Truncate(byte[] data, int size)
+		private static byte[] c_Slice(byte[] data, int offset, int count)
 		{
-			byte[] result = new byte[size];
-			Buffer.BlockCopy(data, 0, result, 0, size);
+			byte[] result = new byte[count];
+			Buffer.BlockCopy(data, offset, result, 0, count);
 			return result;
 		}
 
@@ -385,7 +401,7 @@ namespace ComponentPro.Net
 			using (MD5 md5 = MD5.Create())
 				while (key.Length < size)
 				{
-					block = md5.ComputeHash(new SshDataWriter().WriteRaw(block).WriteRaw(Encoding.UTF8.GetBytes(passphrase)).WriteRaw(c_Truncate(iv, 8)).ToArray());
+					block = md5.ComputeHash(new SshDataWriter().WriteRaw(block).WriteRaw(Encoding.UTF8.GetBytes(passphrase)).WriteRaw(c_Slice(iv, 0, 8)).ToArray());
 					key.Write(block, 0, block.Length);
 				}
 			return key.ToArray();

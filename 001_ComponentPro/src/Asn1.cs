@@ -81,7 +81,7 @@ class c_MEA
 	/// <summary>
 	/// Checks that an element is a primitive one with the expected tag.
 	/// </summary>
-	internal static void c_Primitive(c_XGA expected, c_XGA tag, bool constructed)
+	internal static void c_CheckPrimitive(c_XGA expected, c_XGA tag, bool constructed)
 	{
 		if (tag != expected || constructed)
 			throw new CryptographicException("Unexpected ASN.1 element.");
@@ -206,7 +206,7 @@ class c_Primitive : c_WGA
 
 	void c_WGA.c_YGA(c_XGA tag, bool constructed, int index)
 	{
-		c_MEA.c_Primitive(this.tag, tag, constructed);
+		c_MEA.c_CheckPrimitive(this.tag, tag, constructed);
 	}
 
 	c_WGA c_WGA.c_ZGA(c_XGA tag, bool constructed, int index)

@@ -11,7 +11,7 @@ using Xunit;
 /// </summary>
 public class KerberosFixture : SshServerFixture
 {
-	public const string Password = "sftptest-krb5";
+	public new const string Password = "sftptest-krb5";
 
 	public KerberosFixture()
 	{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -85,11 +86,16 @@ public class ScpTests : IClassFixture<SshServerFixture>, IDisposable
 	}
 
 	[Fact]
-	public void UploadsAndDownloadsADirectoryTree()
+	public void UploadsAndDownloadsADirectoryTreeBusyMeanwhile()
 	{
 		Write("tree/a.txt", "tree/x/b.txt", "tree/x/y/c.txt");
+		List<bool> busy = new List<bool>();
+		_client.Progress += (sender, e) => busy.Add(_client.IsBusy);
 		_client.Upload(Path.Combine(_local, "tree"), _name);
 		_client.Download(_name + "/tree", Path.Combine(_local, "back"));
+		Assert.NotEmpty(busy);
+		Assert.All(busy, Assert.True);
+		Assert.False(_client.IsBusy);
 		foreach (string path in new[] { "a.txt", "x/b.txt", "x/y/c.txt" })
 		{
 			byte[] data = File.ReadAllBytes(Path.Combine(_local, "tree", path));

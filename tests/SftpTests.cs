@@ -242,7 +242,7 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	}
 
 	[Fact]
-	public void IsBusyOnlyWhileConnecting()
+	public void IsBusyWhileConnectingOrTransferring()
 	{
 		using (Sftp client = new Sftp())
 		{
@@ -250,6 +250,14 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 			client.Connect("127.0.0.1", 22);
 			Assert.True(client.IsBusy);
 			client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
+			Assert.False(client.IsBusy);
+			Put("f.bin");
+			List<bool> busy = new List<bool>();
+			client.Progress += (sender, e) => busy.Add(client.IsBusy);
+			client.DownloadFile(_name + "/f.bin", Path.Combine(_local, "f.bin"));
+			client.UploadFile(Path.Combine(_local, "f.bin"), _name + "/g.bin");
+			Assert.NotEmpty(busy);
+			Assert.All(busy, Assert.True);
 			Assert.False(client.IsBusy);
 			client.Disconnect();
 			Assert.False(client.IsBusy);

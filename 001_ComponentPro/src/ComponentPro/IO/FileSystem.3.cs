@@ -114,6 +114,15 @@ namespace ComponentPro.IO
         }
 
         /// <summary>
+        /// Tells that a transfer starts (true) or ends (false) on this file system; returns whether that changed its state.
+        /// A remote client shows it in its State, so that it is busy meanwhile; a local file system keeps no state.
+        /// </summary>
+        internal virtual bool MarkTransferring(bool transferring, AsyncOperation asyncOp)
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Registers the state of an operation that starts on this file system.
         /// </summary>
         internal c_XVK c_AWK(AsyncOperation asyncOp)
@@ -546,6 +555,25 @@ namespace ComponentPro.IO
         {
             FileSystem source = item.SourceFileSystem;
             FileSystem destination = item.DestinationFileSystem;
+            bool sourceMarked = source.MarkTransferring(true, asyncOp);
+            bool destinationMarked = destination != null && destination.MarkTransferring(true, asyncOp);
+            try
+            {
+                return c_CopyFile(item, asyncOp);
+            }
+            finally
+            {
+                if (sourceMarked)
+                    source.MarkTransferring(false, asyncOp);
+                if (destinationMarked)
+                    destination.MarkTransferring(false, asyncOp);
+            }
+        }
+
+        private static long c_CopyFile(ProgressFileItem item, AsyncOperation asyncOp)
+        {
+            FileSystem source = item.SourceFileSystem;
+            FileSystem destination = item.DestinationFileSystem;
             if (item.SourceFileInfo == null)
                 item.SourceFileInfo = source.CreateFileInfoSync(item.SourcePath, GetItemInfoParts.All, asyncOp);
             if (!item.SourceFileInfo.IsFile)
@@ -684,6 +712,7 @@ namespace ComponentPro.IO
             if (item.DestinationFileInfo == null)
                 item.DestinationFileInfo = destinationFileSystem.CreateFileInfo(destinationPath, true);
             c_XVK state = destinationFileSystem.c_AWK(asyncOp);
+            bool marked = destinationFileSystem.MarkTransferring(true, asyncOp);
             try
             {
                 if (destinationFileSystem.CanGetStreamForWriting == CanGetStreamResult.No)
@@ -694,6 +723,8 @@ namespace ComponentPro.IO
             finally
             {
                 destinationFileSystem.c_CWK(state);
+                if (marked)
+                    destinationFileSystem.MarkTransferring(false, asyncOp);
             }
         }
 
@@ -755,6 +786,8 @@ namespace ComponentPro.IO
             source.c_AddLoop(1);
             if (destination != source)
                 destination.c_AddLoop(1);
+            bool sourceMarked = source.MarkTransferring(true, asyncOp);
+            bool destinationMarked = destination.MarkTransferring(true, asyncOp);
             try
             {
                 if (string.IsNullOrEmpty(destinationPath))
@@ -792,6 +825,10 @@ namespace ComponentPro.IO
                 source.c_AddLoop(-1);
                 if (destination != source)
                     destination.c_AddLoop(-1);
+                if (sourceMarked)
+                    source.MarkTransferring(false, asyncOp);
+                if (destinationMarked)
+                    destination.MarkTransferring(false, asyncOp);
                 source.c_CWK(sourceState);
                 destination.c_CWK(destinationState);
                 source.FinishTransfer(loop, statistics, asyncOp);

@@ -2048,6 +2048,7 @@ namespace ComponentPro.Net
             c_XVK overwriteChecker = new c_XVK(asyncOp);
 
             c_AWK(overwriteChecker);
+            bool marked = MarkTransferring(true, asyncOp);
             try
             {
                 try
@@ -2172,6 +2173,8 @@ namespace ComponentPro.Net
             finally
             {
                 c_CWK(overwriteChecker);
+                if (marked)
+                    MarkTransferring(false, asyncOp);
             }
             return statistics;
         }
@@ -2995,6 +2998,15 @@ namespace ComponentPro.Net
                 _state = newState;
                 OnStateChanged(new RemoteFileSystemStateChangedEventArgs(oldState, newState, asyncOp));
             }
+        }
+
+        // A transfer moves a Ready session to Transferring and back, so that IsBusy tells of it.
+        internal override bool MarkTransferring(bool transferring, AsyncOperation asyncOp)
+        {
+            if (_state != (transferring ? RemoteFileSystemState.Ready : RemoteFileSystemState.Transferring))
+                return false;
+            SetState(transferring ? RemoteFileSystemState.Transferring : RemoteFileSystemState.Ready, asyncOp);
+            return true;
         }
 
         // Closes the connection with the server

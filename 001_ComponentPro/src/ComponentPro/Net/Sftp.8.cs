@@ -274,6 +274,17 @@ namespace ComponentPro.Net
 			return ((IRemoteFileSystem)this).UploadFileAsync(localPath, remotePath, 0L, 0L, -1L, callback, userState);
 		}
 
+		/// <summary>
+		/// A transfer moves a Ready session to Transferring and back, so that IsBusy tells of it.
+		/// </summary>
+		internal override bool MarkTransferring(bool transferring, AsyncOperation asyncOp)
+		{
+			if (c_B1 != (transferring ? RemoteFileSystemState.Ready : RemoteFileSystemState.Transferring))
+				return false;
+			c_ZCF(transferring ? RemoteFileSystemState.Transferring : RemoteFileSystemState.Ready, asyncOp);
+			return true;
+		}
+
 		#endregion
 	}
 

@@ -721,6 +721,7 @@ namespace ComponentPro.IO
 		Connecting,
 		Connected,
 		Ready,
+		Transferring,
 		Disposed,
 	}
 

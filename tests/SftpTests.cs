@@ -218,8 +218,11 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	{
 		byte[] data = Put("big.bin");
 		string local = Path.Combine(_local, "big.bin");
+		List<RemoteFileSystemState> states = new List<RemoteFileSystemState>();
+		_client.StateChanged += (sender, e) => states.Add(e.NewState);
 		_client.MultiPartDownload(_name + "/big.bin", local, 4, null, null);
 		Assert.Equal(data, File.ReadAllBytes(local));
+		Assert.Equal(new[] { RemoteFileSystemState.Transferring, RemoteFileSystemState.Ready }, states.ToArray());
 	}
 
 	[Fact]

@@ -73,8 +73,18 @@ namespace ComponentPro.Net
 		internal bool c_EWM;
 		internal int c_FWM;
 		internal MultiPartDownloadResult c_B1E;
+		private int _started;
 		private int _ended;
 		private long _total;
+		private bool _marked;
+
+		// The first part to start shows the download in the session's State; the part that ends last takes it back.
+		internal void c_Started()
+		{
+			lock (this)
+				if (_started++ == 0)
+					_marked = c_JWM.MarkTransferring(true, null);
+		}
 
 		internal void c_Ended(long bytes)
 		{
@@ -88,6 +98,8 @@ namespace ComponentPro.Net
 					exceptions[i] = c_OPK[i].c_DB;
 				c_B1E = new MultiPartDownloadResult(_total, exceptions);
 			}
+			if (_marked)
+				c_JWM.MarkTransferring(false, null);
 			if (c_CWM != null)
 				c_CWM(c_B1E);
 			c_GWM.Set();
@@ -117,6 +129,7 @@ namespace ComponentPro.Net
 			long done = 0;
 			try
 			{
+				_job.c_Started();
 				using (Stream output = c_RWM)
 				using (Stream input = _job.c_JWM.GetStreamForReading(_job.c_JWM.CreateFileInfo(_remotePath, true), c_QWM, null))
 				{

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using ComponentPro.IO;
 using ComponentPro.Net;
 using Xunit;
 
@@ -52,6 +53,18 @@ public class GssApiTests : IClassFixture<KerberosFixture>, IDisposable
 		Assert.Equal(SshServerFixture.User, _client.UserName);
 		Assert.Contains(".bashrc", _client.ListDirectory("/home/" + SshServerFixture.User).Cast<SftpFileInfo>().Select(f => f.Name));
 		Assert.False(File.Exists(_cache));
+	}
+
+	[Fact]
+	public void ScpLogsInAndIsReady()
+	{
+		using (Scp client = new Scp())
+		{
+			client.Connect("127.0.0.1", 22);
+			client.Authenticate(Credentials(KerberosFixture.Password, "localhost"));
+			Assert.Equal(RemoteFileSystemState.Ready, client.State);
+			Assert.False(client.IsBusy);
+		}
 	}
 
 	[Fact]

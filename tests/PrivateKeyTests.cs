@@ -52,6 +52,7 @@ public class PrivateKeyTests : IClassFixture<PrivateKeyFixture>
 	[InlineData("pem-pass", "wrong", SecureShellExceptionStatus.AuthenticationFailed)]
 	[InlineData("pkcs8-pass", "wrong", SecureShellExceptionStatus.AuthenticationFailed)]
 	[InlineData("putty3-pass.ppk", "wrong", SecureShellExceptionStatus.AuthenticationFailed)]
+	[InlineData("putty3-pass.ppk", "", SecureShellExceptionStatus.AuthenticationFailed)]
 	[InlineData("pem.pub", "", SecureShellExceptionStatus.OperationFailed)]
 	public void AWrongPassphraseOrAnUnknownFormatThrowsTheLibrarysError(string file, string passphrase, SecureShellExceptionStatus status)
 	{

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Brirero.Parcel;
 using Brirero.Parcel.PelsaTro;
+using ComponentPro.IO;
 using ComponentPro.Net;
 using Microsoft.Win32;
 using Xunit;
@@ -74,6 +75,8 @@ public class ProxyTests : IClassFixture<ProxyServerFixture>
 			SftpException e = Assert.Throws<SftpException>(() => client.Connect("127.0.0.1", 22));
 			Assert.Equal(SftpExceptionStatus.ConnectionFailed, e.Status);
 			Assert.Contains("refused the user name or password", e.Message);
+			Assert.Equal(RemoteFileSystemState.Disconnected, client.State);
+			Assert.False(client.IsBusy);
 		}
 	}
 

@@ -92,16 +92,21 @@ public class ScpTests : IClassFixture<SshServerFixture>, IDisposable
 		List<bool> busy = new List<bool>();
 		_client.Progress += (sender, e) => busy.Add(_client.IsBusy);
 		_client.Upload(Path.Combine(_local, "tree"), _name);
-		_client.Download(_name + "/tree", Path.Combine(_local, "back"));
-		Assert.NotEmpty(busy);
+		int uploadEvents = busy.Count;
+		FileSystemTransferStatistics download = _client.Download(_name + "/tree", Path.Combine(_local, "back"));
+		Assert.NotEqual(0, uploadEvents);
+		Assert.NotEqual(uploadEvents, busy.Count);
 		Assert.All(busy, Assert.True);
 		Assert.False(_client.IsBusy);
+		long bytes = 0;
 		foreach (string path in new[] { "a.txt", "x/b.txt", "x/y/c.txt" })
 		{
 			byte[] data = File.ReadAllBytes(Path.Combine(_local, "tree", path));
+			bytes += data.Length;
 			Assert.Equal(data, File.ReadAllBytes(RemoteDir + "/tree/" + path));
 			Assert.Equal(data, File.ReadAllBytes(Path.Combine(_local, "back", "tree", path)));
 		}
+		Assert.Equal(bytes, download.TotalBytesTransferred);
 	}
 
 	[Fact]

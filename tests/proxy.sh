@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts the proxies the proxy tests use, in front of the OpenSSH server of tests/sshd.sh: Dante (danted) for
 # SOCKS5 on 127.0.0.1:1080 with the username method, and tinyproxy for HTTP CONNECT on 127.0.0.1:8888 with
-# BasicAuth. Both take the user proxyuser (password proxy-pw; for Dante a system user) and let it through only
-# to 127.0.0.1:22. Config, pid files and logs are under /tmp/brirero-proxy. Needs root.
+# BasicAuth. Both take the user proxyuser (password proxy-pw; for Dante a system user); Dante lets it through
+# only to 127.0.0.1:22, tinyproxy only to port 22 (of any host). Config, pid files and logs are under
+# /tmp/brirero-proxy. Needs root.
 # Idempotent: a proxy of ours that already runs is left alone.
 set -eu
 dir=/tmp/brirero-proxy

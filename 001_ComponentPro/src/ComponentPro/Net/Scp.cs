@@ -2102,6 +2102,9 @@ namespace ComponentPro.Net
                                         string remoteDirectory = LongPath.Combine(remotePath, relativeDirectory).Replace(Path.DirectorySeparatorChar, '/').Replace(Path.AltDirectorySeparatorChar, '/');
                                         FileInfoBase directoryInfo = CreateFileInfo(remoteDirectory, false);
                                         ProgressFileItem directoryItem = new ProgressFileItem(directoryInfo, null, false);
+                                        directoryItem.SourceFileSystem = this;
+                                        directoryItem.DestinationFileSystem = localFileSystem;
+                                        directoryItem.TransferStatistics = statistics;
                                         statistics.FileList.Add(directoryItem);
                                         c_W3K(new c_P3K(localDirectory, true, asyncOp, localFileSystem, directoryItem, default(c_P3K.c_Q3K)));
                                     }
@@ -2122,6 +2125,9 @@ namespace ComponentPro.Net
                                         ProgressFileItem fileItem = new ProgressFileItem(fileInfo, null, false);
                                         fileItem.DestinationFileInfo = localFileSystem.CreateFileInfo(localFile, true);
                                         fileItem.c_WWK = overwriteChecker;
+                                        fileItem.SourceFileSystem = this;
+                                        fileItem.DestinationFileSystem = localFileSystem;
+                                        fileItem.TransferStatistics = statistics;
                                         statistics.FileList.Add(fileItem);
 
                                         FileSystemProgressEventArgs progressArgs = new FileSystemProgressEventArgs(asyncOp, TransferState.StartCopyingFile, fileItem);
@@ -2638,6 +2644,7 @@ namespace ComponentPro.Net
                     throw;
                 }
             }
+            SetState(RemoteFileSystemState.Ready, asyncOp);
         }
         #endregion
         // Creates the specified remote directory

@@ -244,6 +244,8 @@ namespace ComponentPro.Net
 				if (version == "2")
 					for (int n = 0; n < 2; n++)
 						Buffer.BlockCopy(SHA1.Create().ComputeHash(new SshDataWriter().WriteUInt32((uint)n).WriteRaw(secret).ToArray()), 0, keys, 20 * n, 20 - 8 * n);
+				else if (secret.Length == 0)
+					throw c_WrongPassphrase(null); // Argon2 takes no empty password
 				else
 					keys = c_Argon2(headers, secret).GetBytes(80);
 				privateBlob = c_Decrypt(privateBlob, "AES-256-CBC", delegate { return keys; }, c_Slice(keys, 32, 16), PaddingMode.None);

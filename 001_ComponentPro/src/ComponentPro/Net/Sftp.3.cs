@@ -91,6 +91,7 @@ namespace ComponentPro.Net
 			}
 			catch (ProxySocketException proxyException)
 			{
+				c_MW(asyncOp, false);
 				throw c_KQD(proxyException);
 			}
 			catch (System.Net.Sockets.SocketException socketException)

@@ -48,6 +48,7 @@ public class GssApiTests : IClassFixture<KerberosFixture>, IDisposable
 	[Fact]
 	public void LogsInWithUserAndPasswordAndListsAFolder()
 	{
+		_client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 		_client.Connect("127.0.0.1", 22);
 		_client.Authenticate(Credentials(KerberosFixture.Password, "localhost"));
 		Assert.Equal(SshServerFixture.User, _client.UserName);
@@ -60,6 +61,7 @@ public class GssApiTests : IClassFixture<KerberosFixture>, IDisposable
 	{
 		using (Scp client = new Scp())
 		{
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			client.Authenticate(Credentials(KerberosFixture.Password, "localhost"));
 			Assert.Equal(RemoteFileSystemState.Ready, client.State);
@@ -79,6 +81,7 @@ public class GssApiTests : IClassFixture<KerberosFixture>, IDisposable
 			Assert.Equal(0, p.ExitCode);
 		}
 		// Neither user nor password: the user is the principal's; TargetName falls back to ServerName.
+		_client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 		_client.Connect("localhost", 22);
 		_client.Authenticate(new SecureShellGssApiCredentials());
 		Assert.Equal(SshServerFixture.User, _client.UserName);
@@ -98,6 +101,7 @@ public class GssApiTests : IClassFixture<KerberosFixture>, IDisposable
 	{
 		using (Sftp client = new Sftp())
 		{
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			SftpException e = Assert.Throws<SftpException>(() => client.Authenticate(credentials));
 			SecureShellException inner = Assert.IsType<SecureShellException>(e.InnerException);

@@ -41,6 +41,7 @@ public class PrivateKeyTests : IClassFixture<PrivateKeyFixture>
 	{
 		using (Sftp client = new Sftp())
 		{
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			client.Authenticate(User, Keys + file, passphrase);
 			Assert.True(client.IsAuthenticated);
@@ -65,6 +66,7 @@ public class PrivateKeyTests : IClassFixture<PrivateKeyFixture>
 	{
 		using (Sftp client = new Sftp())
 		{
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			SftpException e = Assert.Throws<SftpException>(() => client.Authenticate(User, Keys + "stranger.pem", ""));
 			Assert.Equal(SecureShellExceptionStatus.AuthenticationFailed, ((SecureShellException)e.InnerException).Status);
@@ -77,6 +79,7 @@ public class PrivateKeyTests : IClassFixture<PrivateKeyFixture>
 	{
 		using (Sftp client = new Sftp())
 		{
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			client.AuthenticateAsync(User, SshServerFixture.Password, (string)null, null).Wait();
 			Assert.True(client.IsAuthenticated);
@@ -96,6 +99,7 @@ public class PrivateKeyTests : IClassFixture<PrivateKeyFixture>
 		using (Sftp client = new Sftp())
 		{
 			client.Config.PasswordAuthenticationFirst = passwordFirst;
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			client.Authenticate(User, SshServerFixture.Password, Keys + file, "");
 			int port = ((IPEndPoint)client.Connection.Socket.LocalEndPoint).Port;

@@ -41,6 +41,7 @@ public class ProxyTests : IClassFixture<ProxyServerFixture>
 		client.Proxy.UserName = ProxyServerFixture.User;
 		client.Proxy.Password = password;
 		client.Proxy.BypassProxyOnLocal = bypass;
+		client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 		return client;
 	}
 

@@ -24,6 +24,7 @@ public class ScpTests : IClassFixture<SshServerFixture>, IDisposable
 		Directory.CreateDirectory(_local);
 		Directory.CreateDirectory(RemoteDir);
 		Process.Start(new ProcessStartInfo("chown", SshServerFixture.User + " " + RemoteDir) { UseShellExecute = false }).WaitForExit();
+		_client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 		_client.Connect("127.0.0.1", 22);
 		_client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
 	}
@@ -77,6 +78,29 @@ public class ScpTests : IClassFixture<SshServerFixture>, IDisposable
 	}
 
 	[Fact]
+	public void ADownloadRetriedAfterAReconnectWritesTheStreamOnce()
+	{
+		byte[] data = new byte[300000];
+		new Random(9).NextBytes(data);
+		File.WriteAllBytes(RemoteDir + "/r.bin", data);
+		bool dropped = false;
+		_client.ReconnectionMaxRetries = 1;
+		_client.ReconnectionErrorChecking += (sender, e) => e.ReconnectionRequired = OptionValue.Yes;
+		_client.Progress += delegate(object sender, FileSystemProgressEventArgs e)
+		{
+			if (!dropped && e.BytesTransferred > 0)
+			{
+				dropped = true;
+				throw new IOException("The connection dropped.");
+			}
+		};
+		MemoryStream back = new MemoryStream();
+		_client.DownloadFile(_name + "/r.bin", back);
+		Assert.True(dropped);
+		Assert.Equal(data, back.ToArray());
+	}
+
+	[Fact]
 	public async Task UploadsAndDownloadsAFileAsynchronously()
 	{
 		byte[] data = Write("a.bin");
@@ -123,6 +147,7 @@ public class ScpTests : IClassFixture<SshServerFixture>, IDisposable
 		using (Scp client = new Scp())
 		using (Scp second = new Scp())
 		{
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			Assert.Equal(SecureShellChangePasswordResult.Failure, client.ChangePassword(SshServerFixture.User, "wrong", "new-pw"));
 			client.Authenticate(SshServerFixture.User, delegate(object sender, KeyboardInteractiveAuthenticationEventArgs e)
@@ -135,6 +160,21 @@ public class ScpTests : IClassFixture<SshServerFixture>, IDisposable
 			Assert.Equal(4, second.DownloadFile(_name + "/f.txt", Path.Combine(_local, "f.txt")));
 			client.Disconnect();
 			Assert.Equal(RemoteFileSystemState.Disconnected, client.State);
+		}
+	}
+
+	[Fact]
+	public void ConnectRefusesAnUnverifiedHostKeyThenConnectsAgain()
+	{
+		using (Scp client = new Scp())
+		{
+			Assert.Throws<ScpException>(() => client.Connect("127.0.0.1", 22));
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
+			client.Connect("127.0.0.1", 22);
+			Assert.False(client.IsAuthenticated);
+			Assert.Throws<InvalidOperationException>(() => client.Connect("127.0.0.1", 22));
+			client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
+			Assert.True(client.IsAuthenticated);
 		}
 	}
 

@@ -40,7 +40,23 @@ public class SshServerFixture
 		socket.Connect("127.0.0.1", 22);
 		SecureShellConnection connection = new SecureShellConnection(socket);
 		connection.Timeout = 20000;
+		connection.HostKeyVerifying += TrustHostKey;
 		return connection;
+	}
+
+	private static readonly Lazy<string> s_hostKey = new Lazy<string>(delegate
+	{
+		Process p = Process.Start(new ProcessStartInfo("ssh-keygen", "-l -E sha256 -f /tmp/brirero-sshd/host_rsa.pub")
+			{ UseShellExecute = false, RedirectStandardOutput = true });
+		return p.StandardOutput.ReadToEnd().Split(' ')[1];
+	});
+
+	/// <summary>
+	/// A HostKeyVerifying handler that accepts the test server's own host key alone.
+	/// </summary>
+	public static void TrustHostKey(object sender, HostKeyVerifyingEventArgs e)
+	{
+		e.Accept = e.Fingerprint == s_hostKey.Value;
 	}
 }
 

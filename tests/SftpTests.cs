@@ -24,6 +24,7 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	{
 		Directory.CreateDirectory(_local);
 		Directory.CreateDirectory(RemoteDir);
+		_client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 		_client.Connect("127.0.0.1", 22);
 		_client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
 	}
@@ -56,12 +57,36 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	}
 
 	[Fact]
+	public void ConnectRefusesAnUnverifiedHostKeyAndASecondConnect()
+	{
+		using (Sftp client = new Sftp())
+		{
+			SftpException e = Assert.Throws<SftpException>(() => client.Connect("127.0.0.1", 22));
+			Assert.Equal(SecureShellExceptionStatus.HostKeyRejected, Assert.IsType<SecureShellException>(e.InnerException).Status);
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
+			client.Connect("127.0.0.1", 22);
+			Assert.Throws<InvalidOperationException>(() => client.Connect("127.0.0.1", 22));
+			client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
+			Assert.True(client.IsAuthenticated);
+		}
+	}
+
+	[Fact]
+	public void ListingAFileLeavesNoOperationToCancel()
+	{
+		Put("a.bin");
+		Assert.Single(_client.ListDirectory(RemoteDir + "/a.bin"));
+		Assert.False(_client.Cancel(null));
+	}
+
+	[Fact]
 	public void ConnectsAuthenticatesAndChangesDirectory()
 	{
 		List<RemoteFileSystemState> states = new List<RemoteFileSystemState>();
 		using (Sftp client = new Sftp())
 		{
 			client.StateChanged += delegate(object sender, RemoteFileSystemStateChangedEventArgs e) { states.Add(e.NewState); };
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			client.Authenticate(SshServerFixture.User, SshServerFixture.Password);
 			Assert.Equal(Home, client.GetCurrentDirectory());
@@ -174,6 +199,7 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 	{
 		using (Sftp client = new Sftp())
 		{
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			SftpException e = Assert.Throws<SftpException>(() => client.Authenticate(SshServerFixture.User, "wrong"));
 			Assert.IsType<SecureShellException>(e.InnerException);
@@ -250,6 +276,7 @@ public class SftpTests : IClassFixture<SshServerFixture>, IDisposable
 		using (Sftp client = new Sftp())
 		{
 			Assert.False(client.IsBusy);
+			client.HostKeyVerifying += SshServerFixture.TrustHostKey;
 			client.Connect("127.0.0.1", 22);
 			Assert.True(client.IsBusy);
 			client.Authenticate(SshServerFixture.User, SshServerFixture.Password);

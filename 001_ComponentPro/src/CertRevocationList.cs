@@ -84,10 +84,10 @@ internal class CertRevocationList : PkcsCore, c_WGA
         }
 
         // trim seconds from the current time
-        DateTime now = DateTime.Now;
-        // Certificates given directly get this local time cut to the minute as their revocation
+        DateTime now = DateTime.UtcNow;
+        // Certificates given directly get this UTC time cut to the minute as their revocation
         // date, e.g. 14:37:52 becomes 14:37:00. Entries passed as c_ZWB keep their own date.
-        now = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
+        now = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc);
 
         // for each revoked certificate
         foreach (Object item in revokedCertificates)

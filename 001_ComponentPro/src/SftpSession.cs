@@ -814,7 +814,7 @@ class SftpSession
 		if (reply == null)
 			return false;
 
-		_sftp.DoEvents(16, reply, null);
+		_sftp.DoEvents(19, reply, null);
 		return true;
 	}
 

@@ -76,8 +76,8 @@ class c_FUA : c_WGA
 
     void c_WGA.c_FHA(c_BHA writer)
     {
-        // Only the name record is written, as child index 0; the second and third records read in
-        // through c_ZGA are never emitted, so they are lost on a read-then-write round trip.
-        writer.c_CRA(new c_WGA[] { new c_HUA(nameElement, 0) });
+        // The name record is written as child index 0, and the second and third records, when
+        // present, as indexes 1 and 2.
+        writer.c_CRA(new c_WGA[] { new c_HUA(nameElement, 0), secondElement == null ? null : new c_HUA(secondElement, 1), thirdElement == null ? null : new c_HUA(thirdElement, 2) });
     }
 }

@@ -193,7 +193,7 @@ namespace ComponentPro.Net
         {
             get
             {
-                return (_connection != null && !(_state == RemoteFileSystemState.Disconnected || _state == RemoteFileSystemState.Disposed));
+                return (_authenticated && _connection != null && !(_state == RemoteFileSystemState.Disconnected || _state == RemoteFileSystemState.Disposed));
             }
         }
 
@@ -457,7 +457,8 @@ namespace ComponentPro.Net
                 error = error.InnerException;
             if (error as SocketException != null)
                 return true;
-            if (error as InvalidOperationException != null)
+            // a state error counts only when the connection is gone; a reconnect would not mend it otherwise
+            if (error as InvalidOperationException != null && _connection == null)
                 return true;
 
             SecureShellException sshError = error as SecureShellException;
@@ -582,6 +583,8 @@ namespace ComponentPro.Net
         {
             if (ReconnectionMaxRetries == 0)
                 return c_UXM(forComparison, currentProgressFileItem, outputStream, asyncOp);
+            // a retry downloads the whole file again, so it writes from where the first try began
+            long position = outputStream != null && outputStream.CanSeek ? outputStream.Position : -1;
             while (true)
             {
                 try
@@ -593,6 +596,8 @@ namespace ComponentPro.Net
                     if (!IsConnectionError(ex, asyncOp))
                         throw;
                     Reconnect(ex, asyncOp);
+                    if (position != -1)
+                        outputStream.Position = position;
                     currentProgressFileItem.TransferStatistics.TotalBytesTransferred -= currentProgressFileItem.BytesTransferred;
                     currentProgressFileItem.BytesTransferred = 0;
                 }
@@ -2082,7 +2087,7 @@ namespace ComponentPro.Net
                             string name = message.Filename;
                             if (name != null)
                             {
-                                if (name.IndexOfAny(Scp.s_invalidNameChars) >= 0)
+                                if (name.IndexOfAny(Scp.s_invalidNameCharsWithSlash) >= 0)
                                     throw new ScpException(string.Format("File name '{0}' cannot be used in the remote filesystem.", name), ScpExceptionStatus.OperationFailed);
                                 if (name.IndexOfAny(InvalidFileNameChars) >= 0)
                                     throw new ScpException(string.Format("File name '{0}' cannot be used in the local filesystem.", name), ScpExceptionStatus.OperationFailed);
@@ -2503,11 +2508,10 @@ namespace ComponentPro.Net
             {
                 if (_connecting)
                     throw new InvalidOperationException("Already connecting to the server.");
-                else
-                    _connecting = true;
+                if (_connection != null)
+                    throw new InvalidOperationException("Already connected to the server.");
+                _connecting = true;
             }
-            if (_connection != null)
-                throw new InvalidOperationException("Already connected to the server.");
             try
             {
                 // changes state
@@ -2578,11 +2582,11 @@ namespace ComponentPro.Net
             }
             catch (SocketException ex)
             {
-                throw ProcessException(ex);
+                throw HandleSessionException(ex, asyncOp);
             }
             catch (SecureShellException ex)
             {
-                throw ProcessException(ex);
+                throw HandleSessionException(ex, asyncOp);
             }
             catch (Exception ex)
             {
@@ -4268,8 +4272,8 @@ namespace ComponentPro.Net
             if (HostKeyVerifying != null)
                 HostKeyVerifying(this, e);
             else
-                // default to accept host keys
-                e.Accept = true;
+                // with no handler to verify it, the host key is refused
+                e.Accept = false;
         }
         #endregion
 

@@ -428,7 +428,7 @@ namespace ComponentPro.Net {
 						mtime +
 						" 0 " +
 						atime +
-						" 0 ";
+						" 0";
 				default:
 					// Commands without a text form, such as SetSuccess, format as "X". Send
 					// transmits those as a single raw byte and never calls GetBytes for them.

@@ -588,6 +588,8 @@ namespace ComponentPro.Net
 			EventHandler<HostKeyVerifyingEventArgs> handler = HostKeyVerifying;
 			if (handler != null)
 				c_Raise(delegate { handler(this, args); });
+			else
+				args.Accept = false;
 			if (!args.Accept)
 			{
 				lock (_sendLock)

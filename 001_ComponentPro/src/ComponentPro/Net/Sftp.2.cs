@@ -115,9 +115,9 @@ namespace ComponentPro.Net
             {
                 return true;
             }
-            // InvalidOperationException is treated as a lost connection as well, so any such error
-            // from an operation triggers a reconnect.
-            if ( ex is InvalidOperationException )
+            // InvalidOperationException is treated as a lost connection only when the session is
+            // gone; with a live session it is a state error that a reconnect would not mend.
+            if ( ex is InvalidOperationException && c_BFL == null )
             {
                 return true;
             }

@@ -19,24 +19,24 @@ namespace ComponentPro.Net
 	{
 		/// <summary>
 		/// Connects and negotiates the secure shell session. The connecting flag, under c_OD,
-		/// rejects a second concurrent connect. The finally block always clears the flag, even on
-		/// failure.
+		/// rejects a second concurrent connect, and a connected client is refused before the flag
+		/// is set. The finally block clears the flag this call set, even on failure.
 		/// </summary>
 		void c_K4E(string host, int port, SecureShellConfig config, AsyncOperation asyncOp)
 		{
 			c_UWM = new object[]{host, port, config};
-			try
+			lock (c_OD)
 			{
-				lock (c_OD)
-				{
-					if (c_B1 == RemoteFileSystemState.Disposed)
-						throw new ObjectDisposedException(c_YTA);
-					if (c_VZW)
-						throw new InvalidOperationException("Already connecting to the server.");
-					c_VZW = true;
-				}
+				if (c_B1 == RemoteFileSystemState.Disposed)
+					throw new ObjectDisposedException(c_YTA);
+				if (c_VZW)
+					throw new InvalidOperationException("Already connecting to the server.");
 				if (c_S7E)
 					throw new InvalidOperationException("Already connected to the server.");
+				c_VZW = true;
+			}
+			try
+			{
 				c_ZCF(RemoteFileSystemState.Connecting, asyncOp);
 				ISocketFactory factory = c_N5.c_Z5(c_D0D);
 				// A null config falls back to c_M7E.
@@ -514,6 +514,7 @@ namespace ComponentPro.Net
 			long offset = item.SourceOffset;
 			string remotePath = item.SourceFileInfo.FullName;
 			long reported = 0;
+			c_XVK state = null;
 
 			try
 			{
@@ -522,7 +523,7 @@ namespace ComponentPro.Net
 				{
 					c_YCF();
 					reader = c_BFL;
-					c_AWK(asyncOp);
+					state = c_AWK(asyncOp);
 					remotePath = GetAbsolutePath(remotePath);					
 				}
 				int maxQueued;
@@ -755,6 +756,14 @@ namespace ComponentPro.Net
 				ProcessException(ex);
 				throw;
 			}
+			finally
+			{
+				// The download's operation state is released however the transfer ends.
+				lock (c_OD)
+				{
+					c_CWK(state);
+				}
+			}
 		}
 		
 		internal SftpFileInfo c_Z1W(string path, bool forceStat, bool returnNullIfMissing, bool useFullPathAsName, AsyncOperation asyncOp)
@@ -800,10 +809,10 @@ namespace ComponentPro.Net
 			// directories.
 			bool includeDirs = (flags & ListDirFlags.AlwaysIncludeDirs) != 0;
 			bool filesFirst = (flags & ListDirFlags.ForMultiFileOperation) != 0;
+			c_XVK listState = null;
 			try
 			{
 				c_R1W session;
-				c_XVK listState;
 				
 				lock (c_OD)
 				{
@@ -908,12 +917,7 @@ namespace ComponentPro.Net
 					}
 					finally
 					{
-						// The list state is released and the directory handle is closed even when
-						// listing throws.
-						lock (c_OD)
-						{
-							c_CWK(listState);
-						}
+						// The directory handle is closed even when listing throws.
 						session.c_WHB(handle, true, asyncOp);						
 					}
 				}
@@ -931,6 +935,15 @@ namespace ComponentPro.Net
 			{
 				ProcessException(ex);
 				throw;
+			}
+			finally
+			{
+				// The list state is released on every path: a listed directory, a single item, or
+				// an error before the directory was opened.
+				lock (c_OD)
+				{
+					c_CWK(listState);
+				}
 			}
 		}
 	}

@@ -29,7 +29,7 @@ namespace ComponentPro.Net
             AsyncOperation asyncOp)
         {
             SftpEngine sftpEngine;
-            RemoteFileSystemOperationState operationState;
+            RemoteFileSystemOperationState operationState = null;
             SftpFileInfo fileInfo;
             SftpHandle directoryReader;
             string itemName;
@@ -130,12 +130,8 @@ namespace ComponentPro.Net
                     }
                     finally
                     {
-                        // Restoring the operation state and closing the directory handle always
-                        // run, including after a cancellation thrown by ContinueListing.
-                        lock (c_OD)
-                        {
-                            RestoreOperationState(operationState);
-                        }
+                        // Closing the directory handle always runs, including after a
+                        // cancellation thrown by ContinueListing.
                         sftpEngine.CloseHandle(directoryReader, true, asyncOp);
                     }
                 }
@@ -154,6 +150,15 @@ namespace ComponentPro.Net
                 ProcessException(ex);
                 throw;
             }
+            finally
+            {
+                // The operation state is restored on every path: a listed directory, a single
+                // file, or an error before the directory was opened.
+                lock (c_OD)
+                {
+                    RestoreOperationState(operationState);
+                }
+            }
         }
 
         /// <summary>
@@ -166,7 +171,7 @@ namespace ComponentPro.Net
             AsyncOperation asyncOp)
         {
             SftpEngine sftpEngine;
-            RemoteFileSystemOperationState operationState;
+            RemoteFileSystemOperationState operationState = null;
             SftpFileInfo fileInfo;
             SftpHandle directoryReader;
 
@@ -250,10 +255,6 @@ namespace ComponentPro.Net
                 }
                 finally
                 {
-                    lock (c_OD)
-                    {
-                        RestoreOperationState(operationState);
-                    }
                     sftpEngine.CloseHandle(directoryReader, true, asyncOp);
                 }
             }
@@ -269,6 +270,15 @@ namespace ComponentPro.Net
             {
                 ProcessException(ex);
                 throw;
+            }
+            finally
+            {
+                // The operation state is restored on every path: a listed directory, a single
+                // file, or an error before the directory was opened.
+                lock (c_OD)
+                {
+                    RestoreOperationState(operationState);
+                }
             }
         }
 
@@ -294,13 +304,14 @@ namespace ComponentPro.Net
                     }
                     catch (SftpException ex)
                     {
-                        // Only a protocol error closes the stream before rethrowing. Any other
-                        // error is rethrown with the stream still open.
-                        if (ex.Status == SftpExceptionStatus.ProtocolError)
+                        // The stream is closed in either case. A protocol error (the server
+                        // refuses the truncate) falls back to reopening the file with Create and
+                        // Truncate below; any other error is rethrown.
+                        stream.Close();
+                        if (ex.Status != SftpExceptionStatus.ProtocolError)
                         {
-                            stream.Close();
+                            throw;
                         }
-                        throw;
                     }
                 }
                 else

@@ -737,7 +737,7 @@ namespace ComponentPro.Net
 
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 		[Browsable(false)]
-		public string ServerId => c_BRD.ServerIdentification;
+		public string ServerId => Connection.ServerIdentification;
 
 		[Browsable(false)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]

@@ -694,7 +694,7 @@ namespace ComponentPro.Net
         /// </summary>
         /// <remarks>
         /// <para>
-        /// If you do not specify any handler for this event, by default this client accepts every fingerprint, which may cause potential security problem.
+        /// If you do not specify any handler for this event, this client refuses every fingerprint, and Connect fails.
         /// </para>
         /// </remarks>
         [Description("Occurs when a fingerprint is received from the server and needs to be validated.")]
@@ -711,7 +711,7 @@ namespace ComponentPro.Net
                 if (handler != null)
                     handler(this, e);
                 else
-                    e.Accept = true;
+                    e.Accept = false;
             }
 
         /// <summary>

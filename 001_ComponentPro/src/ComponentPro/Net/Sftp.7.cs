@@ -736,7 +736,6 @@ namespace ComponentPro.Net
 			clone.c_MKD = c_MKD;
 			clone.c_E6M = c_E6M;
 			clone.c_F6M = c_F6M;
-			clone.c_M7E = c_M7E;
 			clone.c_D0D = c_D0D;
 			clone.c_X2W = c_X2W;
 			clone.c_UEC = c_UEC;
@@ -744,7 +743,6 @@ namespace ComponentPro.Net
 			clone.c_MKD = c_MKD;
 			clone.c_E6M = c_E6M;
 			clone.c_F6M = c_F6M;
-			clone.c_M7E = c_M7E;
 			clone.iq = iq;
 			clone.ir = ir;
 			clone.io = io;

@@ -132,20 +132,30 @@ namespace Brirero.Parcel.PelsaTro
             //Do the file transfers
 
             //Check to see if there's anything to download
-            // RemoteDirectory, when given, replaces the account's default folder.
-            string serverRoot = string.IsNullOrEmpty(_RemoteDirectory) ? client.GetCurrentDirectory() : _RemoteDirectory;
-            _TransLog.InfoFormat("Remote Path: {0}", serverRoot);
-
+            string serverRoot;
             FileInfoCollection filesToDownload;
-            // The setter rejects empty values, so this branch depends on the constructor default
-            // of "*.zip" or a value set by the caller.
-            if (!string.IsNullOrEmpty(_RemoteDirectoryFilter))
+            try
             {
-                filesToDownload = client.ListDirectory(serverRoot, SearchCondition.Create(_RemoteDirectoryFilter));
+                // RemoteDirectory, when given, replaces the account's default folder.
+                serverRoot = string.IsNullOrEmpty(_RemoteDirectory) ? client.GetCurrentDirectory() : _RemoteDirectory;
+                _TransLog.InfoFormat("Remote Path: {0}", serverRoot);
+
+                // The setter rejects empty values, so this branch depends on the constructor default
+                // of "*.zip" or a value set by the caller.
+                if (!string.IsNullOrEmpty(_RemoteDirectoryFilter))
+                {
+                    filesToDownload = client.ListDirectory(serverRoot, SearchCondition.Create(_RemoteDirectoryFilter));
+                }
+                else
+                {
+                    filesToDownload = client.ListDirectory(serverRoot);
+                }
             }
-            else
+            catch
             {
-                filesToDownload = client.ListDirectory(serverRoot);
+                // The session is closed before the error goes on to the caller.
+                client.Dispose();
+                throw;
             }
 
             // Server OS and binary transfer are set only once there are files to fetch. An empty

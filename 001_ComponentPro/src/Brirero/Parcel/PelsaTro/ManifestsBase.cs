@@ -219,6 +219,7 @@ namespace Brirero.Parcel.PelsaTro
                 client.PasswordChangeRequest += new EventHandler<PasswordChangeRequestEventArgs>(client_PasswordChangeRequest);
                 client.CommandResponse += new EventHandler<CommandResponseEventArgs>(client_CommandResponse);
                 client.Banner += new EventHandler<BannerEventArgs>(client_Banner);
+                client.HostKeyVerifying += new EventHandler<HostKeyVerifyingEventArgs>(client_HostKeyVerifying);
             }
             catch (Exception ex)
             {
@@ -256,7 +257,7 @@ namespace Brirero.Parcel.PelsaTro
 
         /// <summary>
         /// The CONNECT and AUTH steps. On failure the error and result are set and false returned;
-        /// a failed CONNECT leaves the client undisposed, a failed AUTH disconnects and disposes it.
+        /// a failed CONNECT disposes the client, a failed AUTH disconnects and disposes it.
         /// member names the calling method in the errors and performance lines.
         /// </summary>
         protected bool ConnectAndAuthenticate(Sftp client, string TransactionID, string member)
@@ -265,10 +266,11 @@ namespace Brirero.Parcel.PelsaTro
             if (!RunStep("CONNECT", () =>
             {
                 _TransLog.InfoFormat("Connecting to DRAVARIO SFTP Services ({0}:{1})...", _ServerAddress, _ServerPort);
-                // If this fails, the method returns without disposing the client.
                 client.Connect(_ServerAddress, _ServerPort);
             }, TransactionID, member))
             {
+                // client is null when its creation failed.
+                client?.Dispose();
                 return false;
             }
 
@@ -558,6 +560,16 @@ namespace Brirero.Parcel.PelsaTro
         private void client_Banner(object sender, BannerEventArgs e)
         {
             _TransLog.InfoFormat("SFTP GREETING: \"{0}\"", e.Banner);
+        }
+
+        /// <summary>
+        /// The plug-in holds no known host key for the carrier's server, so it accepts the key the
+        /// server shows, as the library did by default, and logs its fingerprint.
+        /// </summary>
+        private void client_HostKeyVerifying(object sender, HostKeyVerifyingEventArgs e)
+        {
+            _TransLog.InfoFormat("SFTP HOST KEY: \"{0}\"", e.Fingerprint);
+            e.Accept = true;
         }
 
         #endregion

@@ -153,7 +153,17 @@ namespace Brirero.Parcel.PelsaTro
                 return -1;
             }
 
-            string serverRoot = client.GetCurrentDirectory();
+            string serverRoot;
+            try
+            {
+                serverRoot = client.GetCurrentDirectory();
+            }
+            catch
+            {
+                // The session is closed before the error goes on to the caller.
+                client.Dispose();
+                throw;
+            }
             _TransLog.InfoFormat("Remote Path: {0}", serverRoot);
 
             if (filesLocal.Length > 0)

@@ -54,6 +54,13 @@ public class OAuthTests
 			Assert.NotEqual(token, p.GetTokenDetail("CODE"));
 			Assert.Equal("1", p.GetRefreshDetail("COUNT"));
 			Assert.Equal(ExtensionLibResultCode.Success, p.ResultCode);
+
+			// Refused requests fail though the earlier token is still held: the code is used up
+			// (after the 60-second wait), and a refresh token UPS never issued.
+			Assert.False(p.UPSOLTGenerateToken());
+			Assert.True(p.SetRefreshDetail("CODE", "NEVERISSUED"));
+			Assert.False(p.UPSOLTRefreshToken());
+			Assert.True(p.AccessToken.HasData);
 		}
 	}
 

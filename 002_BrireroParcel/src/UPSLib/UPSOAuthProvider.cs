@@ -270,10 +270,11 @@ namespace Brirero.Parcel.UPSLib
 
             while (end_time.Subtract(start_time).TotalSeconds < 60)
             {
-                // Success needs both a completed task and a populated access token. A failed
-                // request leaves the token empty, so the loop keeps polling until the 60-second
-                // limit and then reports a timeout.
-                if (token_task.IsCompleted && _AccessToken != null && _AccessToken.HasData == true)
+                // Success needs a task that ran to completion and returned an access token. A
+                // failed request returns an empty string, even while a token from an earlier
+                // request is still held, so the loop keeps polling until the 60-second limit and
+                // then reports a timeout.
+                if (token_task.Status == TaskStatus.RanToCompletion && string.IsNullOrEmpty(token_task.Result) == false)
                 {
                     SUCCESS = true;
                     break;
@@ -307,10 +308,11 @@ namespace Brirero.Parcel.UPSLib
             _LastTransactionID = GetNewTransactionID();
 
             // This blocks until the refresh completes. Errors are caught inside the task, so the
-            // result is judged only by the state of the access token.
-            RefreshUPSAccessToken(_LastTransactionID).Wait();
+            // result is judged only by the access token the task returns, which is empty when the
+            // refresh failed even though a token from an earlier request is still held.
+            string token = RefreshUPSAccessToken(_LastTransactionID).Result;
 
-            if (_AccessToken != null && _AccessToken.HasData == true)
+            if (string.IsNullOrEmpty(token) == false)
             {
                 return true;
             }

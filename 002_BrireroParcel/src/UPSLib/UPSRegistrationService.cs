@@ -86,7 +86,7 @@ namespace Brirero.Parcel.UPSLib
 				// SecurityProtocol is a process-wide setting, so this assignment affects every
 				// HTTP connection in the host process.
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13;
+				ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
 
 				regService = new RegisterMgrAcctService();
 				// Redirects from the endpoint are followed automatically.

@@ -85,5 +85,17 @@ public class TrackTests
 			Assert.Equal("PackageWeightValue=10.4§PackageWeightUOM=LBS§ServiceDescription=UPS 2ND DAY AIR§PickupDate=20261201§ActivityCount=2"
 				+ "§LastActivityStatusCode=RS§LastActivityStatusDesc=THE RECEIVER'S ADDRESS IS INCOMPLETE§LastActivityStatusType=X", track.GetPackageDetails(1));
 		}
+
+		using (UPSTrackService track = Track("1Z12345E1305277940"))
+		{
+			// A location without an address, and a package without activities.
+			Assert.Equal(ExtensionLibResultCode.Success, track.ResultCode);
+			Assert.Contains("TORONTO GATEWAY<br>, , </td>", track.HTMLReport);
+			Assert.Contains("Package 2 of 2 (1Z12345E1305277959)</label></span><span style=\"float:right;\">Latest Activity: <span style=\"font-weight:normal;\">None<", track.HTMLReport);
+			Assert.Equal("ActivityStatusType=I§ActivityStatusCode=DP§ActivityStatusDesc=DEPARTURE SCAN"
+				+ "§ActivityDate=" + new DateTime(2026, 12, 4).ToShortDateString() + "§ActivityTime=" + new DateTime(2026, 12, 4, 22, 0, 0).ToShortTimeString(), track.GetActivityDetails(0, 2));
+			Assert.Equal(string.Empty, track.GetActivityDetails(1, 0));
+			Assert.Contains("ActivityIndex is out of bounds", track.GetErrorString(0));
+		}
 	}
 }

@@ -74,11 +74,14 @@ namespace UpsServer
 			=> record.Attribute("Reference") == null ? null : new XElement(Trk + "ReferenceNumber",
 				new XElement(Trk + "Code", "01"), new XElement(Trk + "Value", (string)record.Attribute("Reference")));
 
-		/// <summary>An activity without a City has no location; one with a Signature carries it as a GIF document.</summary>
+		/// <summary>
+		/// An activity with neither City nor Location has no location, one without a City has a location without
+		/// address; one with a Signature carries it as a GIF document.
+		/// </summary>
 		private static XElement TrackActivity(XElement activity)
 			=> new XElement(Trk + "Activity",
-				activity.Attribute("City") == null ? null : new XElement(Trk + "ActivityLocation",
-					TrackAddress(activity),
+				activity.Attribute("City") == null && activity.Attribute("Location") == null ? null : new XElement(Trk + "ActivityLocation",
+					activity.Attribute("City") == null ? null : TrackAddress(activity),
 					activity.Attribute("Location") == null ? null : new XElement(Trk + "Description", (string)activity.Attribute("Location")),
 					activity.Attribute("SignedForBy") == null ? null : new XElement(Trk + "SignedForByName", (string)activity.Attribute("SignedForBy"))),
 				new XElement(Trk + "Status",

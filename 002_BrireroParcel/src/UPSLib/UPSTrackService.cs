@@ -631,7 +631,7 @@ namespace Brirero.Parcel.UPSLib
                 return string.Empty;
             }
 
-            if ((ActivityIndex < 0) || (ActivityIndex > TrackingResponse.Shipment[0].Package[PackageIndex].Activity.Count() - 1))
+            if ((ActivityIndex < 0) || (ActivityIndex > (TrackingResponse.Shipment[0].Package[PackageIndex].Activity?.Count() ?? 0) - 1))
             {
                 SetError("An internal error has occurred in UPSLib.UPSTrackService.GetActivityDetails: Requested ActivityIndex is out of bounds.");
                 return string.Empty;
@@ -1066,7 +1066,7 @@ namespace Brirero.Parcel.UPSLib
                     // Package numbers start at 1 and form the "package{n}" anchors. The detail
                     // loop below must number the same packages in the same order so these links
                     // land on their sections.
-                    sb.AppendFormat("<tr onClick=\"javascript:gotoPackageDetails({0})\"><td><a href=\"#package{0}\">Package {0}</a></td><td>{1}</td><td>{2}</td><td>{3}</td></tr>", pkgId, System.Net.WebUtility.HtmlEncode(package.TrackingNumber), System.Net.WebUtility.HtmlEncode(package.Message == null ? "None" : package.Message[0].Description), System.Net.WebUtility.HtmlEncode(package.Activity[0].Status.Description));
+                    sb.AppendFormat("<tr onClick=\"javascript:gotoPackageDetails({0})\"><td><a href=\"#package{0}\">Package {0}</a></td><td>{1}</td><td>{2}</td><td>{3}</td></tr>", pkgId, System.Net.WebUtility.HtmlEncode(package.TrackingNumber), System.Net.WebUtility.HtmlEncode(package.Message == null ? "None" : package.Message[0].Description), System.Net.WebUtility.HtmlEncode(package.Activity == null ? "None" : package.Activity[0].Status.Description));
                     pkgId++;
                 }
 
@@ -1083,7 +1083,7 @@ namespace Brirero.Parcel.UPSLib
                     sb.AppendFormat("<!-- PACKAGE {0} SECTION ---------------->\n", pkgId);
 
                     // The header reads "Package n of m", where m is packageCount from above.
-                    sb.AppendFormat("<table class=\"packageHeader\" id=\"package{0}\"><thead><tr><th><span style=\"float:left;\"><input id=\"pkgToggle{0}\" type=\"checkbox\" class=\"expander\" onChange=\"toggleDetails({0})\" checked><label class=\"checkbox\" for=\"pkgToggle{0}\">Package {0} of {1} ({2})</label></span><span style=\"float:right;\">Latest Activity: <span style=\"font-weight:normal;\">{3}</span></span></th></tr></thead>\n", pkgId, packageCount, System.Net.WebUtility.HtmlEncode(package.TrackingNumber), System.Net.WebUtility.HtmlEncode(package.Activity[0].Status.Description));
+                    sb.AppendFormat("<table class=\"packageHeader\" id=\"package{0}\"><thead><tr><th><span style=\"float:left;\"><input id=\"pkgToggle{0}\" type=\"checkbox\" class=\"expander\" onChange=\"toggleDetails({0})\" checked><label class=\"checkbox\" for=\"pkgToggle{0}\">Package {0} of {1} ({2})</label></span><span style=\"float:right;\">Latest Activity: <span style=\"font-weight:normal;\">{3}</span></span></th></tr></thead>\n", pkgId, packageCount, System.Net.WebUtility.HtmlEncode(package.TrackingNumber), System.Net.WebUtility.HtmlEncode(package.Activity == null ? "None" : package.Activity[0].Status.Description));
 
                     if (package.ReferenceNumber == null)
                     {
@@ -1097,7 +1097,7 @@ namespace Brirero.Parcel.UPSLib
                     sb.AppendFormat("<table class=\"trackingEvents\" id=\"trackingevents{0}\"><thead><tr><th style=\"width:200px\">Date/Time</th><th style=\"width:350px\">Activity</th><th style=\"width:350px\">Location</th></tr></thead>", pkgId);
                     sb.AppendLine("<tbody class=\"hide\">");
 
-                    foreach (ActivityType activity in package.Activity)
+                    foreach (ActivityType activity in package.Activity ?? new ActivityType[0])
                     {
                         actDate = DateTime.MinValue;
                         actTime = DateTime.MinValue;
@@ -1116,7 +1116,7 @@ namespace Brirero.Parcel.UPSLib
                         }
                         else
                         {
-                            sb.AppendFormat("<tr><td style=\"width:200px\">{0}</td><td style=\"width:350px\">{1}</td><td style=\"width:350px\">{2}<br>{3}, {4}, {5}</td></tr>\n", actDate.ToShortDateString() + " " + actTime.ToShortTimeString(), System.Net.WebUtility.HtmlEncode(activity.Status.Description), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Description), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Address.City), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Address.StateProvinceCode), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Address.CountryCode));
+                            sb.AppendFormat("<tr><td style=\"width:200px\">{0}</td><td style=\"width:350px\">{1}</td><td style=\"width:350px\">{2}<br>{3}, {4}, {5}</td></tr>\n", actDate.ToShortDateString() + " " + actTime.ToShortTimeString(), System.Net.WebUtility.HtmlEncode(activity.Status.Description), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Description), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Address?.City), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Address?.StateProvinceCode), System.Net.WebUtility.HtmlEncode(activity.ActivityLocation.Address?.CountryCode));
                         }
 
                         if (activity.Document != null)

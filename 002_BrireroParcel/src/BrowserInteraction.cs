@@ -77,7 +77,7 @@ namespace Brirero.Parcel
 
 				// The command is looked up for any non-empty ProgID, so Path and Arguments can be
 				// filled even when Application is Unknown.
-				var cmdKey = Registry.ClassesRoot.OpenSubKey(ret.ProgID + @"\shell\open\command");
+				using var cmdKey = Registry.ClassesRoot.OpenSubKey(ret.ProgID + @"\shell\open\command");
 				if (cmdKey != null) {
 					bpath = cmdKey?.GetValue(null).ToString();
 					bpath = bpath.Trim();
@@ -108,7 +108,7 @@ namespace Brirero.Parcel
 							ret.Path = bpath;
 						}
 
-						ret.Arguments = bpath.Substring(endIndex + 4);
+						ret.Arguments = bpath.Substring(endIndex > 0 ? endIndex + 4 : bpath.Length);
 					}
 				}
 			}

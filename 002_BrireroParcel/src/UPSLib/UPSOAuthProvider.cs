@@ -231,6 +231,7 @@ namespace Brirero.Parcel.UPSLib
                 end_time = DateTime.Now;
             }
 
+            browser?.Dispose();
             UpdateStatus("Stopping HTTP server.");
             // The listener is stopped on every path after the wait, whether the code arrived, the
             // wait timed out, or the browser was closed.

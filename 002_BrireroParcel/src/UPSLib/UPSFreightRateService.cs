@@ -664,9 +664,9 @@ namespace Brirero.Parcel.UPSLib
             _TransLog.Info("UPSLib.UPSFreightRateService.RateGFP");
 
             // Check for required fields in UPSFreightRateService
-            if (Commodities == null)
+            if (Commodities == null || Commodities.Count == 0)
             {
-                SetError("An internal error has occured in UPSLib.UPSFreightRateService.RateGFP: Commodities is null. You must add at least one commodity before rating.");
+                SetError("An internal error has occured in UPSLib.UPSFreightRateService.RateGFP: Commodities is null or empty. You must add at least one commodity before rating.");
                 SetResult(ExtensionLibResultCode.Error, "Failed to retrieve UPS Ground Freight Pricing rate.");
                 return false;
             }

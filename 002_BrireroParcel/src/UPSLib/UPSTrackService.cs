@@ -967,7 +967,7 @@ namespace Brirero.Parcel.UPSLib
                     if (LogoConversionTemp.Length > 0)
                     {
                         string LogoExtension = Path.GetExtension(logoFile);
-                        LogoExtension = LogoExtension.ToLowerInvariant();
+                        LogoExtension = LogoExtension.TrimStart('.').ToLowerInvariant();
                         sb.AppendFormat("<img id=\"header\" class=\"logoHeader\" alt=\"Embedded Image\" src=\"data:image/{0};base64,{1}\" />", System.Net.WebUtility.HtmlEncode(LogoExtension), System.Net.WebUtility.HtmlEncode(LogoConversionTemp));
 
                     }//if (LogoConversionTemp.Length > 0)

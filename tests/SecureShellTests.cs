@@ -44,7 +44,10 @@ public class SshServerFixture
 		return connection;
 	}
 
-	private static readonly Lazy<string> s_hostKey = new Lazy<string>(delegate
+	/// <summary>
+	/// The fingerprint OpenSSH gives for the test server's host key.
+	/// </summary>
+	public static readonly Lazy<string> HostKey = new Lazy<string>(delegate
 	{
 		Process p = Process.Start(new ProcessStartInfo("ssh-keygen", "-l -E sha256 -f /tmp/brirero-sshd/host_rsa.pub")
 			{ UseShellExecute = false, RedirectStandardOutput = true });
@@ -56,7 +59,7 @@ public class SshServerFixture
 	/// </summary>
 	public static void TrustHostKey(object sender, HostKeyVerifyingEventArgs e)
 	{
-		e.Accept = e.Fingerprint == s_hostKey.Value;
+		e.Accept = e.Fingerprint == HostKey.Value;
 	}
 }
 
@@ -77,9 +80,7 @@ public class SecureShellTests : IClassFixture<SshServerFixture>
 			connection.Negotiate();
 			Assert.StartsWith("SSH-2.0-OpenSSH", connection.ServerIdentification);
 			// The fingerprint is the one OpenSSH gives for the host key.
-			Process p = Process.Start(new ProcessStartInfo("ssh-keygen", "-l -E sha256 -f /tmp/brirero-sshd/host_rsa.pub")
-				{ UseShellExecute = false, RedirectStandardOutput = true });
-			Assert.Contains(connection.Fingerprint, p.StandardOutput.ReadToEnd());
+			Assert.Equal(SshServerFixture.HostKey.Value, connection.Fingerprint);
 			Assert.StartsWith("diffie-hellman-group16-sha512, rsa-sha2-512, aes256-ctr/hmac-sha2-256", connection.Cipher);
 
 			string banner = null;
